@@ -1,0 +1,10 @@
+/*
+ * The skill tree scope: per character or for the whole account.
+ */
+namespace RenlaLio.Game.Components.SkillTree;
+
+public enum SkillTreeKind
+{
+    Character,
+    Account
+}

@@ -1,0 +1,33 @@
+using Alloy.UiLib.BuiltIn;
+using Alloy.UiLib.Core;
+using Alloy.UiLib.Enums;
+using RenlaLio.Utils;
+
+namespace RenlaLio.Screens.Components;
+
+public sealed class MenuTabButton : Container
+{
+    public const int TabHeight = 44;
+
+    private readonly ColorRect _underline, _background;
+    private readonly SimpleText _label;
+    private bool _selected;
+    public void SetSelected(bool selected)
+    {
+        _selected = selected;
+        Paint(false);
+    }
+
+    /// <summary>
+    /// Hover only changes the label color; the underline appears only when the tab is selected.
+    /// </summary>
+    private void Paint(bool hover)
+    {
+        _underline.Visible = _selected;
+        _underline.SetColor(MenuUi.Accent);
+        _background.SetColor(0);
+        _background.Alpha = 0f;
+        // Selected is white, hover is lighter grey, and idle is dim grey.
+        _label.SetColor(_selected ? 0xFFFFFFu : hover ? 0xF1F1F3u : 0xBFC2C9u);
+    }
+}

@@ -1,0 +1,15 @@
+/*
+ * Background image fit modes: Cover fills the area and Contain fits inside it.
+ */
+using Alloy.Core;
+using Alloy.GraphicsIO;
+using RenlaLio.Core;
+using OpenTK.Mathematics;
+
+namespace RenlaLio.Ui.Components.Graphics;
+
+internal enum BackgroundFit
+{
+    Cover,
+    Contain
+}
