@@ -2,14 +2,9 @@
  * Tile type codes shared across the client as compile-time ushort constants.
  */
 using RenlaLio.AppEngine;
-using RenlaLio.Core;
-using RenlaLio.Core.Time;
-using RenlaLio.Fx;
-using RenlaLio.Fx.Engine;
 using RenlaLio.Game;
 using RenlaLio.Game.Objects;
 using RenlaLio.Screens.Components;
-using RenlaLio.Ui.Components.Common;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

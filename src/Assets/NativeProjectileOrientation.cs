@@ -12,6 +12,8 @@ using Alloy.Common;
 
 namespace RenlaLio.Assets;
 
+using Utils = Alloy.Common.Utils;
+
 /// <summary>Native projectile sprite headings cannot be recovered from its seamless tiling.</summary>
 public static class NativeProjectileOrientation
 {

@@ -1,5 +1,4 @@
 using RenlaLio.Ui.Components.Dialogs;
-using RenlaLio.Common.Utilities.Extensions;
 using Alloy.UiLib.Core;
 using Alloy.UiLib.Extra;
 

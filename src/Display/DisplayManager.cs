@@ -1,4 +1,3 @@
-using RenlaLio.Common.Utilities.Extensions;
 using RenlaLio.Game;
 using Alloy.Common;
 using Alloy.UiLib;

@@ -11,8 +11,6 @@ using RenlaLio.Data;
 using RenlaLio.Display;
 using RenlaLio.Screens.Components;
 using RenlaLio.Ui.Components.Elements;
-using RenlaLio.Ui.Components.Factory;
-using RenlaLio.Ui.Components.Frames;
 using RenlaLio.Ui.Components.Scrollbars;
 using RenlaLio.Utils;
 using Alloy.UiLib.Data;
@@ -227,7 +225,7 @@ public class DeathScreen : TitleScreenBase
         AddEventListener(AppRequests.GetCharList(), state =>
         {
             GlobalData.Remove<DeathData>();
-            var destination = state == TaskState.Success
+            Screen destination = state == TaskState.Success
                 ? new CharacterListScreen()
                 : new TitleScreen();
             ScreenManager.FadeToScreen(destination);
@@ -257,7 +255,7 @@ internal sealed class DeathActionButton : Sprite
         _hoverColor = hoverColor;
 
         MouseEnabled = true;
-        _background = new NineSliceImage("Button", width, height, clipEdge: 4, offset: 2.5f);
+        _background = new NineSliceImage("Button", width, height, corner: 4, sliceScale: 2.5f);
         _background.SetTint(color);
         AddChild(_background);
 

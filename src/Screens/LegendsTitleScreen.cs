@@ -18,7 +18,7 @@ public sealed class LegendsTitleScreen : ResponsiveTitleScreen
 
     public LegendsTitleScreen() : base(ScreenType.Other)
     {
-        _legends = new LegendsView(panelHeight: 504, OpenDetails);
+        _legends = new LegendsView(height: 504, OpenDetails);
         LayoutMenu();
     }
 
@@ -50,7 +50,7 @@ public sealed class LegendsTitleScreen : ResponsiveTitleScreen
         var className = ObjectLibrary.TypeToObjectProps.TryGetValue(entry.Character.ObjectType, out var props)
             ? props.ObjectId
             : "Character";
-        SpriteUtils.AddAlphaTween(Surface, Surface.Alpha, 0f, 180, Alloy.UiLib.Extra.Easing.Linear, complete: () =>
+        SpriteUtils.AddAlphaTween(Surface, Surface.Alpha, 0f, 180, Alloy.UiLib.Extra.Easing.Linear, onFinish: () =>
         {
             // Hidden after the fade so the overlay is the only interactive content until
             // RestoreAfterDetails.
@@ -66,6 +66,6 @@ public sealed class LegendsTitleScreen : ResponsiveTitleScreen
     private void RestoreAfterDetails()
     {
         Surface.Visible = true;
-        SpriteUtils.AddAlphaTween(Surface, 0f, 1f, 240, Alloy.UiLib.Extra.Easing.Linear, complete: () => _detailsTransitioning = false);
+        SpriteUtils.AddAlphaTween(Surface, 0f, 1f, 240, Alloy.UiLib.Extra.Easing.Linear, onFinish: () => _detailsTransitioning = false);
     }
 }

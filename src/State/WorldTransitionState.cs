@@ -1,4 +1,5 @@
 using System;
+using RenlaLio.Ui.Components.Graphics;
 
 namespace RenlaLio.State;
 

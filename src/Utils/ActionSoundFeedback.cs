@@ -62,8 +62,9 @@ public sealed class ActionSoundFeedbackState
         ReadOnlySpan<char> value = text.AsSpan(Prefix.Length);
         // The body must be 32 hex digits in GUID "N" form, then '|', then a kind word. For
         // example, "<32 hex>|craft" has length 38, which lies within the allowed 34..64.
+        Guid id = default;
         bool malformed = value.Length is < 34 or > 64 || value[32] != '|' ||
-            !Guid.TryParseExact(value[..32], "N", out Guid id);
+            !Guid.TryParseExact(value[..32], "N", out id);
         if (malformed)
             return true;
         var kind = value[33..] switch

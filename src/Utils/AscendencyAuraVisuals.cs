@@ -99,12 +99,12 @@ public static partial class AscendencyAuraVisuals
             (stamp.X * cos - stamp.Y * sin) * footprint,
             (stamp.X * sin + stamp.Y * cos) * footprint,
             stamp.Height * footprint);
-        // Outer-layer stamps sit LayerDepthOffset deeper and all others sit LayerDepthOffset
+        // Back-layer stamps sit LayerDepthOffset deeper and all others sit LayerDepthOffset
         // shallower. The final alpha is the stamp opacity clamped to 0..1, times the sanitized
         // opacity.
         Vector4 arguments = new(
             7f,
-            depth + (stamp.Layer == AscendencyAuraLayer.Outer ? LayerDepthOffset : -LayerDepthOffset),
+            depth + (stamp.Layer == AscendencyAuraLayer.Back ? LayerDepthOffset : -LayerDepthOffset),
             0f, Math.Clamp(stamp.Opacity, 0f, 1f) * opacity);
         var vertex = new VertexObject(basePosition + offset, frame.ToVector4(false),
             new Vector4(stamp.Width * footprint, stamp.HeightSize * footprint, 0f, 0f),

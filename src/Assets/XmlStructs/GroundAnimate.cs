@@ -8,6 +8,8 @@ using Alloy.Common;
 
 namespace RenlaLio.Assets.XmlStructs;
 
+using Utils = Alloy.Common.Utils;
+
 public readonly struct GroundAnimate
 {
     public enum State

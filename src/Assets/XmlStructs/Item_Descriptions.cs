@@ -17,7 +17,6 @@ using Alloy.Common.Structs;
 using Alloy.Engine;
 using Alloy.UiLib;
 using RenlaLio.Game.Objects.Util;
-using RenlaLio.Rendering.Particles;
 
 namespace RenlaLio.Assets.XmlStructs
 {
@@ -70,7 +69,7 @@ namespace RenlaLio.Assets.XmlStructs
         public readonly StatBoostDesc[] StatBoosts;
         public readonly ActivateEffectDesc[] ActivateEffects;
         public readonly EffectInfoDesc[] EffectInfos;
-        public readonly ProjectileDesc Projectiles;
+        public readonly ProjectileProperties Projectiles;
         public readonly SealDesc Seal;
 
         public ItemDesc(ushort type, XElement xml)
@@ -179,7 +178,7 @@ namespace RenlaLio.Assets.XmlStructs
                 .ToArray();
             // Both stay null when their element is absent, so callers must check for null before
             // reading projectile or seal data.
-            Projectiles = Utils.HasElement(xml, "Projectile") ? new ProjectileDesc(xml.Element("Projectile")) : null;
+            Projectiles = Utils.HasElement(xml, "Projectile") ? new ProjectileProperties(xml.Element("Projectile")) : null;
             Seal = Utils.HasElement(xml, "Seal") ? new SealDesc(xml.Element("Seal")) : null;
         }
 
@@ -318,7 +317,7 @@ namespace RenlaLio.Assets.XmlStructs
         }
     }
 
-    public class ProjectileDesc
+    public class ProjectileProperties
     {
         public readonly int BulletType;
         public readonly string ObjectId;
@@ -341,7 +340,15 @@ namespace RenlaLio.Assets.XmlStructs
 
         public XElement Root { get; }
 
-        public ProjectileDesc(XElement xml)
+        /// <summary>
+        /// The object id this projectile is drawn with when hostile, set by EnemyProjectilePalette;
+        /// null keeps its own.
+        /// </summary>
+        public string VisualObjectId { get; private set; }
+
+        public void UseVisual(ProjectileProperties visual) => VisualObjectId = visual.ObjectId;
+
+        public ProjectileProperties(XElement xml)
         {
             // Keeps the source element so that consumers can read projectile settings that are not
             // copied into fields.

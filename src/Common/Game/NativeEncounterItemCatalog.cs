@@ -1,5 +1,3 @@
-using Common.Network;
-
 namespace Common.Game;
 
 /// Exact encounter items must have an explicit family and source-object mapping.

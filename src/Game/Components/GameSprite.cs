@@ -23,7 +23,6 @@ using RenlaLio.Game.Components.Vault;
 using RenlaLio.Game.Components.Wardrobe;
 using RenlaLio.Game.Components.Wiki;
 using RenlaLio.State;
-using RenlaLio.Ui.Character;
 using RenlaLio.Ui.Chat;
 using RenlaLio.Ui.Components.Elements;
 using RenlaLio.Utils;
@@ -59,6 +58,7 @@ public sealed class GameSprite : Sprite
 	private readonly RaidEncounterLayer _raidEncounter;
 	private readonly Sprite _interface;
 	private bool _introPlayed;
+	private Objects.Player _hudPlayer;
 
 	/// <summary>
 	/// True while any full-screen window is open; toasts, the drop popup and the HUD do not count.
@@ -311,6 +311,14 @@ public sealed class GameSprite : Sprite
 		// them.
 		AddEventListener(Event.EnterFrame, () =>
 		{
+			// The inventory and interaction panel are built from the local player, so they are
+			// built again whenever a new local player is set.
+			if (Map.LocalPlayer != null && Map.LocalPlayer != _hudPlayer)
+			{
+				_hudPlayer = Map.LocalPlayer;
+				Hud.CreatePlayerDependentAssets();
+			}
+
 			_interface.Visible = !EncounterPresentation.IsCinematic;
 			_interface.MouseEnabled = _interface.Visible;
 			if (!_interface.Visible)

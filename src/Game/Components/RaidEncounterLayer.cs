@@ -57,7 +57,7 @@ public sealed class RaidEncounterLayer : Sprite
         // Speech is queued only when the boss is in the map, its lifted position projects inside
         // the stored screen size, and Take returns a non-empty line.
         if (Map.Entities.TryGetValue(s.BossId, out var boss) && Map.IsWorldPositionCurrentlyVisible(boss.Position.X, boss.Position.Y) && Camera.WorldToScreen(new(boss.Position.X, boss.Position.Y, s.BossLift), out var screen) && screen.X >= 0 && screen.X < _width && screen.Y >= 0 && screen.Y < _height && BossEntranceSpeech.Take(s, boss.ObjectId, boss.Properties.ObjectId) is { Length: > 0 } line)
-            ChatLayer.QueueSpeech(new(boss, line));
+            ChatLayer.QueueSpeech(new(boss, line, null));
         _cinema.Visible = (RaidEncounterState.IsIntro || RaidEncounterState.IsDeath) && !LegionEncounterState.Active;
         _cinema.Alpha = RaidEncounterState.CinematicBlend;
         _progress.Visible = _objective.Visible = !_cinema.Visible && !s.Standalone && s.Stage is "Lobby" or "Explore" or "Victory";

@@ -82,6 +82,31 @@ public sealed class TypePlayer : RenderBase
     {
     }
 
+    /// <summary>
+    /// Appends the body (its current animation frame, cropped while sinking and faded in on
+    /// arrival), the web quad, then the HP bar, condition icons and name above it.
+    /// </summary>
+    public override void Draw(List<VertexObject> targets)
+    {
+        SetTexture(_player.GetTexture(Main.GameTime.TotalMs, out var attackFrame, out var flipped, true), attackFrame);
+        Vector4 uv = UV, scale = Scale;
+        PlayerGroundEffects.CropSubmergedSprite(ref uv, ref scale, _player.SinkLevel);
+        var size = _player.Size / 100f;
+        Rotation = new Vector4(0f, 1f, size, flipped ? 1f : -1f);
+        Entity.HeightOffset = -1 * scale.Y * size + scale.W * size;
+        Vector4 data = Extra.Data;
+        data.W *= Map.PlayerArrival.AppearanceFor(_player).Opacity;
+        targets.Add(new VertexObject(Position, uv, scale, Rotation, data, Color.Black));
+        DrawSilkBinding(targets);
+        if (_player.MaxHp > 0)
+        {
+            _hpBar.SetFill(1f * _player.Hp / _player.MaxHp);
+            _hpBar.Draw(0.1f, targets);
+        }
+        _effects.Draw(Entity.HeightOffset, targets);
+        _masteryTitle.Draw(Entity.HeightOffset - _effects.Height, targets);
+    }
+
     private void DrawSilkBinding(List<VertexObject> targets)
     {
         // Nothing is drawn unless all three hold: the player is paralyzed, a raid encounter is

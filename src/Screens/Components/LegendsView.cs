@@ -4,7 +4,9 @@ using Alloy.UiLib.Enums;
 using RenlaLio.AppEngine;
 using RenlaLio.Assets.Libraries;
 using RenlaLio.Data;
+using RenlaLio.Display;
 using RenlaLio.Game.Components.Hud;
+using RenlaLio.Screens.Components.Containers;
 using RenlaLio.Ui.Components.Scrollbars;
 using RenlaLio.Utils;
 

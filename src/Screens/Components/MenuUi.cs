@@ -21,7 +21,7 @@ internal static class MenuUi
 
     public const float TranslucentSurfaceAlpha = 0.58f;
 
-    public static ColorRect Rect(Sprite parent, int x, int y, int width, int height, uint color) =>
+    public static ColorRect Rect(Sprite parent, int x, int y, int width, int height, uint color = 0x000000) =>
         parent.AddChild(new ColorRect(new ColorRectConfig
         {
             X = x, Y = y, Width = width, Height = height, Color = color

@@ -217,7 +217,7 @@ namespace RenlaLio.Screens.MapEditor
 			return output.ToArray();
 		}
 
-		private static ushort FindDefaultGround()
+		internal static ushort FindDefaultGround()
 		{
 			string[] preferredGrounds = { "Grass", "Light Grass", "Dark Grass", "Light Sand" };
 			foreach (string preferredGround in preferredGrounds)

@@ -282,8 +282,9 @@ namespace RenlaLio.Screens.MapEditor
         {
             // A new screen starts on a 300-tile default document. NewMap rebuilds it the same way.
             _document = MapEditorDocument.CreateDefault(300);
-            // The default brush takes whatever ground the fresh document has at its origin.
-            _selectedGround = _document.Tiles[0, 0].GroundType;
+            // The default brush is the first preferred ground found (Grass first), since the fresh
+            // document holds only the empty type.
+            _selectedGround = MapEditorDocument.FindDefaultGround();
             // This stays null when no object passes the palette filters. Drawing on the object
             // layer then writes null, which behaves like erasing.
             _selectedObject = GetObjectEntries().FirstOrDefault()?.Type;
@@ -1249,7 +1250,7 @@ namespace RenlaLio.Screens.MapEditor
 
             AtlasData atlasData = TextureHelper.TryGetDisplayTexture(data, out AtlasData displayTexture)
                 ? displayTexture
-                : Main.Atlas.GetAtlasData("invisible");
+                : Main.Atlas.GetAtlasData("invisible", 0);
             return TextureHelper.Create(atlasData, TextureType.Quad, black: true);
         }
 
@@ -1261,7 +1262,7 @@ namespace RenlaLio.Screens.MapEditor
         {
             AtlasData atlasData = data.EditorTexture ?? (TextureHelper.TryGetDisplayTexture(data, out AtlasData displayTexture)
                 ? displayTexture
-                : Main.Atlas.GetAtlasData("invisible"));
+                : Main.Atlas.GetAtlasData("invisible", 0));
             return TextureHelper.Create(atlasData, TextureType.Quad, black: false);
         }
 
@@ -1552,10 +1553,10 @@ namespace RenlaLio.Screens.MapEditor
         /// </summary>
         void NewMap()
         {
+            _selectedGround = MapEditorDocument.FindDefaultGround();
             CancelSelection();
             _document = MapEditorDocument.CreateDefault(300);
             _currentMapName = "CustomSpawner";
-            _selectedGround = _document.Tiles[0, 0].GroundType;
             ResetDocumentHistory();
             RefreshDocumentLayers();
             CenterView();
@@ -2001,6 +2002,7 @@ namespace RenlaLio.Screens.MapEditor
 
         void OnCanvasScroll(MouseEvent args)
         {
+            args.StopImmediatePropagation();
             ChangeZoom(args.Delta > 0f ? 1 : -1);
         }
 
@@ -2177,7 +2179,7 @@ namespace RenlaLio.Screens.MapEditor
                 return;
             }
 
-            if (x == _hoverX && y == _hoverY)
+            if (x == _hoverX && y == _hoverY && _hoverOverlay.Visible)
                 return;
 
             ShowCellStatus(x, y);

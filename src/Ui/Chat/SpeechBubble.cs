@@ -152,7 +152,7 @@ public sealed class SpeechBubble : Sprite
         // zoom.
         Scale = new(chatCinematic ? Math.Clamp((int)Settings.ScreenHeight / 720f, 0.85f, 1f) : (float)Settings.CameraZoom);
         float raidLift = RaidEncounterState.Active && RaidEncounterState.Snapshot.BossId == _owner.ObjectId ? RaidEncounterState.Snapshot.BossLift : 0;
-        raidLift += RaidEncounterState.ActorAppearance(_owner.ObjectId).lift;
+        raidLift += RaidEncounterState.ActorAppearance(_owner.ObjectId).Lift;
         // This assignment replaces the lift summed above instead of adding to it.
         if (_owner.Properties.ObjectId == "Legion Ascendant General" && LegionEncounterState.IsGeneralCinematic)
             raidLift = LegionEncounterState.GeneralLift;

@@ -2,7 +2,6 @@ using System.Numerics;
 using RenlaLio.Game.Components.Common;
 using RenlaLio.Game.Components.Hud;
 using RenlaLio.Game.Objects;
-using RenlaLio.Ui.Components.Shapes;
 using Alloy.UiLib.BuiltIn;
 using Alloy.UiLib.Core;
 using Alloy.UiLib.Enums;

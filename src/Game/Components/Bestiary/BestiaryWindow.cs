@@ -439,7 +439,7 @@ public sealed class BestiaryWindow : Sprite
         dim.MouseEnabled = true;
         dim.AddEventListener(MouseEvent.LeftDown, () => Clear(_overlay));
         var tooltip = new EquipmentToolTip(item, null, null, false, null, false, false,
-            embedded: true);
+            true);
         // Keep the centered dialog within the window; taller tooltips scroll
         // within the same backing panel.
         var height = Math.Min(500, tooltip.ToolHeight + 8);

@@ -330,7 +330,7 @@ public sealed class CrateWindow : Sprite
             {
                 X = 820, Y = 452, Width = 408, Height = 46, Color = 0xFFFFFF, Alpha = .01f, MouseEnabled = true
             });
-            _openHitArea.AddEventListener<MouseEvent>(MouseEvent.LeftClick, (Event args) =>
+            _openHitArea.AddEventListener<MouseEvent>(MouseEvent.LeftClick, (MouseEvent args) =>
             {
                 args.StopImmediatePropagation();
                 // Checked again at click time because a request may have started after this area

@@ -29,7 +29,7 @@ public sealed class CrateWindowLayer : Sprite
         // re-lay it out.
         if (_window == null)
         {
-            _window = new CrateWindow(Close);
+            _window = new CrateWindow(Close, false);
             AddChild(_window);
         }
         Layout();
@@ -38,7 +38,7 @@ public sealed class CrateWindowLayer : Sprite
     {
         if (_window == null)
         {
-            _window = new CrateWindow(Close, catalog: true);
+            _window = new CrateWindow(Close, catalogMode: true);
             AddChild(_window);
         }
         else

@@ -520,7 +520,7 @@ public sealed class ExaltationWindow : Sprite
         // NextMilestone returns 0 when every threshold is reached, and 0 is used here as the
         // completed marker.
         AddRightLabel("NEXT MILESTONE", next == 0 ? "Completed" : $"Wave {next}  +{PercentForThreshold(next)}% {arena.Stat}",
-            next == 0 ? 0x78FF8B : 0xFFE36A, 322);
+            next == 0 ? 0x78FF8Bu : 0xFFE36A, 322);
         _content.AddChild(new SimpleText(new TextConfig
         {
             Text = ArenaDescription(arena.Id),

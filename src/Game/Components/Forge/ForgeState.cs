@@ -1,4 +1,3 @@
-using RenlaLio.Game.Components.Inventory;
 using RenlaLio.Networking;
 using Common.Game;
 using RenlaLio.Networking.Packets;

@@ -923,13 +923,13 @@ public sealed class ForgeWindow : Sprite
         if (recipes.Length > 0 && !recipes.Contains(_selectedRecipe)) { _selectedRecipe = recipes[0]; _recipeSelected = true; _craftQuantity = 1; }
         else if (recipes.Length == 0) _recipeSelected = false;
         AddHeader(_recipeLayer, "Recipes", LeftX + 12, TopY - 43, 22, UiAnchor.TopLeft);
-        var craftableButton = new ForgeButton("Craftable", 120, 28, () => { _craftableOnly = !_craftableOnly; ApplyRecipeFilter(); }, 14, _craftableOnly ? 0x87551f : 0x454545, 0xb8792d, 0x5c3815) { X = LeftX + LeftWidth - 122, Y = TopY - 43 };
+        var craftableButton = new ForgeButton("Craftable", 120, 28, () => { _craftableOnly = !_craftableOnly; ApplyRecipeFilter(); }, 14, _craftableOnly ? 0x87551fu : 0x454545, 0xb8792d, 0x5c3815) { X = LeftX + LeftWidth - 122, Y = TopY - 43 };
         _recipeLayer.AddChild(craftableButton);
         string[] groups = ["All", "Potions", "Raid", "Items"];
         for (int i = 0; i < groups.Length; i++)
         {
             string group = groups[i];
-            var groupButton = new ForgeButton(group, 72, 26, () => { _recipeGroup = group; ApplyRecipeFilter(); }, 13, group == _recipeGroup ? 0x87551f : 0x454545, 0xb8792d, 0x5c3815) { X = LeftX + i * 75, Y = TopY - 7 };
+            var groupButton = new ForgeButton(group, 72, 26, () => { _recipeGroup = group; ApplyRecipeFilter(); }, 13, group == _recipeGroup ? 0x87551fu : 0x454545, 0xb8792d, 0x5c3815) { X = LeftX + i * 75, Y = TopY - 7 };
             _recipeLayer.AddChild(groupButton);
         }
         // Scroll offset is clamped every rebuild, since filters can shrink the list below the old
@@ -1089,7 +1089,7 @@ public sealed class ForgeWindow : Sprite
                 // Switching tabs cancels a pending reroll confirmation and resets scrolling, since
                 // the two tabs use different list heights.
                 _qualityTab = quality; _qualityConfirmationPending = false; _recipeScrollOffset = 0; Refresh();
-            }, 15, selected ? 0x87551f : 0x454545, 0xb8792d, 0x5c3815)
+            }, 15, selected ? 0x87551fu : 0x454545, 0xb8792d, 0x5c3815)
             { X = LeftX + (quality ? 140 + 8 : 0), Y = TopY - 75 };
             // Tabs are disabled during an action so the view cannot change under the running
             // animation.
@@ -1306,7 +1306,7 @@ public sealed class ForgeWindow : Sprite
             int resultY = CraftRecipeTopY + 342;
             foreach (var (label, value, order) in quantities)
             {
-                var quantityButton = new ForgeButton(label, 72, 30, () => { _craftQuantity = value; Refresh(); }, 15, _craftQuantity == value ? 0x87551f : 0x454545, 0xb8792d, 0x5c3815)
+                var quantityButton = new ForgeButton(label, 72, 30, () => { _craftQuantity = value; Refresh(); }, 15, _craftQuantity == value ? 0x87551fu : 0x454545, 0xb8792d, 0x5c3815)
                 { X = centerX - 120 + order * 84, Y = buttonsTop };
                 // "Max" is disabled when nothing can be crafted. The fixed 1 and 5 buttons stay
                 // enabled and rely on canCraft.
@@ -1364,7 +1364,7 @@ public sealed class ForgeWindow : Sprite
         {
             bool protectedItem = ForgeState.IsProtected(_selectedSlot);
             string token = TokenForSlot(_selectedSlot);
-            var protectButton = new ForgeButton(protectedItem ? "Unprotect focused item" : "Protect focused item", 260, 38, () => ForgeState.ToggleProtection(token), 14, protectedItem ? 0x6a3a24 : 0x404552, 0x786352, 0x30343d)
+            var protectButton = new ForgeButton(protectedItem ? "Unprotect focused item" : "Protect focused item", 260, 38, () => ForgeState.ToggleProtection(token), 14, protectedItem ? 0x6a3a24u : 0x404552, 0x786352, 0x30343d)
             { X = LeftX + 18, Y = TopY + 505 };
             protectButton.SetEnabled(_actionAnimation == ActionAnimationKind.None);
             _content.AddChild(protectButton);

@@ -674,7 +674,7 @@ public sealed class GuildWindow : Sprite
         _content.AddChild(new ColorRect(new ColorRectConfig { Width = PanelWidth, Height = PanelHeight, Color = 0x000000, Alpha = 0.45f, MouseEnabled = true }));
         Sprite panel = new() { X = PopupX, Y = PopupY, MouseEnabled = true };
         panel.AddChild(new ColorRect(new ColorRectConfig { Width = PopupWidth, Height = PopupHeight, Color = 0x363636, MouseEnabled = true }));
-        NineSliceImage frame = new("Window/Frame", PopupWidth, PopupHeight, cornerRadius: 48, 16, 16, 16, 16, 16, 16, repeat: false, pattern: 0, patternScale: 0, patternDuplicateScale: false, darknessSampleLimit: 1, darknessSampleMultiplier: 2.5f)
+        NineSliceImage frame = new("Window/Frame", PopupWidth, PopupHeight, 48, 16, 16, 16, 16, 16, 16, false, 0, 0, false, 1, 2.5f)
         { MouseEnabled = true };
         frame.SetTint(GuildFrameTint);
         panel.AddChild(frame);

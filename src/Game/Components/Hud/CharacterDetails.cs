@@ -5,7 +5,6 @@ using RenlaLio.Assets.Libraries;
 using RenlaLio.Assets.XmlStructs;
 using RenlaLio.AppEngine;
 using RenlaLio.Data;
-using RenlaLio.Enums;
 using RenlaLio.Game.Components.Common;
 using RenlaLio.Game.Components.Notifications;
 using RenlaLio.Game.Objects;
@@ -281,7 +280,7 @@ public sealed class CharacterDetails : Sprite
                 HideCharacterDropdown();
                 Map.GameSprite?.ToggleAchievements();
             },
-            clickSound: "button_click"
+            16
         )
         {
             X = 12,

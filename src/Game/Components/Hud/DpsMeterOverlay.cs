@@ -6,7 +6,6 @@ using Alloy.UiLib.Enums;
 using Alloy.UiLib.Pipelines;
 using RenlaLio.Game.Components.Hud.Panels;
 using RenlaLio.Game.Objects;
-using RenlaLio.Game.World;
 using RenlaLio.Networking;
 using OpenTK.Mathematics;
 

@@ -4,7 +4,6 @@ using RenlaLio;
 using RenlaLio.Display;
 using RenlaLio.Game;
 using RenlaLio.Game.Components.Options;
-using RenlaLio.Game.Maps;
 using RenlaLio.State;
 using OpenTK.Mathematics;
 

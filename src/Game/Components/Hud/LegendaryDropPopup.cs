@@ -1,7 +1,9 @@
 using System.Globalization;
 using System.Text;
 
+using Alloy.UiLib;
 using Alloy.UiLib.BuiltIn;
+using Alloy.UiLib.Data;
 using Alloy.UiLib.Core;
 using Alloy.UiLib.Enums;
 

@@ -111,14 +111,14 @@ public sealed class LootPreviewLayer : Sprite
         Vector2 screen)
     {
         // The grid is sized by the highest filled slot so icons stay at their slot positions.
-        // Example: highest slot 5 gives 2 columns and 2 rows, while slot 3 alone gives 4 columns
+        // Example: highest slot 5 gives 4 columns and 2 rows, while slot 1 alone gives 2 columns
         // and 1 row.
         int maxSlot = 0;
         foreach ((int slot, ItemDesc _) in items)
             maxSlot = Math.Max(maxSlot, slot);
 
         // Keep the dense slot layout; only populated slots render.
-        int columns = Math.Min(Columns, maxSlot % Columns + 1);
+        int columns = Math.Min(Columns, maxSlot + 1);
         int rows = maxSlot / Columns + 1;
         int totalWidth = columns * IconSize + (columns - 1) * IconGap + 8;
         // TimerHeight strip on top holds the despawn countdown; the grid follows below.

@@ -298,7 +298,7 @@ public class StatusBar : Sprite {
         if (label.StartsWith("MP", StringComparison.OrdinalIgnoreCase)) return 0x0878C9;
         if (label.StartsWith("Fame", StringComparison.OrdinalIgnoreCase)) return 0xD56B00;
 
-        return fallback != 0 ? 0x55C83DU : 0x55C83DU;
+        return fallback != 0 ? fallback : 0x55C83DU;
     }
 
     /// <summary>

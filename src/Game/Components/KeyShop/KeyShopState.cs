@@ -1,11 +1,9 @@
 using System;
 using System.Text.Json;
 using System.Linq;
-using RenlaLio.Transport;
 using RenlaLio.Networking;
 using RenlaLio.Networking.Packets;
 using RenlaLio.Networking.Packets.Outgoing;
-using RenlaLio.Game.Scenes;
 
 namespace RenlaLio.Game.Components.KeyShop;
 

@@ -184,7 +184,7 @@ public sealed class KeyShopWindow : Sprite
                 OutlineEnabled = true,
                 GlowEnabled = false
             }));
-            MenuUi.Text(card, ShortName(offer.Name), 68, 48, 16, 0xF4EDF7u, max: 110);
+            MenuUi.Text(card, ShortName(offer.Name), 68, 48, 16, 0xF4EDF7u, maxWidth: 110);
             MenuUi.Rect(card, 10, 104, 170, 1, 0x55495Du);
             MenuUi.Text(card, $"{offer.Price:N0} FAME", 11, 116, 17, 0xE7C85Au);
             card.AddEventListener<MouseEvent>(MouseEvent.LeftClick, () =>
@@ -241,18 +241,18 @@ public sealed class KeyShopWindow : Sprite
             return;
         }
         Slot(offer.Type, 84, 60, 429);
-        MenuUi.Text(_content, offer.Name, 160, 428, 22, 0xFFFFFFu, max: 437);
+        MenuUi.Text(_content, offer.Name, 160, 428, 22, 0xFFFFFFu, maxWidth: 437);
         MenuUi.Text(_content, $"Arena {offer.Arena:00}  /  waves {offer.Wave:00}-{offer.Wave + 9:00}", 160, 466, 15, Secondary);
         MenuUi.Text(_content, $"{offer.Price:N0} Fame", 160, 505, 25, 0xE7C85Au);
 
         bool affordable = state.Fame >= offer.Price;
         Button("Buy key", 160, 549, 229, 43, () => KeyShopState.Buy(offer), !KeyShopState.Busy && state.Access && affordable);
-        MenuUi.Text(_content, affordable ? "Ready to purchase" : "Not enough fame", 408, 560, 14, affordable ? 0x91D8ACu : 0xEEA08Cu, max: 189);
+        MenuUi.Text(_content, affordable ? "Ready to purchase" : "Not enough fame", 408, 560, 14, affordable ? 0x91D8ACu : 0xEEA08Cu, maxWidth: 189);
 
         MenuUi.Rect(_content, 59, 612, 541, 1, 0x514556u);
         MenuUi.Text(_content, "Delivered to an empty inventory slot first.", 59, 624, 15, 0xAEB1B8u);
         MenuUi.Text(_content, "If inventory is full, claim it from Gift Chest.", 59, 647, 15, 0xAEB1B8u);
-        MenuUi.Text(_content, KeyShopState.Pending ? "Completing purchase..." : state.Result, 59, 671, 14, 0xE7C85Au, max: 541);
+        MenuUi.Text(_content, KeyShopState.Pending ? "Completing purchase..." : state.Result, 59, 671, 14, 0xE7C85Au, maxWidth: 541);
     }
 
     private void InventoryStrip(OwnedDungeonKey[] keys, KeyShopState.Status state)
@@ -297,15 +297,15 @@ public sealed class KeyShopWindow : Sprite
         if (selected is null)
         {
             Slot(0, 64, 658, 428);
-            MenuUi.Text(_content, "Select a key from your inventory", 745, 432, 21, 0xFFFFFFu, max: 455);
-            MenuUi.Text(_content, "Bought keys appear here automatically when there is space.", 745, 466, 14, 0xAEB1B8u, max: 455);
-            MenuUi.Text(_content, "Enemy HP  /  Projectile damage  /  Loot chance", 657, 522, 15, Secondary, max: 555);
+            MenuUi.Text(_content, "Select a key from your inventory", 745, 432, 21, 0xFFFFFFu, maxWidth: 455);
+            MenuUi.Text(_content, "Bought keys appear here automatically when there is space.", 745, 466, 14, 0xAEB1B8u, maxWidth: 455);
+            MenuUi.Text(_content, "Enemy HP  /  Projectile damage  /  Loot chance", 657, 522, 15, Secondary, maxWidth: 555);
             // The disabled placeholder button keeps the layout the same when no key is selected.
             Button("Enchant key", 963, 539, 245, 39, () => { }, false); return;
         }
         if (KeyShopState.IsAnimating) { DrawRoll(selected); return; }
         SetKeyDetails(Slot(selected.Type, 64, 658, 428, true), selected);
-        MenuUi.Text(_content, selected.Name, 745, 428, 21, 0xFFFFFFu, max: 455);
+        MenuUi.Text(_content, selected.Name, 745, 428, 21, 0xFFFFFFu, maxWidth: 455);
         KeyRollResult? reveal = KeyShopState.Revealed;
         // "Saved" shows only for the latest roll on this key that the player has not yet moved
         // past by starting another enchant.
@@ -315,7 +315,7 @@ public sealed class KeyShopWindow : Sprite
         for (int s = 0; s < 3; s++)
         {
             int x = 670 + s * 182;
-            MenuUi.Text(_content, StatNames[s], x, 491, 12, 0xAEB1B8u, max: 175);
+            MenuUi.Text(_content, StatNames[s], x, 491, 12, 0xAEB1B8u, maxWidth: 175);
             MenuUi.Text(_content, $"{values[s]:+0;-0;0}%", x, 511, 22, StatColor(s, values[s]));
         }
         bool affordable = state.Fame >= selected.Price;
@@ -338,13 +338,13 @@ public sealed class KeyShopWindow : Sprite
             _dismissedRoll = reveal?.Id;
             KeyShopState.Enchant(selected);
         }, !KeyShopState.Busy && state.Access && affordable && selected.Price != 0);
-        MenuUi.Text(_content, confirmingReroll ? "This replaces all three current stats." : selected.Level > 0 ? "Rerolling replaces all three stats." : "Three stats roll independently.", 657, 575, 13, confirmingReroll ? 0xEEA08Cu : 0xAEB1B8u, max: 548);
+        MenuUi.Text(_content, confirmingReroll ? "This replaces all three current stats." : selected.Level > 0 ? "Rerolling replaces all three stats." : "Three stats roll independently.", 657, 575, 13, confirmingReroll ? 0xEEA08Cu : 0xAEB1B8u, maxWidth: 548);
     }
 
     private void DrawRoll(OwnedDungeonKey key)
     {
         SetKeyDetails(Slot(key.Type, 64, 658, 428, true), key);
-        MenuUi.Text(_content, key.Name, 745, 429, 21, 0xFFFFFFu, max: 455);
+        MenuUi.Text(_content, key.Name, 745, 429, 21, 0xFFFFFFu, maxWidth: 455);
         for (int s = 0; s < _sparks.Length; s++)
             _sparks[s] = MenuUi.Rect(_content, 690, 460, s % 3 == 0 ? 4 : 2, s % 3 == 0 ? 4 : 2, s % 2 == 0 ? Accent : Secondary);
         for (int s = 0; s < 3; s++)

@@ -398,7 +398,7 @@ public sealed class MarketWindow : Sprite
             492, 672, 12, 0xD6D6D6, 220));
         var selected = MarketState.Items.FirstOrDefault(i => i.Type == _selectedItemType);
         _content.AddChild(Label(_selectedItemType == 0 ? "Click an item to filter offers" : selected.Name,
-            CatalogViewportX, 668, 13, _selectedItemType == 0 ? 0xAAAAAA : 0xFFE36A, CatalogViewportWidth));
+            CatalogViewportX, 668, 13, _selectedItemType == 0 ? 0xAAAAAAu : 0xFFE36A, CatalogViewportWidth));
     }
 
     /// <summary>
@@ -436,7 +436,7 @@ public sealed class MarketWindow : Sprite
 
         _offerFooter.AddChild(Label(MarketState.FreeGiftSlots > 0
             ? "Choose ONE currency. Delivery: Gift Chest." : "Gift Chest is full. Free a slot first.",
-            16, 68, 12, MarketState.FreeGiftSlots > 0 ? 0xBFBFBF : 0xFF9B80, PreviewWidth - 32));
+            16, 68, 12, MarketState.FreeGiftSlots > 0 ? 0xBFBFBFu : 0xFF9B80, PreviewWidth - 32));
 
         // Two buttons fill the bar: (400 − 42) / 2 = 179 px each, with 16 px margins and a 10 px
         // gap.
@@ -536,7 +536,7 @@ public sealed class MarketWindow : Sprite
             var counterparty = _historyScope == "sales" ? trade.Buyer : trade.Seller;
             row.AddChild(Label($"{FormatListedTime(trade.CompletedAt)} | {counterparty}", 64, 34, 11, 0xBFBFBF, 258));
             row.AddChild(Label((_historyScope == "sales" ? trade.Net : trade.Price).ToString("N0"), OfferViewportWidth - 124, 12,
-                15, _historyScope == "sales" ? 0x9EDB2E : 0xFFFFFF, 115));
+                15, _historyScope == "sales" ? 0x9EDB2Eu : 0xFFFFFF, 115));
             row.AddChild(Label(trade.Currency, OfferViewportWidth - 124, 34, 12, 0xBFBFBF, 110));
             var hover = new ColorRect(new ColorRectConfig { Width = OfferViewportWidth, Height = 56, Alpha = 0, MouseEnabled = true });
             hover.AddEventListener<MouseEvent>(MouseEvent.MouseOver, () => frame.SetTint(OfferRowHoverTint));
@@ -1286,7 +1286,7 @@ public sealed class MarketWindow : Sprite
             if (hasRarity && ItemRarityVisual.TryGet(rarity, out var rarityVisual))
             {
                 var prefix = new GradientText(rarityVisual.Prefix, rarityVisual.GradientStart,
-                    rarityVisual.GradientMiddle, rarityVisual.GradientEnd, 14);
+                    rarityVisual.GradientMiddle, rarityVisual.GradientEnd, 14, FontType.Bold);
                 prefix.X = itemRight - prefix.Width - 1 + MarketPrefixOffsetX;
                 prefix.Y = itemBottom - prefix.Height + 1;
                 parent.AddChild(prefix);

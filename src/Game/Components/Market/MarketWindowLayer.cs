@@ -6,7 +6,6 @@ using Alloy.UiLib.Input;
 using Alloy.UiLib.Text;
 using RenlaLio.Game.Components.Common;
 using RenlaLio.Game.Components.Market;
-using RenlaLio.Game.Network;
 using RenlaLio.Game.Objects;
 using OpenTK.Graphics.OpenGL4;
 using OpenTK.Mathematics;

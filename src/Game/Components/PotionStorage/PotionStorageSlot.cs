@@ -46,8 +46,8 @@ public sealed class PotionStorageSlot :
         _entry = entry;
         MouseEnabled = true;
         AddSlotAssetOutline();
-        _frame = new NineSliceImage("Inventory/Slot", Size, Size, sliceSize: 64, thickness: 20,
-            dpiScale: true, assetScale: 1, textureScale: 1, scaleBack: true, renderScale: 1f)
+        _frame = new NineSliceImage("Inventory/Slot", Size, Size, sourceSize: 64, corner: 20,
+            scaleSlices: true, maxHorizontalTiles: 1, maxVerticalTiles: 1, fixedSegmentGrid: true, sliceScale: 1f)
         {
             MouseEnabled = true
         };

@@ -71,9 +71,9 @@ public sealed class SkillTreeWindow : Sprite
         _scrapCurrency = _wallet.AddChild(new Sprite { X = 126 });
         _scrapText = AddHeaderCurrency(_scrapCurrency, "Currency/Scrap");
         _characterButton = _header.AddChild(new GameWindowButton("Character", 136, 32,
-            () => SkillTreeState.SetTree(SkillTreeKind.Character)));
+            () => SkillTreeState.SetTree(SkillTreeKind.Character), 16));
         _accountButton = _header.AddChild(new GameWindowButton("Account", 120, 32,
-            () => SkillTreeState.SetTree(SkillTreeKind.Account)));
+            () => SkillTreeState.SetTree(SkillTreeKind.Account), 16));
         // The window body is re-added here so it draws above the viewport, detail panel and
         // header.
         AddChild(body);

@@ -1,4 +1,3 @@
-using RenlaLio.Input.Events;
 using RenlaLio.Ui.Components.Elements;
 using Alloy.UiLib.BuiltIn;
 using Alloy.UiLib.Core;

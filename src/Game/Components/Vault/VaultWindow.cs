@@ -124,7 +124,7 @@ public sealed class VaultWindow : Sprite {
 
             _selectedIcon.Visible = true;
             _selectedIcon.ChangeTexture(GetFilterIcon(option));
-            _selectedIcon.X = 10f + ItemIconMetrics.GetSlotPlaceholderOffsetX(GetFilterSlotType(option.Category), IconSize);
+            _selectedIcon.X = 10 + ItemIconMetrics.GetSlotPlaceholderOffsetX(GetFilterSlotType(option.Category), IconSize);
             _label.X = 38;
         }
 

@@ -49,7 +49,7 @@ public sealed class WikiWindowLayer : Sprite
     public void Open()
     {
         if (_window != null) return;
-        _window = new BestiaryWindow(Close, BestiarySection.Bestiary, animated: false);
+        _window = new BestiaryWindow(Close, BestiarySection.Bestiary, false);
         AddChild(_window);
         Layout();
     }

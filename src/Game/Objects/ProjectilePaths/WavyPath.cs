@@ -5,11 +5,11 @@ namespace RenlaLio.Game.Objects.ProjectilePaths;
 
 public class WavyPath : ProjectilePathSegment
 {
-	public WavyPath() : base(PathType.Wavy)
+	public WavyPath() : base(PathType.WavyPath)
 	{
 	}
 
-	public WavyPath(float speed, float? angle = null, int? lifetimeMs = null, int? timeOffset = null, params PathSegmentModifier[] mods) : base(PathType.Wavy, speed, angle, lifetimeMs, timeOffset, mods) { }
+	public WavyPath(float speed, float? angle = null, int? lifetimeMs = null, int? timeOffset = null, params PathSegmentModifier[] mods) : base(PathType.WavyPath, speed, angle, lifetimeMs, timeOffset, mods) { }
 
 	public override Vector2 PositionAt(float elapsedLifetimeMs)
 	{

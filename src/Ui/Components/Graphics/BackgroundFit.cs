@@ -3,7 +3,6 @@
  */
 using Alloy.Core;
 using Alloy.GraphicsIO;
-using RenlaLio.Core;
 using OpenTK.Mathematics;
 
 namespace RenlaLio.Ui.Components.Graphics;

@@ -1,7 +1,6 @@
 /*
  * Overlay phases for a world transition, listed as Hidden, Covering, Waiting and Revealing.
  */
-using RenlaLio.Core;
 using RenlaLio.Screens.Components;
 using OpenTK.Mathematics;
 

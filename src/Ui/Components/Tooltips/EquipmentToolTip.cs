@@ -15,7 +15,6 @@ using RenlaLio.Game.Components.Hud.Inventory;
 using RenlaLio.Game.Objects;
 using RenlaLio.Game.Objects.Util;
 using RenlaLio.Ui.Components.Elements;
-using RenlaLio.Ui.Components.Hud.Inventory;
 using RenlaLio.Utils;
 
 namespace RenlaLio.Ui.Components.Tooltips;
@@ -615,7 +614,7 @@ public sealed class EquipmentToolTip : Tooltip
 
     private void AddWeaponLines(List<DetailLine> lines)
     {
-        ProjectileDesc projectile = _itemDesc.Projectiles;
+        ProjectileProperties projectile = _itemDesc.Projectiles;
         if (projectile == null)
             return;
         // Shot count is only listed when more than one projectile is fired.
@@ -1208,7 +1207,7 @@ public sealed class EquipmentToolTip : Tooltip
             return item.RarityColor;
         if (item.Tier < 0)
             return 0xD7DEE7;
-        return item.Tier >= 10 ? 0xFFD166 : item.Tier >= 6 ? 0x70C7FF : 0xD7DEE7;
+        return item.Tier >= 10 ? 0xFFD166u : item.Tier >= 6 ? 0x70C7FFu : 0xD7DEE7u;
     }
 
     /// <summary>

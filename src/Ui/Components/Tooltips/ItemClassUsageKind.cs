@@ -8,5 +8,6 @@ public enum ItemClassUsageKind
     Equipment,
     AllClasses,
     NotClassEquipment,
+    NoCompatibleClass,
     Unknown
 }

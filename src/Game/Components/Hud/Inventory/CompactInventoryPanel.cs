@@ -5,7 +5,6 @@ using Alloy.UiLib.Core;
 using Alloy.UiLib.Data;
 using Alloy.UiLib.Enums;
 using Alloy.UiLib.Extra;
-using RenlaLio.Game.Data;
 using RenlaLio.Game.Objects;
 using RenlaLio.Utils;
 using RenlaLio.Ui.Components.Elements;
@@ -198,6 +197,13 @@ public sealed class CompactInventoryPanel : Sprite
             int oi = 12 + i;
             if (_backpackTiles[i] != null && oi < _owner.Equipment.Length)
                 _backpackTiles[i].SetItem(_owner.Equipment[oi]);
+        }
+
+        for (int i = 0; i < _talismanTiles.Length; i++)
+        {
+            int oi = 20 + i;
+            if (_talismanTiles[i] != null && oi < _owner.Equipment.Length)
+                _talismanTiles[i].SetItem(_owner.Equipment[oi]);
         }
 
         RefreshStats();

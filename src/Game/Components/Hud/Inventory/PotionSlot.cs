@@ -19,7 +19,6 @@ using RenlaLio.Networking.Packets;
 using RenlaLio.Networking.Packets.Outgoing;
 using RenlaLio.Networking.Structs.DataObjects;
 using RenlaLio.State;
-using RenlaLio.Ui.Components.Background;
 using RenlaLio.Ui.Components.Tooltips;
 using RenlaLio.Utils;
 using Alloy.UiLib.BuiltIn;

@@ -8,8 +8,6 @@
 using RenlaLio.Display;
 using RenlaLio.Game;
 using RenlaLio.Game.Objects;
-using RenlaLio.Ui.Components.Background;
-using RenlaLio.Ui.Pages.Merchants;
 using Alloy.UiLib.Core;
 using Alloy.UiLib.Enums;
 

@@ -161,7 +161,7 @@ public sealed class TradeView : Overlay
         MenuUi.Plate(this, 2, 2, PanelWidth - 4, height - 4, 0x1C1C1F, 6);
         AddChild(new IconTitle("Trade", 30, 632) { X = PanelWidth / 2, Y = 20 });
         MenuUi.Rect(this, 24, 66, PanelWidth - 48, 1, 0x5B3835);
-        if (mine == null) MenuUi.Text(this, $"{name} wants to trade", PanelWidth / 2, 92, 22, anchor: UiAnchor.TopCenter, width: PanelWidth - 80);
+        if (mine == null) MenuUi.Text(this, $"{name} wants to trade", PanelWidth / 2, 92, 22, anchor: UiAnchor.TopCenter, maxWidth: PanelWidth - 80);
         else
         {
             MenuUi.Rect(this, 24, 78, 344, 584, 0x242529);
@@ -169,7 +169,7 @@ public sealed class TradeView : Overlay
             MenuUi.Rect(this, 24, 78, 4, 584, 0xB52D2D);
             MenuUi.Rect(this, 392, 78, 4, 584, 0x4B6C8E);
             MenuUi.Text(this, "Your offer", LeftColumnX, 86, 22);
-            MenuUi.Text(this, name, RightColumnX, 86, 22, width: 276);
+            MenuUi.Text(this, name, RightColumnX, 86, 22, maxWidth: 276);
             MenuUi.Rect(this, PanelWidth / 2, 88, 1, 554, 0x5B3835);
             MenuUi.Text(this, "Inventory", LeftColumnX, 118, 15, 0xAAAAAA);
             MenuUi.Text(this, "Inventory", RightColumnX, 118, 15, 0xAAAAAA);
@@ -184,25 +184,25 @@ public sealed class TradeView : Overlay
             foreach (int x in new[] { LeftColumnX, RightColumnX })
             {
                 MenuUi.Rect(this, x, 447, 288, 1, 0x492E2C);
-                MenuUi.Text(this, "Account Fame", x, 460, 14, 0xDFA76A, width: 120);
-                MenuUi.Text(this, "Scrap", x, 508, 14, 0xB8D9A8, width: 120);
+                MenuUi.Text(this, "Account Fame", x, 460, 14, 0xDFA76A, maxWidth: 120);
+                MenuUi.Text(this, "Scrap", x, 508, 14, 0xB8D9A8, maxWidth: 120);
             }
             // A fixed logical row width keeps every glyph inside the glued editor at 175%.
             _fameInput = AddCurrencyInput(168, 452, 4294967295L);
             _scrapInput = AddCurrencyInput(168, 500, 2147483647L);
-            _availableCurrency[0] = MenuUi.Text(this, "", 168, 482, 11, 0xAEB1B8, width: 174);
-            _availableCurrency[1] = MenuUi.Text(this, "", 168, 530, 11, 0xAEB1B8, width: 174);
-            _theirCurrency[0] = MenuUi.Text(this, "0", RightColumnX + 128, 456, 18, 0xE7C85A, width: 174);
-            _theirCurrency[1] = MenuUi.Text(this, "0", RightColumnX + 128, 504, 18, 0xE7C85A, width: 174);
+            _availableCurrency[0] = MenuUi.Text(this, "", 168, 482, 11, 0xAEB1B8, maxWidth: 174);
+            _availableCurrency[1] = MenuUi.Text(this, "", 168, 530, 11, 0xAEB1B8, maxWidth: 174);
+            _theirCurrency[0] = MenuUi.Text(this, "0", RightColumnX + 128, 456, 18, 0xE7C85A, maxWidth: 174);
+            _theirCurrency[1] = MenuUi.Text(this, "0", RightColumnX + 128, 504, 18, 0xE7C85A, maxWidth: 174);
             _counts[0] = MenuUi.Text(this, "0 items", LeftColumnX, 557, 16);
             _counts[1] = MenuUi.Text(this, "0 items", RightColumnX, 557, 16);
-            _currencySummary[0] = MenuUi.Text(this, "", LeftColumnX, 585, 14, 0xE7C85A, width: 288);
-            _currencySummary[1] = MenuUi.Text(this, "", RightColumnX, 585, 14, 0xE7C85A, width: 288);
-            _capacity[0] = MenuUi.Text(this, "", LeftColumnX, 637, 14, 0xAAAAAA, width: 288);
-            _capacity[1] = MenuUi.Text(this, "", RightColumnX, 637, 14, 0xAAAAAA, width: 288);
+            _currencySummary[0] = MenuUi.Text(this, "", LeftColumnX, 585, 14, 0xE7C85A, maxWidth: 288);
+            _currencySummary[1] = MenuUi.Text(this, "", RightColumnX, 585, 14, 0xE7C85A, maxWidth: 288);
+            _capacity[0] = MenuUi.Text(this, "", LeftColumnX, 637, 14, 0xAAAAAA, maxWidth: 288);
+            _capacity[1] = MenuUi.Text(this, "", RightColumnX, 637, 14, 0xAAAAAA, maxWidth: 288);
         }
         _status = MenuUi.Text(this, "", PanelWidth / 2, mine == null ? 128 : 672, 16,
-            anchor: UiAnchor.TopCenter, width: PanelWidth - 80);
+            anchor: UiAnchor.TopCenter, maxWidth: PanelWidth - 80);
         AddChild(new GameWindowButton(mine == null ? "Decline" : "Cancel", 200, 42,
             () => Dismiss(true), 19, 0x6F1D1D, 0x963030, 0x501515) { X = 32, Y = height - 58 });
         _accept = AddChild(new GameWindowButton(mine == null ? "Accept request" : "Accept trade", 230, 42, Accept, 19)
@@ -218,7 +218,7 @@ public sealed class TradeView : Overlay
             Scale = new(MathF.Min(1.5f, MathF.Min((Stage.StageWidth - 24f) / PanelWidth, (Stage.StageHeight - 24f) / height)));
             // A dropped connection or a missing local player closes the view without sending
             // CancelTrade, since there is no session left to cancel.
-            if (!_preview && (RenlaLio.Networking.Client.State == ClientState.Disconnected || Map.LocalPlayer == null)) { Dismiss(false); return; }
+            if (!_preview && (RenlaLio.Networking.Client.State == RenlaLio.Networking.ConnectionState.Disconnected || Map.LocalPlayer == null)) { Dismiss(false); return; }
             if (_items == null) return;
             // Input text is read every frame because a click-to-blur may never call UnFocus, and
             // the accept gate below relies on the draft being up to date.

@@ -19,6 +19,8 @@ public class KeyMapperOption : Option
         AddChild(_keyCodeBox);
     }
 
+    public bool Waiting => _keyCodeBox.Waiting;
+
     public override void Refresh()
     {
         _keyCodeBox.SetValue(Setting as InputSetting);

@@ -1,0 +1,164 @@
+/*
+ * Stand-in game server: chat, slash commands, items and the packets without a world effect of
+ * their own. Chat goes to everyone in the sender's world, /tell to one player; each command
+ * answers in a server line (empty sender) computed from the current state.
+ */
+using RenlaLio.Networking;
+using RenlaLio.Networking.Packets;
+
+namespace RenlaLio.StandIn;
+
+static class GameCommands
+{
+    public static void Handle(GamePlayer player, string text)
+    {
+        GameConnection c = player.Connection;
+        if (!text.StartsWith('/'))
+        {
+            player.World?.Broadcast(GameWire.Frame(PacketId.Text, (ref SpanWriter w) =>
+            {
+                w.WriteUTF(player.Character.Name); w.Write(player.Id); w.Write(player.Character.Stars); w.Write((byte)5); w.WriteUTF(""); w.WriteUTF(text);
+            }));
+            return;
+        }
+
+        string[] parts = text.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        string command = parts[0].ToLowerInvariant();
+        Console.WriteLine($"[game] {player.Character.Name}: command {command}");
+        switch (command)
+        {
+            case "/tell" or "/t" or "/whisper":
+            {
+                if (parts.Length < 3) { c.Text("Usage: /tell <player> <message>"); return; }
+                GamePlayer target = GameServer.FindPlayer(parts[1]);
+                if (target == null) { c.Text($"{parts[1]} is not online."); return; }
+                byte[] frame = GameWire.Frame(PacketId.Text, (ref SpanWriter w) =>
+                {
+                    w.WriteUTF(player.Character.Name); w.Write(player.Id); w.Write(player.Character.Stars); w.Write((byte)0);
+                    w.WriteUTF(target.Character.Name); w.WriteUTF(parts[2]);
+                });
+                target.Connection.Send(frame);
+                if (target != player) c.Send(frame);
+                Console.WriteLine($"[game] tell {player.Character.Name} -> {target.Character.Name}");
+                return;
+            }
+            case "/nexus":
+                GameServer.ChangeWorld(player, GameServer.NexusId);
+                return;
+            case "/realm":
+                GameServer.ChangeWorld(player, GameServer.RealmId);
+                return;
+            case "/world":
+            {
+                GameWorld world = parts.Length > 1 ? GameServer.FindWorld(parts[1]) : null;
+                if (world == null) c.Text($"No world named {(parts.Length > 1 ? parts[1] : "")}.");
+                else GameServer.ChangeWorld(player, world.Id);
+                return;
+            }
+            case "/who":
+                c.Text($"Players in {player.World?.Name}: {string.Join(", ", player.World?.Players.Select(p => p.Character.Name) ?? [])}");
+                return;
+            case "/teleport" or "/tp":
+            {
+                GamePlayer target = parts.Length > 1 ? player.World?.FindPlayer(parts[1]) : null;
+                if (target == null) c.Text($"{(parts.Length > 1 ? parts[1] : "Nobody")} is not in this world.");
+                else GameServer.TeleportTo(player, target);
+                return;
+            }
+            case "/switchchar":
+            {
+                if (parts.Length < 2 || !int.TryParse(parts[1], out int charId) || !GameAccounts.OwnsLivingCharacter(c.AccountId, charId))
+                {
+                    c.Text("No such living character.");
+                    return;
+                }
+                // The client has already selected the character; a reconnect to this world loads it.
+                GameServer.ChangeWorld(player, player.World?.Id ?? GameServer.NexusId);
+                return;
+            }
+            default:
+                c.Text($"Unknown command: {command}");
+                return;
+        }
+    }
+
+    /// <summary>
+    /// Trade, guild and vault requests: the stand-in keeps no trades, guilds or vaults, and says
+    /// so to the sender in the reply each request expects.
+    /// </summary>
+    public static void Other(GameConnection c, PacketId id, byte[] body)
+    {
+        var r = new SpanReader(body);
+        switch (id)
+        {
+            case PacketId.TradeRequest:
+            {
+                string name = r.ReadUTF();
+                GamePlayer target = GameServer.FindPlayer(name);
+                if (target == null || c.Player == null) { c.Text($"{name} is not online."); return; }
+                target.Connection.Send(PacketId.TradeRequested, (ref SpanWriter w) => w.WriteUTF(c.Player.Character.Name));
+                c.Text($"Trade request sent to {target.Character.Name}.");
+                return;
+            }
+            case PacketId.CancelTrade or PacketId.AcceptTrade or PacketId.ChangeTrade:
+                c.Send(PacketId.TradeDone, (ref SpanWriter w) => { w.Write(1); w.WriteUTF("No trade is open."); });
+                return;
+            case PacketId.CreateGuild or PacketId.JoinGuild or PacketId.GuildInvite or PacketId.GuildRemove:
+            {
+                string name = r.ReadUTF();
+                c.Send(PacketId.GuildResult, (ref SpanWriter w) => { w.Write(false); w.WriteUTF($"Guild request for {name} failed: guilds are not kept here."); });
+                return;
+            }
+            case PacketId.BuyVaultRow:
+            {
+                int vault = r.ReadInt32();
+                c.Send(PacketId.BuyResult, (ref SpanWriter w) => { w.Write(1); w.WriteUTF($"Vault #{vault} is not kept here."); });
+                return;
+            }
+        }
+    }
+}
+
+static class GameItems
+{
+    public const byte HealthPotionSlot = 255, MagicPotionSlot = 254;
+
+    public static void Use(GamePlayer player, byte slot, ushort type)
+    {
+        GameCharacter c = player.Character;
+        if (slot == HealthPotionSlot && c.HealthPotions > 0)
+        {
+            c.HealthPotions--;
+            player.Hp = c.Hp = Math.Min(c.MaxHp, c.Hp + 100);
+            player.Connection.Text("__cooldown__|1|500|500");
+        }
+        else if (slot == MagicPotionSlot && c.MagicPotions > 0)
+        {
+            c.MagicPotions--;
+            c.Mp = Math.Min(c.MaxMp, c.Mp + 100);
+            player.Connection.Text("__cooldown__|2|500|500");
+        }
+        player.Connection.Send(PacketId.InvResult, (ref SpanWriter w) => w.Write(0));
+    }
+
+    public static void Swap(GamePlayer player, byte from, byte to)
+    {
+        GameCharacter c = player.Character;
+        int result = 0;
+        if (from is HealthPotionSlot or MagicPotionSlot && to < c.Equipment.Length && c.Equipment[to] == -1)
+        {
+            // Withdrawing one potion from a stack into an empty slot.
+            bool health = from == HealthPotionSlot;
+            if ((health ? c.HealthPotions : c.MagicPotions) > 0)
+            {
+                if (health) c.HealthPotions--; else c.MagicPotions--;
+                c.Equipment[to] = health ? 2594 : 2595;
+            }
+            else result = 1;
+        }
+        else if (from < c.Equipment.Length && to < c.Equipment.Length)
+            (c.Equipment[from], c.Equipment[to]) = (c.Equipment[to], c.Equipment[from]);
+        else result = 1;
+        player.Connection.Send(PacketId.InvResult, (ref SpanWriter w) => w.Write(result));
+    }
+}
