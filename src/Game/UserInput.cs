@@ -95,12 +95,12 @@ public sealed class UserInput : Sprite
     private void OnKeyUp(KeyboardEvent e) => _held.Remove(e.Code);
 
     /// <summary>
-    /// Only a press on the world shoots: one that no interface element took (the stage itself).
+    /// Only a press on the world shoots: one that no interface element took, so it lands on the
+    /// stage or on one of the game sprite's own layers rather than on an element in them.
     /// </summary>
     private void OnLeftDown(MouseEvent e)
     {
-        Console.WriteLine($"DBG leftdown target={e.Target?.GetType().Name}<{e.Target?.Parent?.GetType().Name}<{e.Target?.Parent?.Parent?.GetType().Name} w={e.Target?.Width} h={e.Target?.Height} x={e.Target?.X} eq0={Map.LocalPlayer?.Equipment[0]?.ObjectId} proj={Map.LocalPlayer?.Equipment[0]?.Projectiles != null}");
-        if (e.Target != _stage && e.Target != this) return;
+        if (e.Target != _stage && e.Target != this && e.Target?.Parent != Parent) return;
         _shooting = true;
         // The press itself fires, so a click shoots once.
         if (Map.LocalPlayer is { } player && Map.GameSprite?.IsFullScreenUiOpen != true && !EncounterPresentation.IsCinematic)
@@ -134,6 +134,7 @@ public sealed class UserInput : Sprite
         bool blocked = player.HasConditionEffect(ConditionEffects.Paralyzed) || player.HasConditionEffect(ConditionEffects.Stasis) ||
                        player.HasConditionEffect(ConditionEffects.Petrified);
         player.Moving = direction != Vector2.Zero && !blocked;
+        if (player.Moving) Map.GameSprite?.Hud.NotifyPlayerMovement();
         if (player.Moving)
         {
             // Keys move relative to the screen, so the direction turns back by the camera angle.

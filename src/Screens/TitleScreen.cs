@@ -77,6 +77,20 @@ namespace RenlaLio.Screens
                 X = CornerMargin,
                 Y = LayoutHeight - 46 - CornerMargin
             });
+            Surface.AddChild(new TitleMenuButton("SERVERS", 142, 46, 22, () =>
+                ScreenManager.FadeTo(new ServersTitleScreen()),
+                anchor: UiAnchor.TopLeft)
+            {
+                X = CornerMargin + 150,
+                Y = LayoutHeight - 46 - CornerMargin
+            });
+            Surface.AddChild(new TitleMenuButton("LEGENDS", 142, 46, 22, () =>
+                ScreenManager.FadeTo(new LegendsTitleScreen()),
+                anchor: UiAnchor.TopLeft)
+            {
+                X = CornerMargin + 300,
+                Y = LayoutHeight - 46 - CornerMargin
+            });
             Surface.AddChild(new TitleMenuButton("EXIT", 118, 46, 22, () => Main.GameInstance.Exit(),
                 anchor: UiAnchor.TopRight)
             {

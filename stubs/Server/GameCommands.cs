@@ -77,6 +77,9 @@ static class GameCommands
                 return;
             }
             default:
+                if (GameSocial.TryCommand(player, command, parts) || GameStations.TryCommand(player, command, parts)
+                    || GameProgress.TryCommand(player, command, parts) || GameEncounters.TryCommand(player, command, parts))
+                    return;
                 c.Text($"Unknown command: {command}");
                 return;
         }

@@ -4,7 +4,8 @@
 //   screen                    texts (`text "..." x,y wxh`, inputs as `input`, the focused one `input*`) then elements that
 //                             take the mouse (`hit Type x,y wxh`), in draw order, stage coordinates
 //   click X Y | click TEXT    left press and release (TEXT: centre of the topmost shown text equal to it)
-//   rclick X Y, dclick X Y, move X Y, drag X1 Y1 X2 Y2, wheel X Y DELTA   (click X Y and drag take [ctrl] [shift] too)
+//   rclick X Y, dclick X Y, move X Y, drag X1 Y1 X2 Y2, rdrag X1 Y1 X2 Y2 (right button), wheel X Y DELTA
+//                             (click X Y and drag take [ctrl] [shift] too)
 //   key NAME [ctrl] [shift] [MS]   key down, then up (after MS milliseconds of frames when given)
 //   type TEXT                 characters to the focused text input
 //   wait MS, quit
@@ -152,6 +153,9 @@ public abstract class GameWindow
             case "drag" when Numbers(4):
                 Drag(n[0], n[1], n[2], n[3], ctrlHeld, shiftHeld);
                 break;
+            case "rdrag" when Numbers(4):
+                Drag(n[0], n[1], n[2], n[3], right: true);
+                break;
             case "wheel" when Numbers(3):
                 Stage.PointerMove(n[0], n[1]);
                 Stage.PointerWheel(n[2]);
@@ -190,18 +194,18 @@ public abstract class GameWindow
         Stage.PointerButton(right, false, ctrl, shift);
     }
 
-    private void Drag(int x1, int y1, int x2, int y2, bool ctrl = false, bool shift = false)
+    private void Drag(int x1, int y1, int x2, int y2, bool ctrl = false, bool shift = false, bool right = false)
     {
         const int steps = 6;
         Stage.PointerMove(x1, y1);
-        Stage.PointerButton(false, true, ctrl, shift);
+        Stage.PointerButton(right, true, ctrl, shift);
         Frame();
         for (int i = 1; i <= steps; i++)
         {
             Stage.PointerMove(x1 + (x2 - x1) * i / steps, y1 + (y2 - y1) * i / steps);
             Frame();
         }
-        Stage.PointerButton(false, false, ctrl, shift);
+        Stage.PointerButton(right, false, ctrl, shift);
     }
 
     // The centre of the topmost shown text equal to the given text (exact match first, then ignoring case).

@@ -207,6 +207,7 @@ public sealed class ItemTile : Sprite
 
     public void SetItem(ItemDesc? item)
     {
+        bool changed = item != ItemDesc;
         ItemDesc = item;
         bool has = item != null && item.ObjectType != 0;
         _icon.Visible = has && !_dragging;
@@ -219,7 +220,7 @@ public sealed class ItemTile : Sprite
 
         _icon.ColorTransformation = _dim ? Transforms.Dark : Transforms.Default;
         RefreshDetails();
-        if (_tooltip != null) HideTooltip();
+        if (changed && _tooltip != null) HideTooltip();
     }
 
     public void SetDim(bool dim)
