@@ -65,11 +65,19 @@ static class AccountServer
 
         Console.WriteLine($"[account] {context.Request.HttpMethod} {path} {fields["username"]} -> {status} {summary}");
         byte[] body = Encoding.UTF8.GetBytes(reply.ToString(SaveOptions.DisableFormatting));
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/xml; charset=utf-8";
-        context.Response.ContentLength64 = body.Length;
-        context.Response.OutputStream.Write(body);
-        context.Response.Close();
+        // The listener may have answered already (411 to a body-less POST) or the client gone.
+        try
+        {
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/xml; charset=utf-8";
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body);
+            context.Response.Close();
+        }
+        catch (Exception e) when (e is ObjectDisposedException or HttpListenerException or IOException)
+        {
+            Console.WriteLine($"[account] reply to {path} not sent: {e.Message}");
+        }
     }
 
     private static (XElement, string) Handle(string path, System.Collections.Specialized.NameValueCollection fields)

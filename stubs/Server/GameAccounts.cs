@@ -88,7 +88,7 @@ static class GameAccounts
             character.Level = Math.Max(1, stored.Level);
             character.Experience = stored.Experience;
             character.Fame = stored.Fame;
-            character.AccountFame = account.Characters.Where(c => c.Dead).Sum(c => c.Fame);
+            character.AccountFame = account.Characters.Where(c => c.Dead).Sum(c => c.Fame) + GameSocial.AccountFameBonus(account.Id);
             character.MaxHp = character.Hp = Math.Max(1, stored.MaxHp);
             character.MaxMp = character.Mp = stored.MaxMp;
             character.Attack = stored.Attack;

@@ -77,7 +77,7 @@ static class GameCommands
                 return;
             }
             default:
-                if (GameSocial.TryCommand(player, command, parts) || GameStations.TryCommand(player, command, parts)
+                if (GameHud.TryCommand(player, command, parts) || GameSocial.TryCommand(player, command, parts) || GameStations.TryCommand(player, command, parts)
                     || GameProgress.TryCommand(player, command, parts) || GameEncounters.TryCommand(player, command, parts))
                     return;
                 c.Text($"Unknown command: {command}");
@@ -86,39 +86,11 @@ static class GameCommands
     }
 
     /// <summary>
-    /// Trade, guild and vault requests: the stand-in keeps no trades, guilds or vaults, and says
-    /// so to the sender in the reply each request expects.
+    /// Trade, guild and vault requests: GameSocial keeps the trades, guilds and vaults.
     /// </summary>
     public static void Other(GameConnection c, PacketId id, byte[] body)
     {
-        var r = new SpanReader(body);
-        switch (id)
-        {
-            case PacketId.TradeRequest:
-            {
-                string name = r.ReadUTF();
-                GamePlayer target = GameServer.FindPlayer(name);
-                if (target == null || c.Player == null) { c.Text($"{name} is not online."); return; }
-                target.Connection.Send(PacketId.TradeRequested, (ref SpanWriter w) => w.WriteUTF(c.Player.Character.Name));
-                c.Text($"Trade request sent to {target.Character.Name}.");
-                return;
-            }
-            case PacketId.CancelTrade or PacketId.AcceptTrade or PacketId.ChangeTrade:
-                c.Send(PacketId.TradeDone, (ref SpanWriter w) => { w.Write(1); w.WriteUTF("No trade is open."); });
-                return;
-            case PacketId.CreateGuild or PacketId.JoinGuild or PacketId.GuildInvite or PacketId.GuildRemove:
-            {
-                string name = r.ReadUTF();
-                c.Send(PacketId.GuildResult, (ref SpanWriter w) => { w.Write(false); w.WriteUTF($"Guild request for {name} failed: guilds are not kept here."); });
-                return;
-            }
-            case PacketId.BuyVaultRow:
-            {
-                int vault = r.ReadInt32();
-                c.Send(PacketId.BuyResult, (ref SpanWriter w) => { w.Write(1); w.WriteUTF($"Vault #{vault} is not kept here."); });
-                return;
-            }
-        }
+        if (!GameSocial.TryPacket(c, id, body)) Console.WriteLine($"[game] connection {c.Id}: {id} not handled");
     }
 }
 

@@ -344,7 +344,7 @@ static class GameServer
                 int owner1 = r.ReadInt32(); byte slot1 = r.ReadByte(); ushort type1 = r.ReadUInt16();
                 int owner2 = r.ReadInt32(); byte slot2 = r.ReadByte(); ushort type2 = r.ReadUInt16();
                 Console.WriteLine($"[game] {who}: InvSwap #{owner1}/{slot1} ({type1}) <-> #{owner2}/{slot2} ({type2})");
-                if (c.Player != null) GameItems.Swap(c.Player, slot1, slot2);
+                if (c.Player != null && !GameSocial.TrySwap(c.Player, owner1, slot1, owner2, slot2)) GameItems.Swap(c.Player, slot1, slot2);
                 return;
             }
             default:
@@ -370,6 +370,7 @@ static class GameServer
         c.Send(PacketId.CreateSuccess, (ref SpanWriter w) => { w.Write(player.Id); w.Write(character.Id); });
         Console.WriteLine($"[game] {character.Name} (character {character.Id}) entered {world.Name} as #{player.Id} at {player.X:0.0},{player.Y:0.0}");
         world.SendTick(player);
+        GameSocial.SendStorage(player);
         world.SendRoster();
         CountPlayers();
         world.Broadcast(GameWire.Frame(PacketId.Text, (ref SpanWriter w) =>
@@ -413,6 +414,8 @@ static class GameServer
     }
 
     public static GameWorld FindWorld(string name) => Worlds.Values.FirstOrDefault(w => string.Equals(w.Name, name, StringComparison.OrdinalIgnoreCase));
+
+    public static IEnumerable<GamePlayer> AllPlayers() => Connections.Select(c => c.Player).Where(p => p != null);
 
     public static GamePlayer FindPlayer(string name) =>
         Connections.Select(c => c.Player).FirstOrDefault(p => p != null && string.Equals(p.Character.Name, name, StringComparison.OrdinalIgnoreCase));

@@ -61,6 +61,7 @@ sealed class GameWorld
     readonly Random _random;
     int _tickId;
     double _time;
+    public double Time => _time;
 
     /// <summary>Realm portal object types of this world and the world each leads to.</summary>
     public readonly Dictionary<ushort, int> Portals = new();
@@ -113,11 +114,12 @@ sealed class GameWorld
         Entities[entity.Id] = entity;
     }
 
-    void SpawnEnemy(ushort type, float x, float y)
+    public GameEnemy SpawnEnemy(ushort type, float x, float y)
     {
         var enemy = new GameEnemy { Type = type, X = x, Y = y, HomeX = x, HomeY = y };
         Add(enemy, GameData.Find(type));
         enemy.NextShotAt = _time + 1000 + _random.Next(1000);
+        return enemy;
     }
 
     public void AddPlayer(GamePlayer player)
@@ -135,6 +137,7 @@ sealed class GameWorld
         Entities.Remove(player.Id);
         Players.Remove(player);
         player.World = null;
+        GameEncounters.Left(this);
     }
 
     int _rosterRevision;
@@ -230,6 +233,7 @@ sealed class GameWorld
             SpawnEnemy(type, x, y);
         }
         foreach (GamePlayer player in Players.ToArray()) SendTick(player);
+        GameEncounters.Tick(this);
     }
 
     void MoveEnemies()
@@ -338,6 +342,7 @@ sealed class GameWorld
         if (shooter != null)
         {
             shooter.Character.Kills++;
+            GameProgress.Defeated(shooter, target);
             shooter.GainExperience(Math.Max(10, target.MaxHp / 10));
         }
         Console.WriteLine($"[game] {target.Desc?.Id ?? target.Type.ToString()} #{target.Id} died");

@@ -64,7 +64,9 @@ public sealed class ChatBox : Sprite
             FontType = FontType.Bold,
             OutlineThickness = 1,
             Color = 0xFFFFFF,
-            ShowBox = false
+            ShowBox = false,
+            // A click elsewhere takes the keyboard from the line, which closes the chat.
+            OnUnfocus = () => Close()
         }));
         _inputBackground.Visible = _input.Visible = false;
 
