@@ -57,6 +57,7 @@ public sealed class GameScreen : Screen
             // A new world change while the old cover is still fading: start again under the new
             // cover.
             RemoveCover();
+            Map.SceneReadiness.Begin();
             _transition.Begin(true);
         }
 

@@ -57,9 +57,9 @@ public static class CharacterAppearance
     }
 
     /// <summary>
-    /// Six hex digits of the colour, e.g. "FF8800" for 0x01FF8800.
+    /// Six hex digits of the colour, e.g. "FF8800" for 0x01FF8800; empty for 0, the original colour.
     /// </summary>
-    public static string Hex(int value) => (value & 0xFFFFFF).ToString("X6", CultureInfo.InvariantCulture);
+    public static string Hex(int value) => value == 0 ? "" : (value & 0xFFFFFF).ToString("X6", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Exactly six hex digits, optionally after "#", give the colour dye 0x01RRGGBB.

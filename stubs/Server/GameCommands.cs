@@ -132,7 +132,11 @@ static class GameItems
             else result = 1;
         }
         else if (from < c.Equipment.Length && to < c.Equipment.Length)
+        {
             (c.Equipment[from], c.Equipment[to]) = (c.Equipment[to], c.Equipment[from]);
+            GameHud.Moved(player, from, to);
+            GameStations.Swap(player, from, to);
+        }
         else result = 1;
         player.Connection.Send(PacketId.InvResult, (ref SpanWriter w) => w.Write(result));
     }

@@ -139,6 +139,8 @@ static class GameData
             {
                 string candidate = Path.Combine(dir.FullName, "src", "Resources");
                 if (Directory.Exists(candidate)) return candidate;
+                // A build output folder holds a copy of the data as Resources beside the program.
+                if (Directory.Exists(Path.Combine(dir.FullName, "Resources", "Xml"))) return Path.Combine(dir.FullName, "Resources");
             }
         }
         return null;

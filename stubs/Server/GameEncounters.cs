@@ -4,9 +4,12 @@
  * hint names them) and /legion starts a legion assault. Each spawns a quest boss beside the
  * player; every world tick the encounter moves on from its own clock and the boss's state (intro,
  * boss fight with hazards and falling oxygen, the boss's death, victory) and everyone in the world
- * gets the snapshot line (#RAID| or #LEGION|) the client's encounter states parse.
+ * gets the snapshot line (#RAID| or #LEGION|) the client's encounter states parse. A ring of
+ * sparks marks the boss as the fight begins, and each hazard strikes with a lightning bolt.
  */
 using System.Text.Json;
+using RenlaLio.Networking;
+using RenlaLio.Networking.Packets;
 
 namespace RenlaLio.StandIn;
 
@@ -83,6 +86,12 @@ static class GameEncounters
         }
         if (e.Stage == "Death" && now - e.StageAt >= DeathMs) Next(e, "Victory", now);
         if (e.Stage != before) Console.WriteLine($"[game] {world.Name}: {(e.Legion ? "legion" : "raid")} {before} -> {e.Stage}");
+        if (e.Stage != before && e.Stage is "Boss" or "Duel")
+            Effect(world, RingEffectType, e.Boss.Id, e.Boss.X, e.Boss.Y, 3, 0, 0xFFD060);
+        if (e.Stage == "Boss")
+            for (int i = 0; i < 3; i++)
+                if (Hazard(world, e, i, (int)(now - e.StageAt)) is { StartsInMs: < GameWorld.TickMs } strike)
+                    Effect(world, LightningEffectType, e.Boss.Id, e.Boss.X, e.Boss.Y, strike.X, strike.Y, 0xB9E7FF);
         if (e.Stage == "Victory" && now - e.StageAt >= VictoryMs)
         {
             Encounters.Remove(world.Id);
@@ -100,6 +109,27 @@ static class GameEncounters
         if (world.Players.Count == 0 && Encounters.Remove(world.Id)) Console.WriteLine($"[game] {world.Name}: encounter ended, nobody left");
     }
 
+    // The client's ShowEffect kinds after its ability visuals.
+    const byte LightningEffectType = 11, RingEffectType = 12;
+
+    static void Effect(GameWorld world, byte type, int targetId, float x1, float y1, float x2, float y2, int color) =>
+        world.Broadcast(GameWire.Frame(PacketId.ShowEffect, (ref SpanWriter w) =>
+        {
+            w.Write(type); w.Write(targetId); w.Write(x1); w.Write(y1); w.Write(x2); w.Write(y2); w.Write(color);
+        }));
+
+    /// <summary>
+    /// In the fight three circles take turns round the boss, each warned 1 s before it strikes
+    /// for 1.5 s.
+    /// </summary>
+    static (float X, float Y, float Angle, int StartsInMs) Hazard(GameWorld world, Encounter e, int i, int inStage)
+    {
+        const int cycle = 4500;
+        int starts = (i * 1500 - inStage % cycle + cycle) % cycle;
+        float angle = i * MathF.Tau / 3 + inStage / 4000f;
+        return (Math.Clamp(e.Boss.X + MathF.Cos(angle) * 3, 0, world.Width), Math.Clamp(e.Boss.Y + MathF.Sin(angle) * 3, 0, world.Height), angle, starts);
+    }
+
     static void Next(Encounter e, string stage, double now)
     {
         e.Stage = stage;
@@ -111,20 +141,17 @@ static class GameEncounters
         int inStage = (int)(now - e.StageAt);
         GameEnemy boss = e.Boss;
         string bossName = boss.Desc?.DisplayName is { Length: > 0 } name ? name : boss.Desc?.Id ?? "Boss";
-        // In the fight three circles take turns round the boss, each warned 1 s before it strikes
-        // for 1.5 s; oxygen falls by 2% a second (3% in hard mode).
+        // In the fight oxygen falls by 2% a second (3% in hard mode).
         var hazards = new List<object>();
         int oxygen = -1;
         if (e.Stage == "Boss")
         {
             for (int i = 0; i < 3; i++)
             {
-                int cycle = 4500, starts = (i * 1500 - inStage % cycle + cycle) % cycle;
-                float angle = i * MathF.Tau / 3 + inStage / 4000f;
+                var (x, y, angle, starts) = Hazard(world, e, i, inStage);
                 hazards.Add(new
                 {
-                    X = Math.Clamp(boss.X + MathF.Cos(angle) * 3, 0, world.Width), Y = Math.Clamp(boss.Y + MathF.Sin(angle) * 3, 0, world.Height),
-                    Angle = angle, AngularSpeed = 0f, Shape = 0, Radius = 1.5f, InnerRadius = 0f,
+                    X = x, Y = y, Angle = angle, AngularSpeed = 0f, Shape = 0, Radius = 1.5f, InnerRadius = 0f,
                     StartsInMs = starts, EndsInMs = starts + 1500, WarningDurationMs = 1000, DrawingMs = 500, Harmless = false
                 });
             }

@@ -20,9 +20,11 @@ sealed class CharacterProgress
     public int DayKills, DayBossKills;
     public string LastReward = "";
     public readonly Dictionary<ushort, (long Defeated, long KillingBlows)> Defeats = [];
+    public readonly Dictionary<ushort, string> DefeatedIn = [];
     public readonly Dictionary<string, int> Skills = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, (string CrateId, int Slot)> CrateTokens = [];
     public readonly Dictionary<string, int> HighestWaves = [];
+    public readonly HashSet<string> Rewarded = [];
     public int Tex1, Tex2;
 }
 
@@ -38,7 +40,7 @@ sealed class AccountProgress
 
 static class GameProgress
 {
-    const int XpPerLevel = 100, PremiumCost = 500;
+    const int XpPerLevel = 25, PremiumCost = 500;
     static readonly int[] MissionXp = [100, 200, 300];
     static readonly Dictionary<int, CharacterProgress> Characters = [];
     static readonly Dictionary<int, AccountProgress> Accounts = [];
@@ -139,6 +141,13 @@ static class GameProgress
             if (target.Desc?.Quest == true) cp.DayBossKills++;
             cp.Defeats.TryGetValue(target.Type, out var count);
             cp.Defeats[target.Type] = (count.Defeated + 1, count.KillingBlows + 1);
+            cp.DefeatedIn.TryAdd(target.Type, shooter.World?.Name ?? "");
+            // An achievement's fame is paid once, when it completes.
+            foreach (AchievementRow done in Achievements(cp).Where(a => a.Completed && cp.Rewarded.Add(a.Id)))
+            {
+                shooter.Character.Fame += done.RewardFame;
+                Console.WriteLine($"[game] {shooter.Character.Name}: achievement {done.Name}, +{done.RewardFame} fame");
+            }
         }
     }
 
@@ -400,7 +409,9 @@ static class GameProgress
             return FortuneWheel(player, ap, "result", done.RequestId == requestId ? "reward" : "already", done);
         int roll = Random.Next(Wheel.Sum(w => w.Weight)), index = 0;
         while ((roll -= Wheel[index].Weight) >= 0) index++;
-        if (!Give(player, Wheel[index].Item, out _)) return FortuneWheel(player, ap, "result", "full", null);
+        // The wheel's reward goes to the account's Gift Chest.
+        GameSocial.GiftChest(player.Connection.AccountId).Add(GameData.TypeOf(Wheel[index].Item));
+        ap.ItemsSeen.Add(GameData.TypeOf(Wheel[index].Item));
         var result = new FortuneWheelResult(Guid.NewGuid().ToString("N"), requestId, Today, index, GameData.TypeOf(Wheel[index].Item), 1);
         ap.Spins[Today] = result;
         return FortuneWheel(player, ap, "result", "reward", result);
@@ -467,7 +478,7 @@ static class GameProgress
             return new
             {
                 ObjectType = e.Type, Discovered = count.Defeated > 0, Defeated = count.Defeated, KillingBlows = count.KillingBlows, Boss = e.Quest,
-                Name = e.DisplayName, Family = e.Quest ? "Bosses" : e.Static ? "Training" : "Wildlife", Location = e.Static || e.Quest ? "Nexus" : "Realm",
+                Name = e.DisplayName, Family = e.Quest ? "Bosses" : e.Static ? "Training" : "Wildlife", Location = cp.DefeatedIn.GetValueOrDefault(e.Type, "Unknown"),
                 Level = Math.Max(1, e.Exp), MaxHp = e.MaxHp, Defense = e.Defense, BaseXp = Math.Max(10, e.MaxHp / 10),
                 MaxDamage = e.Projectiles.Values.Select(p => p.MaxDamage).DefaultIfEmpty(0).Max(), Drops = Array.Empty<ushort>(),
             };
@@ -475,13 +486,7 @@ static class GameProgress
         long total = cp.Defeats.Values.Sum(c => c.Defeated), blows = cp.Defeats.Values.Sum(c => c.KillingBlows);
         long bosses = cp.Defeats.Where(d => GameData.Find(d.Key)?.Quest == true).Sum(d => d.Value.Defeated);
         int discovered = creatures.Count(c => c.Discovered);
-        var achievements = new[]
-        {
-            Achievement("first-blood", "First Blood", "Defeat a creature.", total, 1, 5, 10),
-            Achievement("hunter", "Hunter", "Defeat 25 creatures.", total, 25, 10, 50),
-            Achievement("naturalist", "Naturalist", "Discover every creature species.", discovered, creatures.Length, 15, 100),
-            Achievement("boss-slayer", "Boss Slayer", "Defeat a boss.", bosses, 1, 20, 100),
-        };
+        AchievementRow[] achievements = Achievements(cp);
         const int pageSize = 2;
         int pages = Math.Max(1, (creatures.Length + pageSize - 1) / pageSize);
         for (int page = 0; page < pages; page++)
@@ -500,8 +505,21 @@ static class GameProgress
 
     sealed record AchievementRow(string Id, string Name, string Description, long Progress, long Target, int Points, bool Completed, int RewardFame, bool RewardClaimed);
 
-    static AchievementRow Achievement(string id, string name, string description, long progress, long target, int points, int fame) =>
-        new(id, name, description, Math.Min(progress, target), target, points, progress >= target, fame, false);
+    static AchievementRow[] Achievements(CharacterProgress cp)
+    {
+        long total = cp.Defeats.Values.Sum(c => c.Defeated);
+        long bosses = cp.Defeats.Where(d => GameData.Find(d.Key)?.Quest == true).Sum(d => d.Value.Defeated);
+        int species = GameData.Objects.Values.Count(o => o.Enemy), discovered = cp.Defeats.Count(d => d.Value.Defeated > 0);
+        AchievementRow Row(string id, string name, string description, long progress, long target, int points, int fame) =>
+            new(id, name, description, Math.Min(progress, target), target, points, progress >= target, fame, cp.Rewarded.Contains(id));
+        return
+        [
+            Row("first-blood", "First Blood", "Defeat a creature.", total, 1, 5, 10),
+            Row("hunter", "Hunter", "Defeat 25 creatures.", total, 25, 10, 50),
+            Row("naturalist", "Naturalist", "Discover every creature species.", discovered, species, 15, 100),
+            Row("boss-slayer", "Boss Slayer", "Defeat a boss.", bosses, 1, 20, 100),
+        ];
+    }
 
     // ---- item album: "__item_album__|" + JSON; an item is discovered once the account has held it
 
@@ -517,7 +535,7 @@ static class GameProgress
                 return new
                 {
                     ObjectType = type, Discovered = ap.ItemsSeen.Contains(type), Name = (string)o.Element("DisplayId") ?? (string)o.Attribute("id"),
-                    Description = (string)o.Element("Description") ?? "", Rarity = untiered ? "Rare" : "",
+                    Description = (string)o.Element("Description") ?? "", Rarity = (string)o.Element("Rarity") ?? "",
                     SlotType = int.TryParse((string)o.Element("SlotType"), out int slot) ? slot : 0, Tier = untiered ? -1 : tier,
                     Soulbound = o.Element("Soulbound") != null,
                 };

@@ -112,7 +112,6 @@ sealed class GamePlayer : GameEntity
             new() { Type = StatsType.NumStars, Value = c.Stars },
             new() { Type = StatsType.HealthPotionStack, Value = c.HealthPotions },
             new() { Type = StatsType.MagicPotionStack, Value = c.MagicPotions },
-            new() { Type = StatsType.HasBackpack, Value = 0 },
             new() { Type = StatsType.Skin, Value = c.Skin },
             new() { Type = StatsType.Guild, Text = c.Guild },
             new() { Type = StatsType.GuildRank, Value = c.GuildRank },
@@ -120,6 +119,7 @@ sealed class GamePlayer : GameEntity
         };
         for (int i = 0; i < 12; i++)
             stats.Add(new() { Type = (StatsType)((int)StatsType.Inventory0 + i), Value = i < c.Equipment.Length ? c.Equipment[i] : -1 });
+        stats.AddRange(GameHud.Stats(this));
         return stats;
     }
 }
@@ -344,7 +344,8 @@ static class GameServer
                 int owner1 = r.ReadInt32(); byte slot1 = r.ReadByte(); ushort type1 = r.ReadUInt16();
                 int owner2 = r.ReadInt32(); byte slot2 = r.ReadByte(); ushort type2 = r.ReadUInt16();
                 Console.WriteLine($"[game] {who}: InvSwap #{owner1}/{slot1} ({type1}) <-> #{owner2}/{slot2} ({type2})");
-                if (c.Player != null && !GameSocial.TrySwap(c.Player, owner1, slot1, owner2, slot2)) GameItems.Swap(c.Player, slot1, slot2);
+                if (c.Player != null && !GameSocial.TrySwap(c.Player, owner1, slot1, owner2, slot2)
+                    && !GameHud.TrySwap(c.Player, owner1, slot1, owner2, slot2)) GameItems.Swap(c.Player, slot1, slot2);
                 return;
             }
             default:

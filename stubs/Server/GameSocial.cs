@@ -146,6 +146,11 @@ static class GameSocial
 
     static void RequestTrade(GamePlayer player, string name)
     {
+        // A trade or request of a player who left (disconnected or changed world) is over.
+        foreach (Trade stale in Trades.Values.Distinct().Where(t => t.Players.Any(Gone)).ToArray())
+            EndTrade(stale, 1, "Trade canceled: the other player left.");
+        foreach (GamePlayer asker in TradeRequests.Where(e => Gone(e.Key) || Gone(e.Value)).Select(e => e.Key).ToArray())
+            TradeRequests.Remove(asker);
         GamePlayer target = player.World?.FindPlayer(name);
         if (target == null || target == player) { player.Connection.Text($"{name} is not in this world."); return; }
         if (Trades.ContainsKey(player) || Trades.ContainsKey(target)) { player.Connection.Text($"{target.Character.Name} is already trading."); return; }
@@ -160,6 +165,8 @@ static class GameSocial
         player.Connection.Text($"Trade request sent to {target.Character.Name}.");
         Log($"trade request {player.Character.Name} -> {target.Character.Name}");
     }
+
+    static bool Gone(GamePlayer p) => p.Connection.Closed || p.Connection.Player != p;
 
     static void StartTrade(GamePlayer a, GamePlayer b)
     {
@@ -323,7 +330,7 @@ static class GameSocial
         public readonly List<GuildMember> Members = [];
         public readonly HashSet<string> Invited = new(StringComparer.OrdinalIgnoreCase);
         public readonly List<(long Id, long At, string Kind, string Actor, string Detail)> History = [];
-        public int Capacity => 5 + MemberLevel;
+        public int Capacity => 5 + 2 * MemberLevel;
         public int Level => 1 + LootLevel + FameLevel + MemberLevel;
     }
 
@@ -331,6 +338,8 @@ static class GameSocial
     public const int Founder = 40, Leader = 30, Officer = 20, Member = 10, Initiate = 0;
     static readonly List<GuildData> Guilds = [];
     static long _historyId;
+
+    static string RankName(int rank) => rank switch { Founder => "Founder", Leader => "Leader", Officer => "Officer", Member => "Member", _ => "Initiate" };
 
     static int UpgradeCost(int level) => level >= 100 ? -1 : 500 * (level + 1);
 
@@ -355,6 +364,11 @@ static class GameSocial
             case "status":
                 SendStatus(player);
                 return;
+            case "":
+                // Plain /guild shows the guild window.
+                SendStatus(player);
+                c.Text("__guild_open__");
+                return;
             case "preview":
             {
                 GuildData other = FindGuild(arg);
@@ -373,7 +387,7 @@ static class GameSocial
                     g = new GuildData { Name = arg };
                     g.Members.Add(new GuildMember { AccountId = c.AccountId, Name = name, Rank = Founder });
                     Guilds.Add(g);
-                    AddHistory(g, "create", name, g.Name);
+                    AddHistory(g, "create", name, $"founded {g.Name}");
                     c.Text($"You founded {g.Name}.");
                 }
                 break;
@@ -389,7 +403,7 @@ static class GameSocial
                     g = other;
                     g.Invited.Remove(name);
                     g.Members.Add(new GuildMember { AccountId = c.AccountId, Name = name, Rank = Initiate });
-                    AddHistory(g, "join", name, "");
+                    AddHistory(g, "join", name, "joined the guild");
                     c.Text($"You joined {g.Name}.");
                 }
                 break;
@@ -442,7 +456,7 @@ static class GameSocial
                 if (g.Fame < cost) return $"The upgrade needs {cost} Guild Fame; the guild has {g.Fame}.";
                 g.Fame -= cost;
                 if (arg == "lootboost") g.LootLevel++; else if (arg == "famedrop") g.FameLevel++; else g.MemberLevel++;
-                AddHistory(g, "upgrade", name, $"{arg} {level + 1}");
+                AddHistory(g, "upgrade", name, $"upgraded {arg} to level {level + 1}");
                 c.Text($"Upgraded {arg} to level {level + 1} for {cost} Guild Fame.");
                 return null;
             }
@@ -454,20 +468,20 @@ static class GameSocial
                 g.Fame += amount;
                 g.TotalFame += amount;
                 me.Deposited += amount;
-                AddHistory(g, "deposit", name, amount.ToString());
+                AddHistory(g, "deposit", name, $"deposited {amount} Fame");
                 c.Text($"You deposited {amount} Fame into {g.Name}.");
                 return null;
             }
             case "desc":
-                if (me.Rank < Leader) return "Only Leaders and the Founder can change the description.";
+                if (me.Rank < Officer) return "Only Officers and above can change the description.";
                 g.Description = arg.Length > 200 ? arg[..200] : arg;
-                AddHistory(g, "description", name, "");
+                AddHistory(g, "description", name, "changed the description");
                 return null;
             case "open":
                 if (me.Rank < Leader) return "Only Leaders and the Founder can change recruitment.";
                 if (arg is not ("open" or "invite")) return "Use /guildopen open or /guildopen invite.";
                 g.Open = arg == "open";
-                AddHistory(g, "recruitment", name, g.Open ? "open" : "invite only");
+                AddHistory(g, "recruitment", name, g.Open ? "opened recruitment" : "made the guild invite only");
                 return null;
             case "invite":
             {
@@ -477,14 +491,14 @@ static class GameSocial
                 if (GuildOf(invitee) != null) return $"{invitee.Character.Name} is already in a guild.";
                 g.Invited.Add(invitee.Character.Name);
                 invitee.Connection.Text($"__guild_invite__|{Esc(g.Name)}|{Esc(name)}");
-                AddHistory(g, "invite", name, invitee.Character.Name);
+                AddHistory(g, "invite", name, $"invited {invitee.Character.Name}");
                 c.Text($"You invited {invitee.Character.Name} to {g.Name}.");
                 return null;
             }
             case "leave":
                 if (me.Rank == Founder && g.Members.Count > 1) return "The Founder must transfer the guild or delete it before leaving.";
                 g.Members.Remove(me);
-                AddHistory(g, "leave", name, "");
+                AddHistory(g, "leave", name, "left the guild");
                 if (g.Members.Count == 0) Guilds.Remove(g);
                 SetGuild(player, null, 0);
                 c.Text($"You left {g.Name}.");
@@ -521,8 +535,14 @@ static class GameSocial
                     g.Members.Remove(target);
                     if (GameServer.FindPlayer(target.Name) is { } kicked) { SetGuild(kicked, null, 0); kicked.Connection.Text($"You were removed from {g.Name}."); SendStatus(kicked); }
                 }
-                AddHistory(g, action, name, target.Name);
-                c.Text($"{action} {target.Name}: done.");
+                AddHistory(g, action == "discharge" ? "kick" : action, name, action switch
+                {
+                    "promote" => $"promoted {target.Name} to {RankName(target.Rank)}",
+                    "demote" => $"demoted {target.Name} to {RankName(target.Rank)}",
+                    "discharge" => $"kicked {target.Name}",
+                    _ => $"made {target.Name} Founder",
+                });
+                c.Text(g.History[^1].Detail + ".");
                 return null;
             }
         }
@@ -566,7 +586,7 @@ static class GameSocial
         GuildMember me = g.Members.First(m => m.AccountId == player.Connection.AccountId);
         SetGuild(player, g.Name, me.Rank);
         player.Connection.Text("__guild__|ok|" + StatusFields(g, me.Rank, player));
-        player.Connection.Text($"__guild_history__|{Esc(g.Name)}|" + string.Join(";", g.History.Select(h =>
+        player.Connection.Text($"__guild_history__|{Esc(g.Name)}|" + string.Join(";", g.History.AsEnumerable().Reverse().Select(h =>
             $"{h.Id}^{h.At}^{Esc(h.Kind)}^{Esc(h.Actor)}^{Esc(h.Detail)}")));
     }
 
@@ -582,7 +602,7 @@ static class GameSocial
         return items;
     }
 
-    static List<int> GiftChest(int accountId)
+    public static List<int> GiftChest(int accountId)
     {
         if (!GiftChests.TryGetValue(accountId, out List<int> items)) GiftChests[accountId] = items = [];
         return items;
@@ -720,6 +740,10 @@ static class GameSocial
                 break;
             case "sell":
                 page = Result(requestId, MarketSell(player, args));
+                break;
+            case "":
+                // Plain /market shows the market window.
+                page = new MarketPage { Kind = "open" };
                 break;
             default:
                 c.Text("Usage: /market status|query|buy|cancel|sell");

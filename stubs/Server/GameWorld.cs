@@ -214,6 +214,7 @@ sealed class GameWorld
         GameObjectDesc ability = GameData.Find(type);
         if (ability == null || c.Mp < ability.MpCost) return;
         c.Mp -= ability.MpCost;
+        GameHud.AbilityUsed(this, player, type);
         player.Connection.Text($"__cooldown__|0|{ability.CooldownMs}|{ability.CooldownMs}");
         Broadcast(GameWire.Frame(PacketId.ShowEffect, (ref SpanWriter w) =>
         {
@@ -234,6 +235,7 @@ sealed class GameWorld
         }
         foreach (GamePlayer player in Players.ToArray()) SendTick(player);
         GameEncounters.Tick(this);
+        GameHud.Tick(this);
     }
 
     void MoveEnemies()
@@ -335,9 +337,11 @@ sealed class GameWorld
 
         GamePlayer shooter = Entities.TryGetValue(p.OwnerId, out GameEntity s) ? s as GamePlayer : null;
         if (shooter != null) shooter.Character.ShotsHit++;
+        GameHud.EnemyHit(this, target, shooter, damage);
         Console.WriteLine($"[game] {target.Desc?.Id ?? target.Type.ToString()} #{target.Id} hit for {damage}, hp {target.Hp}/{target.MaxHp}");
         if (!kill) return;
         Entities.Remove(target.Id);
+        GameHud.EnemyDied(this, target, shooter);
         _respawns.Add((target.Type, ((GameEnemy)target).HomeX, ((GameEnemy)target).HomeY, _time + 15000));
         if (shooter != null)
         {
@@ -373,7 +377,7 @@ sealed class GameWorld
             foreach (int id in removed) player.Known.Remove(id);
         }
 
-        GameEntity[] moving = Entities.Values.Where(e => e is GameEnemy or GamePlayer).ToArray();
+        GameEntity[] moving = Entities.Values.Where(e => e is GameEnemy or GamePlayer or GameLootBag).ToArray();
         player.Connection.Send(GameWire.Frame(PacketId.NewTick, (ref SpanWriter w) =>
         {
             w.Write(_tickId); w.Write(TickMs);

@@ -7,37 +7,69 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace RenlaLio.Tests;
 
 public sealed class StandInServer : IDisposable
 {
     private readonly Process _process;
+    private readonly StringBuilder _output = new();
     public readonly int AccountPort;
     public readonly int GamePort;
     public readonly string CertificatePath;
 
-    private StandInServer(int accountPort, int gamePort, string certificatePath)
+    private StandInServer(int accountPort, int gamePort, string certificatePath, string options = "")
     {
         AccountPort = accountPort;
         GamePort = gamePort;
         CertificatePath = certificatePath;
         _process = ProgramRun.Start("RenlaLio.StandInServer.dll",
-            $"--account-port {accountPort} --game-port {gamePort} --game-cert \"{certificatePath}\"", null);
-        _process.OutputDataReceived += (_, _) => { };
+            $"--account-port {accountPort} --game-port {gamePort} --game-cert \"{certificatePath}\" {options}", null);
+        _process.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data == null) return;
+            lock (_output) _output.AppendLine(e.Data);
+        };
         _process.BeginOutputReadLine();
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!ProgramRun.Listening(accountPort) || !ProgramRun.Listening(gamePort))
         {
             if (DateTime.UtcNow > deadline || _process.HasExited)
-                throw new InvalidOperationException("the stand-in server did not start");
+            {
+                Dispose();
+                throw new InvalidOperationException("the stand-in server did not start:\n" + Output);
+            }
             Thread.Sleep(100);
         }
     }
 
-    public static StandInServer Start(int accountPort = 0, int gamePort = 0) =>
-        new(accountPort == 0 ? ProgramRun.FreePort() : accountPort, gamePort == 0 ? ProgramRun.FreePort() : gamePort,
-            Path.Combine(Path.GetTempPath(), "renlalio-test-" + Guid.NewGuid().ToString("N") + ".cer"));
+    /// <summary>The lines the server printed, one for each request it handled.</summary>
+    public string Output
+    {
+        get { lock (_output) return _output.ToString(); }
+    }
+
+    public static StandInServer Start(int accountPort = 0, int gamePort = 0)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return new(accountPort == 0 ? ProgramRun.FreePort() : accountPort, gamePort == 0 ? ProgramRun.FreePort() : gamePort,
+                    Path.Combine(Path.GetTempPath(), "renlalio-test-" + Guid.NewGuid().ToString("N") + ".cer"));
+            }
+            // A free port can be taken by another connection before the server binds it: try others.
+            catch (InvalidOperationException) when (accountPort == 0 && gamePort == 0 && attempt < 3)
+            {
+            }
+        }
+    }
+
+    /// <summary>Starts the server with more options, e.g. "--start-fame 2500".</summary>
+    public static StandInServer StartWith(string options) =>
+        new(ProgramRun.FreePort(), ProgramRun.FreePort(),
+            Path.Combine(Path.GetTempPath(), "renlalio-test-" + Guid.NewGuid().ToString("N") + ".cer"), options);
 
     public void Dispose()
     {
@@ -54,15 +86,22 @@ public sealed class ClientRun : IDisposable
     public readonly string LocalFolder;
 
     public ClientRun(int accountPort, int gamePort, string certificatePath)
-    {
-        LocalFolder = Path.Combine(Path.GetTempPath(), "renlalio-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(LocalFolder);
-        File.WriteAllLines(Path.Combine(LocalFolder, "settings.txt"),
-        [
+        : this(Path.Combine(Path.GetTempPath(), "renlalio-test-" + Guid.NewGuid().ToString("N")),
             $"AccountServerAddress=http://127.0.0.1:{accountPort}",
             $"SelectedGameServerPort={gamePort}",
-            $"GameServerCertificate={certificatePath}"
-        ]);
+            $"GameServerCertificate={certificatePath}")
+    {
+    }
+
+    /// <summary>Runs the client on the local folder, first writing its settings when given.</summary>
+    private ClientRun(string localFolder, params string[] settings)
+    {
+        LocalFolder = localFolder;
+        if (settings.Length != 0)
+        {
+            Directory.CreateDirectory(LocalFolder);
+            File.WriteAllLines(Path.Combine(LocalFolder, "settings.txt"), settings);
+        }
         _process = ProgramRun.Start("RenlaLio.dll", "", LocalFolder);
         _process.OutputDataReceived += (_, e) =>
         {
@@ -73,6 +112,14 @@ public sealed class ClientRun : IDisposable
     }
 
     public ClientRun(StandInServer server) : this(server.AccountPort, server.GamePort, server.CertificatePath) { }
+
+    /// <summary>A run on the server whose settings also hold the given lines (Name=value).</summary>
+    public ClientRun(StandInServer server, params string[] settings)
+        : this(Path.Combine(Path.GetTempPath(), "renlalio-test-" + Guid.NewGuid().ToString("N")),
+            [$"AccountServerAddress=http://127.0.0.1:{server.AccountPort}", $"SelectedGameServerPort={server.GamePort}",
+                $"GameServerCertificate={server.CertificatePath}", .. settings])
+    {
+    }
 
     public string Output
     {
@@ -113,11 +160,51 @@ public sealed class ClientRun : IDisposable
 
     public bool WaitForExit(int timeoutMs) => _process.WaitForExit(timeoutMs);
 
+    /// <summary>
+    /// Logs in from the corner's LOGIN on a title screen and returns the screen that shows the account.
+    /// </summary>
+    public string Login(string name, string password)
+    {
+        WaitForScreen("\"LOGIN\"", timeoutMs: 60000);
+        Send("click LOGIN");
+        string form = WaitForScreen("\"Enter your password\"");
+        // A saved account name fills the name field (the form's first input): it is erased first.
+        string shown = Regex.Match(form, "input\\*? \"([^\"]*)\"").Groups[1].Value;
+        Send($"click {shown}");
+        if (shown != "Enter your account name") Send(Enumerable.Repeat("key Backspace", shown.Length).ToArray());
+        Send($"type {name}", "click Enter your password", $"type {password}", "click LOGIN");
+        return WaitForScreen($"text \"{name}\"", without: "\"Enter your password\"");
+    }
+
+    /// <summary>
+    /// Logs a new account in, makes its first character (of the class, when named) and waits for
+    /// the Nexus HUD.
+    /// </summary>
+    public void EnterNexus(string name, string className = null)
+    {
+        Login(name, "secret1");
+        Send("click PLAY");
+        WaitForScreen("\"CREATE\"");
+        Send("click CREATE");
+        WaitForScreen("\"CREATE CHARACTER\"");
+        if (className != null) Send($"click {className}", "wait 300");
+        Send("click CREATE CHARACTER");
+        WaitForScreen($"\"{name} has joined Nexus.\"", timeoutMs: 60000);
+    }
+
+    /// <summary>Quits this run and starts the client again on the same local folder.</summary>
+    public ClientRun Restart()
+    {
+        Send("quit");
+        WaitForExit(30000);
+        return new ClientRun(LocalFolder);
+    }
+
     public void Dispose()
     {
         if (!_process.HasExited) _process.Kill(true);
         _process.WaitForExit();
-        Directory.Delete(LocalFolder, true);
+        if (Directory.Exists(LocalFolder)) Directory.Delete(LocalFolder, true);
     }
 }
 
@@ -137,13 +224,22 @@ internal static class ProgramRun
         return Process.Start(info);
     }
 
+    private static readonly HashSet<int> HandedOut = new();
+
+    /// <summary>
+    /// A free port that this test run has not handed out before, so two servers never share one.
+    /// </summary>
     public static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            lock (HandedOut)
+                if (HandedOut.Add(port)) return port;
+        }
     }
 
     public static bool Listening(int port)

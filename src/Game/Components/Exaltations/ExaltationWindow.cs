@@ -102,9 +102,7 @@ public sealed class ExaltationWindow : Sprite
         // first arena so the detail pane always has a real entry to show.
         if (arenas.Count > 0 && arenas.All(arena => arena.Id != _selectedArenaId))
             _selectedArenaId = arenas[0].Id;
-        // With an empty arena list this yields null, and AddArenaList and AddSelectedPanel then
-        // read selected.Id and arena.Name, so the shown code needs at least one arena by the time
-        // it renders.
+        // With an empty arena list this yields null, and the detail pane is left out.
         var selected = arenas.FirstOrDefault(arena => arena.Id == _selectedArenaId) ?? arenas.FirstOrDefault();
 
         _content.AddChild(new SimpleText(new TextConfig
@@ -121,7 +119,7 @@ public sealed class ExaltationWindow : Sprite
 
         AddOverviewPanel(arenas);
         AddArenaList(arenas, selected);
-        AddSelectedPanel(selected);
+        if (selected != null) AddSelectedPanel(selected);
     }
 
     private void AddOverviewPanel(IReadOnlyList<ArenaExaltationInfo> arenas)

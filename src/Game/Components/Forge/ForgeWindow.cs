@@ -234,8 +234,6 @@ public sealed class ForgeWindow : Sprite
             _qualityConfirmationPending = false;
             Refresh();
         }
-        // The hash folds in ForgeState.Version, so any server update also counts as an inventory
-        // change here.
         int inventoryHash = GetInventoryHash();
         // In Dismantle mode a changed inventory cancels a pending confirmation and asks the server
         // for a fresh status, so protection and instance ids are current before the next destroy.
@@ -1690,8 +1688,8 @@ public sealed class ForgeWindow : Sprite
     private static bool CanForgeItem(ItemDesc item) => ActiveItemPool.IsEquipment(item) && !item.Consumable && !item.Potion && item.SlotType > 0 && item.SlotType != 10;
     private static string StatCode(int index) => index switch { 0 => "HP", 1 => "MP", 2 => "ATK", 3 => "DEF", 4 => "SPD", 5 => "VIT", 6 => "WIS", 7 => "DEX", _ => "STAT" };
     /// <summary>
-    /// A change detector over the first 20 slot types, the backpack flag and the server version. It
-    /// is not unique, only a cheap way to notice change.
+    /// A change detector over the first 20 slot types and the backpack flag. It is not unique, only
+    /// a cheap way to notice change.
     /// </summary>
     private static int GetInventoryHash()
     {
@@ -1700,7 +1698,6 @@ public sealed class ForgeWindow : Sprite
         int hash = 17;
         for (int i = 0; i < Math.Min(player.Equipment.Length, 20); i++) hash = hash * 31 + (player.Equipment[i]?.ObjectType ?? 0);
         hash = hash * 31 + (player.HasBackPack ? 1 : 0);
-        hash = hash * 31 + ForgeState.Version;
         return hash;
     }
     /// <summary>

@@ -103,6 +103,8 @@ public sealed class FortuneWheelWindow : Sprite
         // catalog; otherwise a stale catalog could be spun.
         _spin.SetEnabled(!started && !session.Busy && (session.CanSpin || session.HasPending) && FortuneWheelState.IsActiveCatalog(session.Message?.Rewards));
         _secondary.SetEnabled(started || !session.Busy);
+        _spin.RefreshText();
+        _secondary.RefreshText();
         // The reset countdown and auto refresh run at most once per whole second of the clock.
         long second = (long)(now / 1000);
         if (_second != second)

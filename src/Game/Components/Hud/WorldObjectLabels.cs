@@ -47,7 +47,7 @@ public sealed class WorldObjectLabels:Sprite {
             bool arena=ArenaLabels.TryGetValue(entity.Properties.ObjectId,out ArenaLabel arenaLabel);
             // Height is at least 0.5 above ground, from the sprite scale times size percent, e.g.
             // scale 1 and size 100 gives 1, plus the object's draw offset.
-            if(!Camera.WorldToScreen(new Vector3(entity.Position.X,entity.Position.Y,MathF.Max(.5f,entity.RenderBaseType.Scale.Y*entity.Size/100f)+entity.Properties.DrawOffsetY),out Vector2 center)) continue;
+            if(!Camera.WorldToScreen(new Vector3(entity.Position.X,entity.Position.Y,MathF.Max(.5f,(entity.RenderBaseType?.Scale.Y??0f)*entity.Size/100f)+entity.Properties.DrawOffsetY),out Vector2 center)) continue;
             int x=ToHudX(center.X),y=ToHudY(center.Y);
             if(arena) {
                 // An arena portal needs two labels, so it stops when only one slot remains.

@@ -49,6 +49,7 @@ public sealed class WikiWindowLayer : Sprite
     public void Open()
     {
         if (_window != null) return;
+        BestiaryState.RequestStatus();
         _window = new BestiaryWindow(Close, BestiarySection.Bestiary, false);
         AddChild(_window);
         Layout();

@@ -1,6 +1,7 @@
 /*
- * A visual effect: its kind (an AbilityVisualKind value), the object it starts from, two
- * positions and a colour. Without that object the first position is the start.
+ * A visual effect: its kind (an AbilityVisualKind value, or a lightning bolt or ring after
+ * them), the object it starts from, two positions and a colour. Without that object the first
+ * position is the start.
  */
 using OpenTK.Mathematics;
 using RenlaLio.Game;
@@ -11,6 +12,7 @@ namespace RenlaLio.Networking.Packets.Incoming
 {
     public class ShowEffect : IncomingPacket<ShowEffect>
     {
+        public const byte LightningEffectType = 11, RingEffectType = 12;
         public byte EffectType;
         public int TargetObjectId;
         public Position Pos1;
@@ -44,9 +46,15 @@ namespace RenlaLio.Networking.Packets.Incoming
 
         public override void Handle()
         {
+            Vector2 start = Map.Entities.TryGetValue(TargetObjectId, out var target) ? target.Position : new Vector2(Pos1.X, Pos1.Y);
+            // After the ability kinds: a lightning bolt to the second position, and a ring of
+            // sparks round the object, Pos2.X wide.
+            if (EffectType == LightningEffectType)
+                Map.AddParticleEffect(new LightningEffect(start, new Vector2(Pos2.X, Pos2.Y), (uint)Color));
+            if (EffectType == RingEffectType && target != null)
+                Map.AddParticleEffect(new RingEffect(target, Pos2.X, (uint)Color));
             if (!Enum.IsDefined((AbilityVisualKind)EffectType))
                 return;
-            Vector2 start = Map.Entities.TryGetValue(TargetObjectId, out var target) ? target.Position : new Vector2(Pos1.X, Pos1.Y);
             Map.AddParticleEffect(new AbilityVisualEffect((AbilityVisualKind)EffectType, start, new Vector2(Pos2.X, Pos2.Y), (uint)Color));
         }
 

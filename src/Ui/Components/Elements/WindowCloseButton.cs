@@ -52,7 +52,8 @@ public sealed class WindowCloseButton : Sprite
         })).ColorTransformation = tint;
         Frame(0, 0, t, size);
         Frame(0, size - t, size, t);
-        if (!embedded) { Frame(0, 0, size, t); Frame(size - t, 0, t, size); }
+        Frame(size - t, 0, t, size);
+        if (!embedded) Frame(0, 0, size, t);
 
         // Close glyph: the UI font's X, centered on the drawn size.
         var label = AddChild(new SimpleText(new TextConfig

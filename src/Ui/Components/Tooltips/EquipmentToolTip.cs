@@ -1277,9 +1277,9 @@ public sealed class EquipmentToolTip : Tooltip
                 20 => 0xB731C4,
                 21 => 0x565555,
                 22 => 0x2BB05D,
-                26 => 0xB91621,
-                27 => 0x3D6FD9,
-                28 => 0xE34418,
+                23 or 26 => 0xB91621,
+                24 or 27 => 0x3D6FD9,
+                25 or 28 => 0xE34418,
                 _ => 0x68E394
             };
             return true;

@@ -55,7 +55,8 @@ public class TextInput : Sprite
 
     public void Focus()
     {
-        if (IsFocused) return;
+        // Focused again by a handler of the press that would blur it: it stays focused.
+        if (IsFocused) { Stage?.KeepFocus(this); return; }
         Stage.FocusedInput?.UnFocus();
         Stage.FocusedInput = this;
         if (IsDefaultText)

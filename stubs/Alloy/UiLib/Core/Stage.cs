@@ -46,6 +46,11 @@ public class Stage : Sprite
 
     internal override RectF ContentRect() => new(0, 0, StageWidth, StageHeight);
 
+    internal void KeepFocus(TextInput input)
+    {
+        if (_blurPending == input) _blurPending = null;
+    }
+
     internal static void WhenDone(Task task, Action callback)
     {
         if (task != null && callback != null) PendingTasks.Add((task, callback));

@@ -196,13 +196,13 @@ internal sealed class CompactPotionSlot : Sprite
     }
 
     /// <summary>
-    /// Ends an active drag with a drop; if no drag started, it cancels tracking without using a
-    /// potion.
+    /// Ends an active drag with a drop; if no drag started and the release is off the slot, it
+    /// cancels tracking without using a potion (a release on the slot is OnMouseUp's).
     /// </summary>
     private void OnStageMouseUp(MouseEvent args)
     {
         if (_dragging) EndDrag(args);
-        else { StopDragTracking(); _clickStarted = false; }
+        else if (!IsInBounds(args.Coords)) { StopDragTracking(); _clickStarted = false; }
     }
 
     private void OnFrameEnter()

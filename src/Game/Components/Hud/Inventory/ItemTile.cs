@@ -480,7 +480,8 @@ public sealed class ItemTile : Sprite
             if (cx < 8) cx = _tooltip.X + _tooltip.ToolWidth + 8;
             _compareTooltip.X = cx;
             _compareTooltip.Y = _tooltip.Y;
-            TooltipManager.AddTooltip(_compareTooltip);
+            // The manager keeps one tooltip, so the worn item's goes beside it in the same layer.
+            _tooltip.Parent?.AddChild(_compareTooltip);
             break;
         }
     }
@@ -488,7 +489,7 @@ public sealed class ItemTile : Sprite
     private void RemoveTooltips()
     {
         if (_tooltip != null) TooltipManager.RemoveTooltip(_tooltip);
-        if (_compareTooltip != null) TooltipManager.RemoveTooltip(_compareTooltip);
+        _compareTooltip?.Parent?.RemoveChild(_compareTooltip);
         _tooltip = null;
         _compareTooltip = null;
     }

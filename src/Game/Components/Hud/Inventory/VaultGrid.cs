@@ -304,6 +304,7 @@ public sealed class VaultGrid : Sprite
                 Y = row * RowStride
             };
             tile.SetFrameStyle(CompactInventoryPanel.PanelAssetTint);
+            tile.SetItem(_owner.Equipment[slot]);
             // Tiles in the entrance range start hidden and are revealed by UpdateEntrance, even
             // when they are built on a later frame.
             if (_entrancePending && i >= _entranceFirstIndex && i < _entranceFirstIndex + _entranceSlotCount)
