@@ -11,9 +11,6 @@ namespace RenlaLio.Tests;
 
 public class ProgressTests
 {
-    // Each test has its own pair of ports in 18900-18999.
-    private static StandInServer Server(int n) => StandInServer.Start(18910 + n * 2, 18911 + n * 2);
-
     /// <summary>
     /// Logs a new account in, makes a Priest (its wand reaches the Nexus creatures) and waits for the HUD.
     /// </summary>
@@ -62,7 +59,7 @@ public class ProgressTests
     [Fact]
     public void HubTabsSwitchBetweenTheFiveWindows()
     {
-        using var server = Server(0);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "hubby");
 
@@ -83,7 +80,7 @@ public class ProgressTests
     [Fact]
     public void BattlePassClaimsReadyLevelsAndMissionsButNotUnreadyOnesOrUnpaidPremium()
     {
-        using var server = Server(1);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "passer");
 
@@ -111,7 +108,7 @@ public class ProgressTests
     [Fact]
     public void CalendarClaimsTodayOnceAndRefusesAnIncompleteMilestone()
     {
-        using var server = Server(2);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "daily");
         int days = DateTime.DaysInMonth(DateTime.UtcNow.Year, DateTime.UtcNow.Month);
@@ -128,7 +125,7 @@ public class ProgressTests
     [Fact]
     public void CrateOpensAnOwnedCrateWithSkipAndCannotOpenAnEmptyOne()
     {
-        using var server = Server(3);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "crater");
 
@@ -151,7 +148,7 @@ public class ProgressTests
     [Fact]
     public void FortuneWheelGivesOneFreeSpinADayAndCountsDownToTheReset()
     {
-        using var server = Server(4);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "wheeler");
 
@@ -171,7 +168,7 @@ public class ProgressTests
     [Fact]
     public void WardrobeAppliesASkinAndColoursAndRefusesABadHexValue()
     {
-        using var server = Server(5);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "dresser");
 
@@ -197,7 +194,7 @@ public class ProgressTests
     [Fact]
     public void JournalListsDefeatedCreaturesWithDetailsAchievementsAndDiscoveredItems()
     {
-        using var server = Server(6);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "hunter");
 
@@ -224,7 +221,7 @@ public class ProgressTests
     [Fact]
     public void SkillTreeUnlocksAPassiveWithFameAndRefusesWithoutFameOrParent()
     {
-        using var server = Server(7);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "learner");
 
@@ -253,7 +250,7 @@ public class ProgressTests
     [Fact]
     public void ExaltationsShowTheArenaRows()
     {
-        using var server = Server(8);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "exalted");
 

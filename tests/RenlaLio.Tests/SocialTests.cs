@@ -55,14 +55,14 @@ public class SocialTests
     private static int GridTiles(string screen) =>
         Regex.Matches(screen, @"hit ItemTile (\d+),(\d+) 56x56").Count(m => int.Parse(m.Groups[1].Value) < 1000);
 
-    private static string WaitForGridTiles(ClientRun client, int count)
+    private static string WaitForGridTiles(ClientRun client, int count, StandInServer server = null)
     {
         for (int i = 0; i < 20; i++)
         {
             string screen = Screen(client);
             if (GridTiles(screen) == count) return screen;
         }
-        throw new TimeoutException($"the grid never showed {count} tiles:\n{Screen(client)}");
+        throw new TimeoutException($"the grid never showed {count} tiles:\n{Screen(client)}\nserver:\n{server?.Output}");
     }
 
     private static void Filter(ClientRun client, string category) =>
@@ -211,7 +211,7 @@ public class SocialTests
         // has faded in.
         alice.Send("wait 1500", "drag 1042 482 52 110", "wait 500");
         Filter(alice, "Usable");
-        WaitForGridTiles(alice, 1);
+        WaitForGridTiles(alice, 1, server);
         Filter(alice, "Ring");
         WaitForGridTiles(alice, 0);
         Filter(alice, "All");

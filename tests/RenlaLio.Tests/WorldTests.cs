@@ -15,8 +15,6 @@ namespace RenlaLio.Tests;
 
 public class WorldTests
 {
-    private static StandInServer Server(int n) => StandInServer.Start();
-
     private static void Say(ClientRun client, string text) => client.Send("key Enter", $"type {text}", "key Enter", "wait 300");
 
     /// <summary>Screens every 50 ms for about two seconds, so a short-lived cover is caught in the output.</summary>
@@ -27,7 +25,7 @@ public class WorldTests
     [Fact]
     public void CreatingACharacterEntersTheNexusBehindTheCoverWithTheHud()
     {
-        using var server = Server(0);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server, "ToggleBarText=True");
         client.Login("tess", "secret1");
         client.Send("click PLAY");
@@ -51,7 +49,7 @@ public class WorldTests
     [Fact]
     public void PlayingAListedCharacterLoadsItWithItsSavedStats()
     {
-        using var server = Server(1);
+        using var server = StandInServer.Start();
         using var first = new ClientRun(server, "ToggleBarText=True");
         first.EnterNexus("lou", "Archer");
         using var second = first.Restart();
@@ -71,7 +69,7 @@ public class WorldTests
     [Fact]
     public void MovesReachTheServerAndOtherPlayersSeeTheNewPosition()
     {
-        using var server = Server(2);
+        using var server = StandInServer.Start();
         using var ann = new ClientRun(server);
         using var ben = new ClientRun(server);
         ann.EnterNexus("ann");
@@ -93,7 +91,7 @@ public class WorldTests
     [Fact]
     public void ShotsLowerAnEnemysHpUntilItDies()
     {
-        using var server = Server(3);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         client.EnterNexus("cody", "Archer");
 
@@ -122,7 +120,7 @@ public class WorldTests
     [Fact]
     public void ChatComesBackATellReachesOnlyItsPlayerAndAnEmptyLineSendsNothing()
     {
-        using var server = Server(4);
+        using var server = StandInServer.Start();
         using var dana = new ClientRun(server);
         using var eve = new ClientRun(server);
         dana.EnterNexus("dana");
@@ -149,7 +147,7 @@ public class WorldTests
     [Fact]
     public void EnvelopeLinesReachTheirComponentAndAreNotShownAsChat()
     {
-        using var server = Server(5);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         client.EnterNexus("finn");
 
@@ -170,7 +168,7 @@ public class WorldTests
     [Fact]
     public void ChangingWorldCoversTheScreenUntilTheNewWorldLoadsAndResetsTheOldOne()
     {
-        using var server = Server(6);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         client.EnterNexus("gail");
         client.WaitForScreen("\"The Keyper\"", without: "\"Entering\"");
@@ -190,7 +188,7 @@ public class WorldTests
     [Fact]
     public void DyingShowsTheDeathScreenAndTheDeadCharacterInLegendsAndTheList()
     {
-        using var server = Server(7);
+        using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         client.EnterNexus("hugo");
         Say(client, "/realm");
@@ -223,7 +221,7 @@ public class WorldTests
     [Fact]
     public void LosingTheServerReportsItAndShowsTheTitleScreen()
     {
-        var server = Server(8);
+        var server = StandInServer.Start();
         using var client = new ClientRun(server);
         try
         {
