@@ -139,7 +139,7 @@ public class ProgressTests
         client.Send("click CONTINUE");
         client.WaitForScreen("\"NO CRATE AVAILABLE\"");
         client.Send("click >");
-        Assert.Contains("\"GREATER POTION CRATE\"", client.WaitForScreen("\"NO CRATE AVAILABLE\""));
+        Assert.Contains("\"NO CRATE AVAILABLE\"", client.WaitForScreen("\"GREATER POTION CRATE\""));
         client.Send("click NO CRATE AVAILABLE", "wait 800");
         Assert.Equal(1, Count(server.Output, "/cratepreview potion -> "));
         Assert.DoesNotContain("/cratepreview greater", server.Output);

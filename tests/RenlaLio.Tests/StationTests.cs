@@ -269,8 +269,11 @@ public class StationTests
         Assert.Contains("\"Potions applied to your character.\"", maxed);
         Assert.Contains("\"Max uses 57  |  Sell all +0 Fame\"", maxed);
 
-        client.Send("click 482 368", "wait 300");
-        Assert.Contains("\"Sell all 3 Potion of Defense for 15 Fame? Click Sell All again to confirm.\"", Screen(client));
+        // Sell All stays disabled while a command is pending, so the first click is made until it counts.
+        string confirm = "\"Sell all 3 Potion of Defense for 15 Fame? Click Sell All again to confirm.\"";
+        for (int i = 0; i < 5 && !Screen(client).Contains(confirm); i++)
+            client.Send("wait 500", "click 482 368", "wait 300");
+        Assert.Contains(confirm, Screen(client));
         client.Send("click 482 368", "wait 800");
         Assert.Contains("\"Potions sold. Fame added.\"", client.WaitForScreen("\"Potion of Defense  0/25\""));
     }
