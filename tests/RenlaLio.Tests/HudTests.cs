@@ -175,6 +175,41 @@ public class HudTests
     }
 
     [Fact]
+    public void AbilitySlotDimsWhileMpIsBelowTheAbilitysCost()
+    {
+        // The Iron Helm costs 60 MP; the server takes that from the 100 a warrior starts with.
+        typeof(RenlaLio.Main).GetProperty("Atlas")!.SetValue(null, new Alloy.Common.Structs.Atlas());
+        var helm = new RenlaLio.Assets.XmlStructs.ItemDesc(0x0a07, System.Xml.Linq.XElement.Parse(
+            "<Object type=\"0x0a07\" id=\"Iron Helm\"><Item/><SlotType>16</SlotType><Usable/><MpCost>60</MpCost></Object>"));
+        var warrior = new RenlaLio.Assets.XmlStructs.ObjectProperties(0x0310, System.Xml.Linq.XElement.Parse(
+            "<Object type=\"0x0310\" id=\"Warrior\"><Class>Player</Class><SlotTypes>1, 16, 7, 9</SlotTypes></Object>"));
+        var player = new Player { Properties = warrior, Mp = 100, MaxMp = 100 };
+        player.Equipment[1] = helm;
+        var panel = new CompactInventoryPanel(player);
+        panel.RefreshAll();
+        var icon = Descendants(panel).OfType<ItemTile>().Single(t => t.SlotId == 1 && t.ItemDesc == helm);
+
+        panel.UpdateAbilitySlot();
+        Assert.DoesNotContain(Descendants(icon), s => s.ColorTransformation.Equals(RenlaLio.Utils.Transforms.Dark));
+        player.Mp = 40;
+        panel.UpdateAbilitySlot();
+        Assert.Contains(Descendants(icon), s => s.ColorTransformation.Equals(RenlaLio.Utils.Transforms.Dark));
+        player.Mp = 60;
+        panel.UpdateAbilitySlot();
+        Assert.DoesNotContain(Descendants(icon), s => s.ColorTransformation.Equals(RenlaLio.Utils.Transforms.Dark));
+    }
+
+    private static IEnumerable<Alloy.UiLib.Core.Sprite> Descendants(Alloy.UiLib.Core.Sprite sprite)
+    {
+        for (int i = 0; i < sprite.NumChildren; i++)
+        {
+            var child = sprite.GetChildAt(i);
+            yield return child;
+            foreach (var nested in Descendants(child)) yield return nested;
+        }
+    }
+
+    [Fact]
     public void ItemTooltipComparesWithTheWornItemAndShowsItsHistory()
     {
         using var server = Server();

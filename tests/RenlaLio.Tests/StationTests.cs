@@ -279,6 +279,22 @@ public class StationTests
     }
 
     [Fact]
+    public void PotionStorageStoresAPotionDraggedOntoItsSlot()
+    {
+        using var server = StandInServer.Start();
+        using var client = new ClientRun(server);
+        EnterNexus(client, "stocker");
+        Give(client, "Potion of Attack");
+        UseStation(client, "Potion Storage", "Open Potion Storage", "\"Potion of Attack  0/60\"");
+        // The window's own player slots sit between the columns; the potion is in the third
+        // inventory slot (after the warrior's two health potions), dropped on the third left slot.
+        // A drag that a busy machine's frames missed is made again; the emptied slot drags nothing.
+        for (int attempt = 0; attempt < 3 && !Screen(client).Contains("\"Potion of Attack  1/60\""); attempt++)
+            client.Send("wait 800", "drag 694 482 132 288", "wait 1500");
+        Assert.Contains("\"Potion stored.\"", client.WaitForScreen("\"Potion of Attack  1/60\""));
+    }
+
+    [Fact]
     public void AscendencyShowsWhyAnIneligibleCharacterIsLockedAndSavesAConfirmedPath()
     {
         using var server = StandInServer.Start();

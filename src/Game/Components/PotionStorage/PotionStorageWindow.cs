@@ -4,6 +4,7 @@ using System.Linq;
 using RenlaLio.Assets;
 using RenlaLio.Assets.Libraries;
 using RenlaLio.Game.Components.Common;
+using RenlaLio.Game.Components.Hud.Inventory;
 using RenlaLio.Game.Components.Vault;
 using RenlaLio.Ui.Components.Elements;
 using Alloy.UiLib.BuiltIn;
@@ -69,6 +70,8 @@ public sealed class PotionStorageWindow : Sprite
         AddChild(_resultText);
         GameWindowStyle.AddCloseButton(this, _close, PanelWidth);
         StorageNavigation.Add(this, "Potions", navigate);
+        // The player's own slots, between the columns, are where potions are dragged from.
+        if (Map.LocalPlayer != null) AddChild(new StorageInventoryPanel(Map.LocalPlayer) { X = 542, Y = 392 });
         AddChild(_content);
         AddEventListener(Event.EnterFrame, OnFrameEnter);
         Refresh();
