@@ -24,18 +24,7 @@ public class EncounterTests
     /// <summary>
     /// Logs a new account in, makes its first character and waits for the Nexus HUD.
     /// </summary>
-    private static void EnterNexus(ClientRun client, string name)
-    {
-        client.WaitForScreen("\"PLAY\"");
-        client.Send("click PLAY", "wait 800", "click 640 325", $"type {name}", "click 640 413", "type secret1", "click 879 513", "wait 1500");
-        client.WaitForScreen("\"PLAY\"", without: "\"Log In\"");
-        client.Send("click PLAY");
-        client.WaitForScreen("\"CREATE\"");
-        client.Send("click CREATE");
-        client.WaitForScreen("\"CREATE CHARACTER\"");
-        client.Send("click CREATE CHARACTER");
-        client.WaitForScreen($"\"{name} has joined Nexus.\"");
-    }
+    private static void EnterNexus(ClientRun client, string name) => client.EnterNexus(name);
 
     private static void Say(ClientRun client, string text) => client.Send("key Enter", $"type {text}", "key Enter", "wait 300");
 

@@ -14,18 +14,7 @@ public class ProgressTests
     /// <summary>
     /// Logs a new account in, makes a Priest (its wand reaches the Nexus creatures) and waits for the HUD.
     /// </summary>
-    private static void EnterNexus(ClientRun client, string name)
-    {
-        client.WaitForScreen("\"PLAY\"");
-        client.Send("click PLAY", "wait 800", "click 640 325", $"type {name}", "click 640 413", "type secret1", "click 879 513", "wait 1500");
-        client.WaitForScreen("\"PLAY\"", without: "\"Log In\"");
-        client.Send("click PLAY");
-        client.WaitForScreen("\"CREATE\"");
-        client.Send("click CREATE");
-        client.WaitForScreen("\"CREATE CHARACTER\"");
-        client.Send("click Priest", "wait 300", "click CREATE CHARACTER");
-        client.WaitForScreen($"\"{name} has joined Nexus.\"");
-    }
+    private static void EnterNexus(ClientRun client, string name) => client.EnterNexus(name, "Priest");
 
     /// <summary>
     /// Shoots around the player until the server reports a defeated creature (the slime nearby).

@@ -21,15 +21,7 @@ public class StationTests
 
     private static void EnterNexus(ClientRun client, string name)
     {
-        client.WaitForScreen("\"PLAY\"");
-        client.Send("click PLAY", "wait 800", "click 640 325", $"type {name}", "click 640 413", "type secret1", "click 879 513", "wait 1500");
-        client.WaitForScreen("\"PLAY\"", without: "\"Log In\"");
-        client.Send("click PLAY");
-        client.WaitForScreen("\"CREATE\"");
-        client.Send("click CREATE");
-        client.WaitForScreen("\"CREATE CHARACTER\"");
-        client.Send("click CREATE CHARACTER");
-        client.WaitForScreen($"\"{name} has joined Nexus.\"");
+        client.EnterNexus(name);
         client.Send("click Got it", "wait 300");
     }
 
