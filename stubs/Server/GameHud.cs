@@ -69,8 +69,8 @@ static class GameHud
     static readonly Dictionary<ushort, long> Serials = new();
     static readonly Dictionary<(int Player, int Target), DpsMeter> Meters = new();
     static readonly Dictionary<int, int> NextDrop = new();
-    // Active condition effects by player object id: effect and the world time it ends.
-    static readonly Dictionary<int, Dictionary<ConditionEffectIndex, double>> Conditions = new();
+    // Active condition effects by player object id: effect, the world time it ends and its length in ms.
+    static readonly Dictionary<int, Dictionary<ConditionEffectIndex, (double End, double Total)>> Conditions = new();
 
     static Dictionary<ushort, ItemInfo> Items
     {
@@ -177,10 +177,13 @@ static class GameHud
         int[] items = Backpack(player.Character);
         for (int i = 0; i < items.Length; i++) yield return new() { Type = (StatsType)((int)StatsType.BackPack0 + i), Value = items[i] };
         ulong bits = 0;
-        foreach (ConditionEffectIndex effect in Conditions.GetValueOrDefault(player.Id)?.Keys ?? Enumerable.Empty<ConditionEffectIndex>())
+        var effects = Conditions.GetValueOrDefault(player.Id) ?? new();
+        foreach (ConditionEffectIndex effect in effects.Keys)
             bits |= 1UL << (int)effect;
         yield return new() { Type = StatsType.Condition1, Value = (int)(uint)bits };
         yield return new() { Type = StatsType.Condition2, Value = (int)(uint)(bits >> 32) };
+        double now = player.World?.Time ?? 0;
+        yield return new() { Type = StatsType.Effects, Text = string.Join(",", effects.Select(e => $"{(int)e.Key}:{Math.Max(0, e.Value.End - now):0}:{e.Value.Total:0}")) };
     }
 
     /// <summary>
@@ -202,7 +205,7 @@ static class GameHud
                          : world.Players.Where(p => MathF.Abs(p.X - player.X) <= range && MathF.Abs(p.Y - player.Y) <= range).ToArray())
             {
                 if (!Conditions.TryGetValue(target.Id, out var effects)) Conditions[target.Id] = effects = new();
-                effects[effect] = world.Time + seconds * 1000;
+                effects[effect] = (world.Time + seconds * 1000, seconds * 1000);
                 Console.WriteLine($"[game] {target.Character.Name}: {effect} for {seconds:0.#}s from {player.Character.Name}'s {item.Attribute("id")?.Value}");
             }
         }
@@ -350,7 +353,7 @@ static class GameHud
     {
         foreach (GamePlayer player in world.Players)
             if (Conditions.TryGetValue(player.Id, out var effects))
-                foreach (var ended in effects.Where(e => e.Value <= world.Time).ToArray()) effects.Remove(ended.Key);
+                foreach (var ended in effects.Where(e => e.Value.End <= world.Time).ToArray()) effects.Remove(ended.Key);
         foreach (GameLootBag bag in world.Entities.Values.OfType<GameLootBag>().Where(b => b.ExpiresAt <= world.Time).ToArray())
         {
             world.Entities.Remove(bag.Id);

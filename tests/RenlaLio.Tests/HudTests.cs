@@ -104,9 +104,13 @@ public class HudTests
         Assert.Contains("text \"The Keyper\"", screen);
         Assert.Contains("text \"Market Chest\"", screen);
 
-        // The helm's ability puts Speedy on the player for the condition grid.
+        // The helm's ability puts Speedy on the player, and its aura Berserk, for the condition grid.
         client.Send("key Space");
         WaitForServer(server, "hudname: Speedy for 4s from hudname's Iron Helm");
+        // Their slots in the grid count the time down from the server's Effects stat.
+        var countdown = Regex.Matches(client.WaitForScreen("s\" 1060,354"), @"text ""(\d\.\d)s"" ").Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+        Assert.Equal(2, countdown.Length);
+        Assert.All(countdown, seconds => Assert.InRange(seconds, 0.1, 3.9));
     }
 
     [Fact]

@@ -5,7 +5,9 @@
  * StatsUpdate, BackpackUpdate and PotionBeltUpdate. Roster placeholders are built the same way
  * from an object initializer.
  */
+using System.Globalization;
 using Alloy.Common.Structs;
+using Alloy.UiLib.Core;
 using OpenTK.Mathematics;
 using RenlaLio.Game.Objects.Enums;
 using RenlaLio.Assets.XmlStructs;
@@ -227,6 +229,17 @@ public class Player : Entity
             case StatsType.AccRank: AccountRank = value; return true;
             case StatsType.Skin: Skin = (ushort)value; return true;
             case StatsType.PartyId: PartyId = value; return true;
+            // Effects shares its code with MSRegenRateBonus; it carries "effect:remainingMs:totalMs"
+            // for each timed condition, comma separated.
+            case StatsType.Effects:
+                ConditionEffectTimings.Clear();
+                foreach (var part in (text ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
+                    if (part.Split(':') is [var effect, var remaining, var total]
+                        && Enum.TryParse(effect, out ConditionEffectIndex index)
+                        && double.TryParse(remaining, CultureInfo.InvariantCulture, out var remainingMs)
+                        && double.TryParse(total, CultureInfo.InvariantCulture, out var totalMs))
+                        SetConditionEffectTiming(index, remainingMs, totalMs, Stage.GameTime.TotalMs);
+                return true;
         }
 
         return false;

@@ -1,6 +1,6 @@
 /*
  * One stat of an object: its StatsType byte, then an int32 value, or a UTF string for the text
- * stats (Name and Guild).
+ * stats (Name, Guild and Effects, the local player's condition timings).
  */
 using RenlaLio.Networking.Enums;
 
@@ -12,7 +12,7 @@ public struct StatData : IDataObject
     public int IntValue;
     public string StringValue;
 
-    public static bool IsStringStat(StatsType type) => type is StatsType.Name or StatsType.Guild;
+    public static bool IsStringStat(StatsType type) => type is StatsType.Name or StatsType.Guild or StatsType.Effects;
 
     public void Reset()
     {
