@@ -311,7 +311,7 @@ public class HudTests
         bravo.WaitForScreen("\"<alpha>: hello bravo\"");
 
         alpha.Send("click 961 690");
-        alpha.WaitForScreen("\"bravo\"");
+        alpha.WaitForScreen("\"bravo\" 880,640");
         alpha.Send("click bravo");
         alpha.WaitForScreen("\"Whisper\"");
         alpha.Send("click Whisper", "wait 300");
@@ -328,7 +328,7 @@ public class HudTests
         bravo.EnterNexus("bravo");
 
         bravo.Send("click 961 690");
-        bravo.WaitForScreen("\"alpha\"");
+        bravo.WaitForScreen("\"alpha\" 880,640");
         bravo.Send("click alpha");
         bravo.WaitForScreen("\"Trade\"");
         bravo.Send("click Trade");
