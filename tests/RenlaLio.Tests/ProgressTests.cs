@@ -200,8 +200,11 @@ public class ProgressTests
         client.WaitForScreen("\"Green Slime\"");
         client.Send("click Green Slime");
         Assert.Contains("\"Defeated  1     /     Final blows  1\"", client.WaitForScreen("\"EQUIPMENT FOUND FROM THIS CREATURE\""));
+        // Its family label opens the journal on that family.
+        client.Send("click WILDLIFE");
+        client.WaitForScreen("\"Wildlife  v\"", without: "EQUIPMENT FOUND");
 
-        client.Send("click Close", "click X", "wait 300", "click 100 36", "wait 800", "click Achievements");
+        client.Send("click X", "wait 300", "click 100 36", "wait 800", "click Achievements");
         string achievements = client.WaitForScreen("\"First Blood\"");
         Assert.Contains("\"5 pts  |  +10 Fame received\"", achievements);
         Assert.Contains("\"1 / 25\"", achievements);

@@ -1,7 +1,8 @@
 /*
  * The world stations, each opened from its object in the Nexus through the interaction prompt:
  * the anvil (crafting, quality), the enchanting table, the forge (dismantle, protection), the key
- * shop, potion storage and the ascendency altar; and the stand-in server's station replies.
+ * shop, potion storage and the ascendency altar; the wiki's auto-dismantle toggle; and the stand-in
+ * server's station replies.
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -341,21 +342,23 @@ public class StationTests
     }
 
     [Fact]
-    public void AutoDismantleToggleIsAnsweredWithTheServersList()
+    public void WikiItemDetailsToggleAutoDismantleFromTheServersList()
     {
         using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "tidy");
-        Say(client, "/autodismantle Long Sword");
-        Say(client, "/autodismantle 2560");
-        Say(client, "/autodismantle Long Sword");
-        Say(client, "/autodismantlestatus");
-        string output = WaitForServer(server, "auto-dismantle status");
+        client.Send("click 262 36", "wait 800", "click Items");
+        client.WaitForScreen(" discovered entries\"");
+        client.Send("click DETAILS");
+        client.WaitForScreen("\"Auto-dismantle: OFF\"");
+        WaitForServer(server, "auto-dismantle status: 0 items");
 
-        Assert.Contains("auto-dismantle added: 1 items", output);
-        Assert.Contains("auto-dismantle added: 2 items", output);
-        Assert.Contains("auto-dismantle removed: 1 items", output);
-        Assert.Contains("auto-dismantle status: 1 items", output);
+        client.Send("click Auto-dismantle: OFF");
+        client.WaitForScreen("\"Auto-dismantle: ON\"");
+        Assert.Contains("auto-dismantle added: 1 items", WaitForServer(server, "auto-dismantle added"));
+        client.Send("click Auto-dismantle: ON");
+        client.WaitForScreen("\"Auto-dismantle: OFF\"");
+        Assert.Contains("auto-dismantle removed: 0 items", WaitForServer(server, "auto-dismantle removed"));
         // The replies are consumed by the client's handler, not shown in the chat.
         Assert.DoesNotContain("__autodismantle__", Screen(client));
     }

@@ -6,6 +6,7 @@ using RenlaLio.Assets.XmlStructs;
 using RenlaLio.Game.Components.Common;
 using RenlaLio.Game.Components.Hud.Inventory;
 using RenlaLio.Game.Components.ItemAlbum;
+using RenlaLio.Game.Components.Wiki;
 using RenlaLio.Screens.Components;
 using RenlaLio.Ui.Components.Tooltips;
 using RenlaLio.Utils;
@@ -32,6 +33,8 @@ public sealed class BestiaryWindow : Sprite
     private BestiarySection _section;
     private int _bestiaryVersion = -1;
     private int _albumVersion = -1;
+    private int _autoDismantleVersion = -1;
+    private GameWindowButton? _autoDismantle;
     private long _searchAt;
     private bool _bestiaryRequested;
     private bool _albumRequested;
@@ -213,6 +216,11 @@ public sealed class BestiaryWindow : Sprite
         {
             RefreshSidebar();
             Refresh();
+        }
+        if (_autoDismantleVersion != AutoDismantleState.Version)
+        {
+            _autoDismantleVersion = AutoDismantleState.Version;
+            _autoDismantle?.RefreshText();
         }
     }
 
@@ -461,6 +469,12 @@ public sealed class BestiaryWindow : Sprite
             X = 530,
             Y = top + height + 12
         });
+        // The server keeps the auto-dismantle list; the label follows its replies.
+        AutoDismantleState.RequestStatusOnce();
+        _autoDismantle = new GameWindowButton(() => AutoDismantleState.IsBlocked(item.ObjectId)
+            ? "Auto-dismantle: ON" : "Auto-dismantle: OFF", 220, 36, () => AutoDismantleState.Toggle(item.ObjectId), 18,
+            0x849DB7, 0xA1C4E6, 0x627A91) { X = 760, Y = top + height + 12 };
+        _overlay.AddChild(_autoDismantle);
     }
 
     /// <summary>Test-only: apply an equipment filter without depending on layout-dependent menu clicks.</summary>
@@ -580,10 +594,13 @@ public sealed class BestiaryWindow : Sprite
         GameWindowStyle.AddPanelFrame(_details, 174, 92, 932, 592, PanelTint);
         MenuUi.Rect(_details, 198, 116, 124, 124, 0x141B20);
         AddIcon(_details, c.ObjectType, 212, 130, 96);
-        MenuUi.Text(_details, c.Boss
+        var family = MenuUi.Text(_details, c.Boss
             ? c.Family.ToUpperInvariant() + " / BOSS"
             : c.Family.ToUpperInvariant(), 348, 118, 16,
             c.Boss ? 0xD8AE68U : 0x8FBBCD, UiAnchor.TopLeft, 724);
+        // The family label opens the journal on that family.
+        family.MouseEnabled = true;
+        family.AddEventListener(MouseEvent.LeftClick, () => Map.GameSprite?.OpenWikiForFamily(c.Family));
         MenuUi.Text(_details, c.Name, 348, 151, 32, 0xF1E7CD, UiAnchor.TopLeft, 724);
         MenuUi.Text(_details, c.Location, 348, 197, 18, 0x9CAEB8, UiAnchor.TopLeft, 724);
         MenuUi.Rect(_details, 198, 262, 884, 1, 0x3E4A52);
