@@ -1,6 +1,6 @@
 /*
  * One stat of an object: its StatsType byte, then an int32 value, or a UTF string for the text
- * stats (Name, Guild and Effects, the local player's condition timings).
+ * stats (Name, Guild and Effects, a player's condition timings).
  */
 using RenlaLio.Networking.Enums;
 
