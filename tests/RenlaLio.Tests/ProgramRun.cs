@@ -50,14 +50,14 @@ public sealed class StandInServer : IDisposable
         get { lock (_output) return _output.ToString(); }
     }
 
-    public static StandInServer Start(int accountPort = 0, int gamePort = 0)
+    public static StandInServer Start(int accountPort = 0, int gamePort = 0, string options = "")
     {
         for (int attempt = 1; ; attempt++)
         {
             try
             {
                 return new(accountPort == 0 ? ProgramRun.FreePort() : accountPort, gamePort == 0 ? ProgramRun.FreePort() : gamePort,
-                    Path.Combine(Path.GetTempPath(), "renlalio-test-" + Guid.NewGuid().ToString("N") + ".cer"));
+                    Path.Combine(Path.GetTempPath(), "renlalio-test-" + Guid.NewGuid().ToString("N") + ".cer"), options);
             }
             // A free port can be taken by another connection before the server binds it: try others.
             catch (InvalidOperationException) when (accountPort == 0 && gamePort == 0 && attempt < 3)
@@ -67,9 +67,7 @@ public sealed class StandInServer : IDisposable
     }
 
     /// <summary>Starts the server with more options, e.g. "--start-fame 2500".</summary>
-    public static StandInServer StartWith(string options) =>
-        new(ProgramRun.FreePort(), ProgramRun.FreePort(),
-            Path.Combine(Path.GetTempPath(), "renlalio-test-" + Guid.NewGuid().ToString("N") + ".cer"), options);
+    public static StandInServer StartWith(string options) => Start(options: options);
 
     public void Dispose()
     {
