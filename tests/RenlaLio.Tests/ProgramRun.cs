@@ -187,7 +187,8 @@ public sealed class ClientRun : IDisposable
         WaitForScreen("\"CREATE CHARACTER\"");
         if (className != null) Send($"click {className}", "wait 300");
         Send("click CREATE CHARACTER");
-        WaitForScreen($"\"{name} has joined Nexus.\"", timeoutMs: 60000);
+        // The join line shows under the arrival screen, which takes the clicks until it fades.
+        WaitForScreen($"\"{name} has joined Nexus.\"", "\"Entering\"", 60000);
     }
 
     /// <summary>Quits this run and starts the client again on the same local folder.</summary>

@@ -208,15 +208,9 @@ public class SocialTests
         WaitForGridTiles(alice, 16);
 
         // The first inventory item (a potion) goes into the vault and out again, once the grid
-        // has faded in. A drag that a busy machine's frames missed is made again; dragging the
-        // emptied slot again changes nothing.
-        for (int attempt = 0; attempt < 3; attempt++)
-        {
-            alice.Send("wait 1500", "drag 1042 482 52 110", "wait 500");
-            Filter(alice, "Usable");
-            if (GridTiles(Screen(alice)) == 1) break;
-            Filter(alice, "All");
-        }
+        // has faded in.
+        alice.Send("wait 1500", "drag 1042 482 52 110", "wait 500");
+        Filter(alice, "Usable");
         WaitForGridTiles(alice, 1, server);
         Filter(alice, "Ring");
         WaitForGridTiles(alice, 0);

@@ -281,9 +281,7 @@ public class StationTests
         UseStation(client, "Potion Storage", "Open Potion Storage", "\"Potion of Attack  0/60\"");
         // The window's own player slots sit between the columns; the potion is in the third
         // inventory slot (after the warrior's two health potions), dropped on the third left slot.
-        // A drag that a busy machine's frames missed is made again; the emptied slot drags nothing.
-        for (int attempt = 0; attempt < 3 && !Screen(client).Contains("\"Potion of Attack  1/60\""); attempt++)
-            client.Send("wait 800", "drag 694 482 132 288", "wait 1500");
+        client.Send("drag 694 482 132 288");
         Assert.Contains("\"Potion stored.\"", client.WaitForScreen("\"Potion of Attack  1/60\""));
     }
 

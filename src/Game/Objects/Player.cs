@@ -197,11 +197,15 @@ public class Player : Entity
             case StatsType.GuildRank: GuildRank = value; return true;
             case StatsType.HealthPotionStack: HealthStackCount = value; return true;
             case StatsType.MagicPotionStack: MagicStackCount = value; return true;
+            // Every tick repeats the stats; the views rebuild their slots only on a change, which
+            // would otherwise cut short a drag begun on one of them.
             case StatsType.HasBackpack:
+                if (HasBackPack == (value != 0)) return true;
                 HasBackPack = value != 0;
                 BackpackUpdate.Dispatch();
                 return true;
             case StatsType.HasPotionBelt:
+                if (HasPotionBelt == (value != 0)) return true;
                 HasPotionBelt = value != 0;
                 PotionBeltUpdate.Dispatch();
                 return true;
