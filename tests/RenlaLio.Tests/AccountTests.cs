@@ -148,7 +148,7 @@ public class AccountTests
         client.Send("click Month", "wait 500", "click All Time");
         client.WaitForScreen("\"No legends for this period yet.\"");
         foreach (string period in new[] { "week", "month", "all" })
-            Assert.Contains("0 legends for " + period, server.Output);
+            server.WaitForOutput("0 legends for " + period);
 
         server.Dispose();
         client.Send("click Week");

@@ -18,18 +18,6 @@ public class HudTests
 
     private static string Screen(ClientRun client) => client.WaitForScreen("screen ");
 
-    /// <summary>Waits until the server has printed the text, and returns its output.</summary>
-    private static string WaitForServer(StandInServer server, string text, int timeoutMs = 20000, int from = 0)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (DateTime.UtcNow < deadline)
-        {
-            if (server.Output[from..].Contains(text)) return server.Output;
-            Thread.Sleep(200);
-        }
-        throw new TimeoutException($"the server never printed {text}:\n{server.Output}");
-    }
-
     /// <summary>The player's last position the server took (it prints every Move).</summary>
     private static (float X, float Y) Position(StandInServer server, string name)
     {
@@ -106,7 +94,7 @@ public class HudTests
 
         // The helm's ability puts Speedy on the player, and its aura Berserk, for the condition grid.
         client.Send("key Space");
-        WaitForServer(server, "hudname: Speedy for 4s from hudname's Iron Helm");
+        server.WaitForOutput("hudname: Speedy for 4s from hudname's Iron Helm");
         // Their slots in the grid count the time down from the server's Effects stat.
         var countdown = Regex.Matches(client.WaitForScreen("s\" 1060,354"), @"text ""(\d\.\d)s"" ").Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
         Assert.Equal(2, countdown.Length);
@@ -128,7 +116,7 @@ public class HudTests
 
         // The backpack page, and the helm into its first slot.
         client.Send("click 1090 530", "wait 300", "drag 1120 480 1060 580", "wait 600");
-        WaitForServer(server, "/1 <-> #");
+        server.WaitForOutput("/1 <-> #");
         client.WaitForScreen("text \"T0\" 1072,592", without: "text \"T0\" 1132,492");
         Assert.Matches(@"packer: swap #\d+/1 <-> #\d+/12: done", server.Output);
 
@@ -249,14 +237,14 @@ public class HudTests
         second.Send("click CREATE");
         second.WaitForScreen("\"CREATE CHARACTER\"");
         second.Send("click Archer", "wait 800", "click CREATE CHARACTER");
-        WaitForServer(server, "switcher (character 2) entered Nexus");
+        server.WaitForOutput("switcher (character 2) entered Nexus");
         second.WaitForScreen("\"switcher has joined Nexus.\"");
 
         second.Send("click 100 36");
         second.WaitForScreen("\"SWITCH CHARACTER\"");
         int before = server.Output.Length;
         second.Send("click Warrior");
-        string switched = WaitForServer(server, "switcher (character 1) entered Nexus", from: before)[before..];
+        string switched = server.WaitForOutput("switcher (character 1) entered Nexus", from: before)[before..];
         Assert.Contains("switcher: PlayerText \"/switchchar 1\"", switched);
         Assert.Contains("switcher: Load character 1", switched);
     }

@@ -50,6 +50,18 @@ public sealed class StandInServer : IDisposable
         get { lock (_output) return _output.ToString(); }
     }
 
+    /// <summary>Waits until the server has printed the text, and returns its output.</summary>
+    public string WaitForOutput(string text, int timeoutMs = 20000, int from = 0)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (DateTime.UtcNow < deadline)
+        {
+            if (Output[from..].Contains(text)) return Output;
+            Thread.Sleep(200);
+        }
+        throw new TimeoutException($"the server never printed {text}:\n{Output}");
+    }
+
     public static StandInServer Start(int accountPort = 0, int gamePort = 0, string options = "")
     {
         for (int attempt = 1; ; attempt++)

@@ -35,13 +35,6 @@ public class ProgressTests
 
     private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
-    /// <summary>Waits until the server has printed the line part (its reply to a command).</summary>
-    private static void WaitForServer(StandInServer server, string part)
-    {
-        for (int i = 0; i < 100 && !server.Output.Contains(part); i++) Thread.Sleep(100);
-        Assert.Contains(part, server.Output);
-    }
-
     private const string BattlePassLauncher = "click 314 36", WikiLauncher = "click 262 36", SkillTreeButton = "click 1210 530",
         ExaltationsButton = "click 1250 530";
 
@@ -78,7 +71,7 @@ public class ProgressTests
         client.Send("click 284 288", "click Unlock Premium", "wait 800");
         client.WaitForScreen("\"Unlock Premium\"");
         Assert.DoesNotContain("/bpclaim", server.Output);
-        WaitForServer(server, "Premium costs 500 gold and you have 0");
+        server.WaitForOutput("Premium costs 500 gold and you have 0");
 
         client.Send("click X");
         DefeatACreature(server, client);
@@ -89,9 +82,9 @@ public class ProgressTests
         client.WaitForScreen("\"Claim All\"");
         client.Send("wait 800", "click Claim All", "wait 800");
         client.WaitForScreen("\"Claim All\"");
-        WaitForServer(server, "/bpclaim free 2 -> ");
-        WaitForServer(server, "Claimed Potion of Defense.");
-        WaitForServer(server, "Claimed 1 rewards.");
+        server.WaitForOutput("/bpclaim free 2 -> ");
+        server.WaitForOutput("Claimed Potion of Defense.");
+        server.WaitForOutput("Claimed 1 rewards.");
     }
 
     [Fact]
@@ -107,7 +100,7 @@ public class ProgressTests
         client.Send("click Claim Today");
         client.WaitForScreen($"\"1 / {days}\"");
         client.Send("click Claim Today", "wait 800", "click X", "wait 500", "key Enter", "wait 300", "type /claimdailymilestone 0", "key Enter", "wait 800");
-        WaitForServer(server, "Week 1 needs all seven days claimed.");
+        server.WaitForOutput("Week 1 needs all seven days claimed.");
         Assert.Equal(1, Count(server.Output, ": /claimdaily  -> "));
     }
 
@@ -232,7 +225,7 @@ public class ProgressTests
         client.Send("click Unlock passive");
         string unlocked = client.WaitForScreen("\"1 / 5\"");
         Assert.Contains("\"Insufficient currency\"", unlocked);
-        WaitForServer(server, "/buyskill character vigor -> __skill_tree__|1|0|Vigor%20is%20now%20level%201.|");
+        server.WaitForOutput("/buyskill character vigor -> __skill_tree__|1|0|Vigor%20is%20now%20level%201.|");
         client.Send("click Account");
         client.WaitForScreen("\"ACCOUNT\"");
         client.Send("click 640 232");

@@ -154,14 +154,7 @@ public class StationTests
             client.Send("click Confirm Reroll");
         }
         client.WaitForScreen("\"100 Scrap\"", without: "\"Confirm Reroll\"");
-        Assert.Contains("forge roll: scrap 0, material 0", WaitForServer(server, "forge roll:"));
-    }
-
-    private static string WaitForServer(StandInServer server, string text)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!server.Output.Contains(text) && DateTime.UtcNow < deadline) Thread.Sleep(200);
-        return server.Output;
+        Assert.Contains("forge roll: scrap 0, material 0", server.WaitForOutput("forge roll:"));
     }
 
     [Fact]
@@ -237,7 +230,7 @@ public class StationTests
         Assert.Contains("\"This replaces all three current stats.\"", client.WaitForScreen("\"Confirm reroll\""));
         client.Send("click Confirm reroll");
         client.WaitForScreen("\"STATS SAVED\"", without: "\"Confirm reroll\"");
-        Assert.Equal(2, Regex.Matches(WaitForServer(server, "fame 100, 1 keys"), "enchanted: HP").Count);
+        Assert.Equal(2, Regex.Matches(server.WaitForOutput("fame 100, 1 keys"), "enchanted: HP").Count);
     }
 
     [Fact]
@@ -326,7 +319,7 @@ public class StationTests
         Say(client, "/keybuy stale 1-1");
         Say(client, "/potionwithdraw 2591");
         Say(client, "/ascendency warrior-berserker");
-        string output = WaitForServer(server, "ascendency Requires");
+        string output = server.WaitForOutput("ascendency Requires");
 
         Assert.Contains("forge nomaterial:", output);
         Assert.Contains("forge invalid:", output);
@@ -349,14 +342,14 @@ public class StationTests
         client.WaitForScreen(" discovered entries\"");
         client.Send("click DETAILS");
         client.WaitForScreen("\"Auto-dismantle: OFF\"");
-        WaitForServer(server, "auto-dismantle status: 0 items");
+        server.WaitForOutput("auto-dismantle status: 0 items");
 
         client.Send("click Auto-dismantle: OFF");
         client.WaitForScreen("\"Auto-dismantle: ON\"");
-        Assert.Contains("auto-dismantle added: 1 items", WaitForServer(server, "auto-dismantle added"));
+        Assert.Contains("auto-dismantle added: 1 items", server.WaitForOutput("auto-dismantle added"));
         client.Send("click Auto-dismantle: ON");
         client.WaitForScreen("\"Auto-dismantle: OFF\"");
-        Assert.Contains("auto-dismantle removed: 0 items", WaitForServer(server, "auto-dismantle removed"));
+        Assert.Contains("auto-dismantle removed: 0 items", server.WaitForOutput("auto-dismantle removed"));
         // The replies are consumed by the client's handler, not shown in the chat.
         Assert.DoesNotContain("__autodismantle__", Screen(client));
     }
