@@ -238,7 +238,7 @@ public class HudTests
         second.WaitForScreen("\"CREATE CHARACTER\"");
         second.Send("click Archer", "wait 800", "click CREATE CHARACTER");
         server.WaitForOutput("switcher (character 2) entered Nexus");
-        second.WaitForScreen("\"switcher has joined Nexus.\"");
+        second.WaitForScreen("\"switcher has joined Nexus.\"", "\"Entering\"");
 
         second.Send("click 100 36");
         second.WaitForScreen("\"SWITCH CHARACTER\"");
