@@ -12,6 +12,7 @@ namespace RenlaLio.StandIn;
 
 sealed class GameObjectDesc
 {
+    public XElement Xml;
     public ushort Type;
     public string Id = "";
     public string DisplayName = "";
@@ -70,6 +71,7 @@ static class GameData
         if (!TryType(obj, out ushort type)) return;
         var desc = new GameObjectDesc
         {
+            Xml = obj,
             Type = type,
             Id = (string)obj.Attribute("id") ?? "",
             Enemy = obj.Element("Enemy") != null,
@@ -147,6 +149,9 @@ static class GameData
     }
 
     public static GameObjectDesc Find(ushort type) => Objects.TryGetValue(type, out GameObjectDesc desc) ? desc : null;
+
+    /// <summary>The objects that are items, with their XML.</summary>
+    public static IEnumerable<GameObjectDesc> Items => Objects.Values.Where(o => o.Xml.Element("Item") != null);
 
     public static ushort TypeOf(string id) => ObjectIds.TryGetValue(id, out ushort type) ? type : (ushort)0;
 

@@ -78,23 +78,12 @@ static class GameHud
         {
             if (_items != null) return _items;
             _items = new();
-            if (string.IsNullOrEmpty(GameData.ResourceDir)) return _items;
-            foreach (string file in Directory.EnumerateFiles(GameData.ResourceDir, "*.xml", SearchOption.AllDirectories))
-            {
-                XElement root;
-                try { root = XElement.Load(file); }
-                catch (Exception) { continue; }
-                foreach (XElement obj in root.DescendantsAndSelf("Object").Where(o => o.Element("Item") != null))
+            foreach (GameObjectDesc obj in GameData.Items)
+                _items[obj.Type] = new ItemInfo
                 {
-                    string type = (string)obj.Attribute("type") ?? "";
-                    if (!ushort.TryParse(type.StartsWith("0x") ? type[2..] : type, type.StartsWith("0x") ? System.Globalization.NumberStyles.HexNumber : System.Globalization.NumberStyles.None, null, out ushort t)) continue;
-                    _items[t] = new ItemInfo
-                    {
-                        Xml = obj, Type = t, Id = (string)obj.Attribute("id") ?? "", BagType = int.TryParse((string)obj.Element("BagType"), out int bag) ? bag : 0,
-                        Rarity = (string)obj.Element("Rarity")
-                    };
-                }
-            }
+                    Xml = obj.Xml, Type = obj.Type, Id = obj.Id, BagType = int.TryParse((string)obj.Xml.Element("BagType"), out int bag) ? bag : 0,
+                    Rarity = (string)obj.Xml.Element("Rarity")
+                };
             return _items;
         }
     }

@@ -106,15 +106,12 @@ static class GameSocial
         if (_items == null)
         {
             _items = new();
-            foreach (string file in string.IsNullOrEmpty(GameData.ResourceDir) ? [] : Directory.EnumerateFiles(GameData.ResourceDir, "*.xml", SearchOption.AllDirectories))
-                foreach (XElement e in XElement.Load(file).Elements("Object").Where(e => e.Element("Item") != null))
-                {
-                    string typeText = (string)e.Attribute("type") ?? "";
-                    if (!ushort.TryParse(typeText.Replace("0x", ""), System.Globalization.NumberStyles.HexNumber, null, out ushort t)) continue;
-                    string id = (string)e.Attribute("id") ?? "";
-                    _items[t] = new ItemInfo((string)e.Element("DisplayId") ?? id, (int?)e.Element("SlotType") ?? 0, (string)e.Element("Rarity") ?? "",
-                        e.Element("Soulbound") != null, (string)e.Element("Class") == "Equipment" && e.Element("Consumable") == null && e.Element("Potion") == null);
-                }
+            foreach (GameObjectDesc desc in GameData.Items)
+            {
+                XElement e = desc.Xml;
+                _items[desc.Type] = new ItemInfo((string)e.Element("DisplayId") ?? desc.Id, (int?)e.Element("SlotType") ?? 0, (string)e.Element("Rarity") ?? "",
+                    e.Element("Soulbound") != null, (string)e.Element("Class") == "Equipment" && e.Element("Consumable") == null && e.Element("Potion") == null);
+            }
         }
         return type < 0 ? null : _items.GetValueOrDefault((ushort)type);
     }

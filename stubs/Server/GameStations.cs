@@ -58,36 +58,27 @@ static class GameStations
         {
             if (_items != null) return _items;
             _items = new Dictionary<ushort, ItemInfo>();
-            if (string.IsNullOrEmpty(GameData.ResourceDir)) return _items;
-            foreach (string file in Directory.EnumerateFiles(GameData.ResourceDir, "*.xml", SearchOption.AllDirectories))
+            foreach (GameObjectDesc desc in GameData.Items)
             {
-                XElement root;
-                try { root = XElement.Load(file); }
-                catch (Exception) { continue; }
-                foreach (XElement obj in root.DescendantsAndSelf("Object").Where(o => o.Element("Item") != null))
+                XElement obj = desc.Xml, activate = obj.Element("Activate");
+                var info = new ItemInfo
                 {
-                    ushort type = GameData.TypeOf((string)obj.Attribute("id") ?? "");
-                    if (type == 0) continue;
-                    XElement activate = obj.Element("Activate");
-                    var info = new ItemInfo
-                    {
-                        Type = type,
-                        Id = (string)obj.Attribute("id"),
-                        SlotType = (int?)obj.Element("SlotType") ?? 0,
-                        Tier = (int?)obj.Element("Tier") ?? -1,
-                        Consumable = obj.Element("Consumable") != null,
-                        Potion = obj.Element("Potion") != null,
-                        Key = activate?.Value.Trim() == "CreatePortal",
-                    };
-                    if (info.Potion && activate?.Value.Trim() == "IncrementStat")
-                    {
-                        info.Stat = (string)activate.Attribute("stat") ?? "";
-                        info.Amount = (int?)activate.Attribute("amount") ?? 1;
-                    }
-                    foreach (XElement equip in obj.Elements("ActivateOnEquip"))
-                        info.OnEquip.Add(((string)equip.Attribute("stat") ?? "", (int?)equip.Attribute("amount") ?? 0));
-                    _items[type] = info;
+                    Type = desc.Type,
+                    Id = desc.Id,
+                    SlotType = (int?)obj.Element("SlotType") ?? 0,
+                    Tier = (int?)obj.Element("Tier") ?? -1,
+                    Consumable = obj.Element("Consumable") != null,
+                    Potion = obj.Element("Potion") != null,
+                    Key = activate?.Value.Trim() == "CreatePortal",
+                };
+                if (info.Potion && activate?.Value.Trim() == "IncrementStat")
+                {
+                    info.Stat = (string)activate.Attribute("stat") ?? "";
+                    info.Amount = (int?)activate.Attribute("amount") ?? 1;
                 }
+                foreach (XElement equip in obj.Elements("ActivateOnEquip"))
+                    info.OnEquip.Add(((string)equip.Attribute("stat") ?? "", (int?)equip.Attribute("amount") ?? 0));
+                _items[desc.Type] = info;
             }
             return _items;
         }
@@ -470,16 +461,9 @@ static class GameStations
     static readonly Lazy<Dictionary<(ushort, string), int>> ClassMax = new(() =>
     {
         var max = new Dictionary<(ushort, string), int>();
-        if (string.IsNullOrEmpty(GameData.ResourceDir)) return max;
-        foreach (string file in Directory.EnumerateFiles(GameData.ResourceDir, "*.xml", SearchOption.AllDirectories))
-        {
-            XElement root;
-            try { root = XElement.Load(file); }
-            catch (Exception) { continue; }
-            foreach (XElement obj in root.DescendantsAndSelf("Object").Where(o => (string)o.Element("Class") == "Player"))
-                foreach (XElement stat in obj.Elements().Where(e => e.Attribute("max") != null))
-                    max[(GameData.TypeOf((string)obj.Attribute("id") ?? ""), stat.Name.LocalName)] = (int)stat.Attribute("max");
-        }
+        foreach (GameObjectDesc obj in GameData.Objects.Values.Where(o => o.Player))
+            foreach (XElement stat in obj.Xml.Elements().Where(e => e.Attribute("max") != null))
+                max[(obj.Type, stat.Name.LocalName)] = (int)stat.Attribute("max");
         return max;
     });
 
