@@ -335,7 +335,7 @@ static class GameServer
                 Console.WriteLine($"[game] {who}: UseItem slot {slot} type {type} use {useType} at {x:0.0},{y:0.0}");
                 if (c.Player is not { World: { } world }) return;
                 if (slot == 1) world.UseAbility(c.Player, type, x, y);
-                else GameItems.Use(c.Player, slot, type);
+                else if (owner == c.Player.Id) GameItems.Use(c.Player, slot, type);
                 return;
             }
             case PacketId.InvSwap:

@@ -3,6 +3,8 @@
  * snapshots, the nearby-players roster and teleport cooldown, item-use cooldowns, action sounds,
  * and the particle, path and arrival effects of the world.
  */
+using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using OpenTK.Mathematics;
 using RenlaLio.Assets.XmlStructs;
@@ -53,7 +55,7 @@ public class EncounterTests
     }
 
     [Fact]
-    public void LegionCommandHidesTheHudForItsIntroThenShowsTheBossBar()
+    public void LegionCommandHidesTheHudForItsIntroThenShowsTheBossBarWithTheDamageShare()
     {
         using var server = StandInServer.Start();
         using var client = new ClientRun(server);
@@ -63,6 +65,19 @@ public class EncounterTests
         client.WaitForScreen("screen", without: "\"Fame\"");
         string fight = client.WaitForScreen("\"3,000 / 3,000\"", timeoutMs: 40000);
         Assert.Contains("\"Fame\"", fight);
+
+        // Shots round the boss's spawn point until one hits; the bar shows the player's share of its 3,000 HP.
+        string boss = Regex.Match(server.Output, @"boss .+ (#\d+)").Groups[1].Value;
+        client.Send("key D 600");
+        for (int k = 0; !server.Output.Contains($"{boss} hit for"); k++)
+        {
+            Assert.True(k < 150, server.Output);
+            client.Send($"click {640 + (int)(150 * Math.Cos(k * Math.PI / 8))} {360 + (int)(150 * Math.Sin(k * Math.PI / 8))}", "wait 300");
+            Thread.Sleep(400);
+        }
+        Thread.Sleep(1500);
+        int dealt = Regex.Matches(server.Output, $@"{boss} hit for (\d+)").Sum(m => int.Parse(m.Groups[1].Value));
+        client.WaitForScreen($"\"Your DMG: {(dealt * 10000 / 3000 / 100f).ToString("0.00", CultureInfo.InvariantCulture)}%\"");
     }
 
     [Fact]

@@ -92,13 +92,19 @@ public class HudTests
         Assert.Contains("text \"The Keyper\"", screen);
         Assert.Contains("text \"Market Chest\"", screen);
 
-        // The helm's ability puts Speedy on the player, and its aura Berserk, for the condition grid.
-        client.Send("key Space");
+        // Hovering the HP bar shows its numbers.
+        client.Send("move 1100 300", "wait 300");
+        Assert.Matches(@"text ""\d+/\d+"" \d+,289 ", Screen(client));
+
+        // The helm's ability puts Speedy on the player, and its aura Berserk, for the condition grid;
+        // its half-second cooldown counts down over the helm's slot (1092,452).
+        client.Send("key Space", "wait 100", "screen", "wait 100", "screen", "wait 100", "screen");
         server.WaitForOutput("hudname: Speedy for 4s from hudname's Iron Helm");
         // Their slots in the grid count the time down from the server's Effects stat.
         var countdown = Regex.Matches(client.WaitForScreen("s\" 1060,354"), @"text ""(\d\.\d)s"" ").Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
         Assert.Equal(2, countdown.Length);
         Assert.All(countdown, seconds => Assert.InRange(seconds, 0.1, 3.9));
+        Assert.Matches(@"text ""0\.\d"" 11\d\d,4[6-9]\d ", client.Output);
     }
 
     [Fact]
@@ -217,11 +223,19 @@ public class HudTests
         client.Send($"drag {tile.X + 28} {tile.Y + 28} 1180 580", "wait 800", "move 900 300", "wait 300", "move 1180 580", "wait 1500");
 
         string tooltip = client.WaitForScreen("\"ITEM HISTORY\"");
-        Assert.Equal(2, Regex.Matches(tooltip, "text \"Short Sword\"").Count);
+        // The worn sword's tooltip stands beside the hovered one (each is 400 wide).
+        var titles = Regex.Matches(tooltip, @"text ""Short Sword"" (\d+),").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+        Assert.Equal(2, titles.Length);
+        Assert.True(Math.Abs(titles[0] - titles[1]) >= 400, tooltip);
         Assert.Contains("\"Dropped for: looker\"", tooltip);
         Assert.Contains("\"Enemy: Green Slime\"", tooltip);
         Assert.Contains("\"Map: Nexus\"", tooltip);
         Assert.Matches(@"looker: item details #\d+/6 \(2560\): [0-9a-f]{32} serial 1", server.Output);
+
+        // A double-click equips the sword (the drag's swap) and drinks the potion in bag slot 4.
+        client.Send("dclick 1180 580", "wait 500", "dclick 1060 580");
+        server.WaitForOutput("looker: UseItem slot 4 type 2594");
+        Assert.Matches(@"looker: InvSwap #\d+/6 \(2560\) <-> #\d+/0 \(2560\)", server.Output);
     }
 
     [Fact]

@@ -54,6 +54,10 @@ public class Entity
     /// The local player's share of this boss's damage, in hundredths of a percent (0 to 10000).
     /// </summary>
     public int BossDamagePercent { get; set; }
+    /// <summary>
+    /// The damage the local player's shots have dealt this object, summed from the Damage packets.
+    /// </summary>
+    public int LocalDamageDealt { get; set; }
 
     public readonly Signal<int> InventoryUpdate = new();
 

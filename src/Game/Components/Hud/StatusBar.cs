@@ -75,6 +75,7 @@ public class StatusBar : Sprite {
         _exaltBonusText = new SimpleText(BarTextConfig("", 18f, FontType.Regular, 0));
         _exaltBonusText.SetColor(0x4AA3FF);
         AddChild(_exaltBonusText);
+        MouseEnabled = true;
         AddEventListener<MouseEvent>(MouseEvent.MouseOver, OnMouseOver, false);
         AddEventListener<MouseEvent>(MouseEvent.MouseOut, OnMouseOut, false);
         AddEventListener<Event>(Event.EnterFrame, OnFrameEnter, false);

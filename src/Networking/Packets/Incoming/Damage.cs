@@ -1,6 +1,7 @@
 /*
  * An object took damage: target id, amount, whether it killed, the bullet and the shooter. The
- * target's HP drops at once; the next NewTick carries the server's value.
+ * target's HP drops at once; the next NewTick carries the server's value. Damage the local player
+ * dealt adds to its share of the target's maximum HP, which the boss bar shows.
  */
 using RenlaLio.Game;
 
@@ -43,6 +44,11 @@ namespace RenlaLio.Networking.Packets.Incoming
             if (!Map.Entities.TryGetValue(TargetId, out var target))
                 return;
             target.Hp = Kill ? 0 : Math.Max(0, target.Hp - DamageAmount);
+            if (ObjectId == Map.LocalPlayer?.ObjectId)
+            {
+                target.LocalDamageDealt += DamageAmount;
+                target.BossDamagePercent = (int)(target.LocalDamageDealt * 10000L / Math.Max(1, target.MaxHp));
+            }
             Map.ObjectUpdated(target);
         }
 

@@ -5,8 +5,10 @@
  * item of the same kind beside it, and the item's history once /itemdetails answers). An
  * interactive tile can be dragged: the release is offered first to a potion stack, then to a
  * potion storage slot, and otherwise to the tile under the pointer, which sends InvSwap and moves
- * the items locally before the server confirms. Tiles on stage are kept in a shared list so
- * FindVisibleAt can hit-test them.
+ * the items locally before the server confirms. A double-click uses a consumable (UseItem) or
+ * equips gear into the local player's slot of its kind (the same swap). A player's tile shows the
+ * cooldown of the item it holds. Tiles on stage are kept in a shared list so FindVisibleAt can
+ * hit-test them.
  */
 using System;
 using System.Collections.Generic;
@@ -33,6 +35,7 @@ namespace RenlaLio.Game.Components.Hud.Inventory;
 public sealed class ItemTile : Sprite
 {
     private static readonly List<ItemTile> Tiles = new();
+    private const int DoubleClickMs = 300;
 
     public readonly Entity Owner;
     public readonly byte SlotId;
@@ -64,6 +67,7 @@ public sealed class ItemTile : Sprite
     private Vector2i _dragStart;
     private bool _checkForDrag;
     private bool _dragging;
+    private long _lastClickMs;
 
     public ItemDesc? ItemDesc { get; private set; }
 
@@ -188,9 +192,14 @@ public sealed class ItemTile : Sprite
             Anchor = UiAnchor.BottomLeft
         }));
 
+        // As on the potion stacks, inset 3 pixels; the channel follows the item the slot holds.
+        if (owner is Player player)
+            AddChild(new SlotCooldownOverlay(player, size - 6, size - 6, () => UseCooldownState.Channel(SlotId, ItemDesc?.ObjectType ?? 0)) { X = 3, Y = 3 });
+
         AddEventListener(Event.AddedToStage, OnAddedToStage);
         AddEventListener(Event.RemovedFromStage, OnRemovedFromStage);
         AddEventListener<MouseEvent>(MouseEvent.LeftDown, OnMouseDown);
+        AddEventListener(MouseEvent.LeftClick, OnClick);
         AddEventListener<MouseEvent>(MouseEvent.MouseOver, OnMouseOver);
         AddEventListener(MouseEvent.MouseOut, HideTooltip);
     }
@@ -410,6 +419,31 @@ public sealed class ItemTile : Sprite
         return true;
     }
 
+    private void OnClick()
+    {
+        // As on the potion storage slots, a click within 300 ms of the last one is a double-click.
+        long now = Environment.TickCount64;
+        bool secondClick = now - _lastClickMs <= DoubleClickMs;
+        _lastClickMs = now;
+        if (!secondClick || !CanDrag) return;
+
+        var item = ItemDesc;
+        if (item.Consumable || item.SlotType == ItemSlotType.Potion)
+        {
+            var local = Map.LocalPlayer;
+            var packet = BasePacket<UseItem>.CreatePacket();
+            packet.Time = (int)Map.LastGameTime.TotalMs;
+            packet.SlotObject = new ObjectSlot { ObjectId = Owner.ObjectId, SlotId = SlotId, ObjectType = item.ObjectType };
+            packet.ItemUsePos = local != null ? new Position(local.Position.X, local.Position.Y) : new Position(0, 0);
+            packet.UseType = 1;
+            Client.QueuePacket(packet);
+            return;
+        }
+
+        var slot = Tiles.Find(t => t != this && t.Owner == Map.LocalPlayer && t.SlotId < 4 && t.SlotType == item.SlotType && t.IsVisibleOnStage());
+        if (slot != null) TrySwap(slot);
+    }
+
     private void StopDragTracking()
     {
         _checkForDrag = false;
@@ -454,7 +488,8 @@ public sealed class ItemTile : Sprite
         var item = ItemDesc;
         details ??= _shownDetails;
         bool equipped = Owner is Player && SlotId < 4;
-        _tooltip = new EquipmentToolTip(item, Quality, Enchant, equipped,
+        // The tile places its tooltips itself, so they do not follow the mouse.
+        _tooltip = new EquipmentToolTip(item, Quality, Enchant, equipped, tooltipMode: false,
             showInstanceDetails: details != null, instanceDetails: details);
         int x = placed ? coords.X : coords.X + 16;
         int y = placed ? coords.Y : coords.Y + 16;
@@ -475,7 +510,7 @@ public sealed class ItemTile : Sprite
             var worn = local.Equipment[slot];
             if (worn == null || worn.SlotType != item.SlotType || local.Properties == null ||
                 slot >= local.Properties.SlotTypes.Count || local.Properties.SlotTypes[slot] != item.SlotType) continue;
-            _compareTooltip = new EquipmentToolTip(worn, ForgeState.GetPlayerQuality(slot), ForgeState.GetPlayerEnchant(slot), true);
+            _compareTooltip = new EquipmentToolTip(worn, ForgeState.GetPlayerQuality(slot), ForgeState.GetPlayerEnchant(slot), true, tooltipMode: false);
             int cx = _tooltip.X - _compareTooltip.ToolWidth - 8;
             if (cx < 8) cx = _tooltip.X + _tooltip.ToolWidth + 8;
             _compareTooltip.X = cx;
