@@ -7,6 +7,7 @@
  */
 using Alloy.Common;
 using OpenTK.Mathematics;
+using RenlaLio.AppEngine;
 using RenlaLio.Data;
 using RenlaLio.Display;
 using RenlaLio.Assets.Libraries;
@@ -108,6 +109,8 @@ public static class Map
     public static void SetLocalPlayer(int objectId, int characterId)
     {
         LocalPlayerId = objectId;
+        // A character just created joins the account's list, which the HUD's character dropdown shows.
+        if (GlobalData.SelectedCharacterId <= 0) _ = AppRequests.GetCharList();
         GlobalData.SelectedCharacterId = characterId;
         Client.IsConnecting = false;
         Client.IsReconnecting = false;

@@ -3,14 +3,16 @@
  * move the player (their speed from the Speed stat and the ground, which may also sink the
  * player), sending Move as the position changes; the left mouse button held over the world shoots
  * toward the pointer with the weapon in slot 0, sending PlayerShoot for each volley; the ability
- * key uses the ability in slot 1 at the pointer (UseItem). Keys are ignored while a text field has
- * the keyboard (SetManualFocus(false)).
+ * key uses the ability in slot 1 at the pointer (UseItem); Escape with no window open opens the
+ * settings. Keys are ignored while a text field has the keyboard (SetManualFocus(false)).
  */
 using Alloy.UiLib.Core;
 using OpenTK.Mathematics;
 using OpenTK.Platform;
 using RenlaLio.Assets.Libraries;
 using RenlaLio.Assets.XmlStructs;
+using RenlaLio.Display;
+using RenlaLio.Game.Components.Options;
 using RenlaLio.Game.Objects;
 using RenlaLio.Game.Objects.Util;
 using RenlaLio.Networking;
@@ -87,6 +89,8 @@ public sealed class UserInput : Sprite
     private void OnKeyDown(KeyboardEvent e)
     {
         if (!_manualFocus) return;
+        if (e.Code == Scancode.Escape && !OverlayManager.IsOpen && Map.GameSprite?.IsFullScreenUiOpen != true)
+            OverlayManager.Set(new OptionsView("Help"));
         _held.Add(e.Code);
         if (e.Code == Settings.UseAbility.Key && Map.LocalPlayer is { } player && !EncounterPresentation.IsCinematic)
             UseAbility(player, Main.GameTime.TotalMs);

@@ -240,8 +240,9 @@ public class HudTests
         server.WaitForOutput("switcher (character 2) entered Nexus");
         second.WaitForScreen("\"switcher has joined Nexus.\"", "\"Entering\"");
 
+        // The character made in this run is listed too.
         second.Send("click 100 36");
-        second.WaitForScreen("\"SWITCH CHARACTER\"");
+        Assert.Contains("text \"2/2\"", second.WaitForScreen("\"SWITCH CHARACTER\""));
         int before = server.Output.Length;
         second.Send("click Warrior");
         string switched = server.WaitForOutput("switcher (character 1) entered Nexus", from: before)[before..];
@@ -297,6 +298,9 @@ public class HudTests
 
         alpha.Send("key Enter", "type hello bravo", "key Enter");
         bravo.WaitForScreen("\"<alpha>: hello bravo\"");
+        // A player's line in the form of a server envelope is only chat.
+        alpha.Send("key Enter", "type __forge__|999|crafted", "key Enter");
+        bravo.WaitForScreen("\"<alpha>: __forge__|999|crafted\"");
 
         alpha.Send("click 961 690");
         alpha.WaitForScreen("\"bravo\" 880,640");
@@ -358,10 +362,17 @@ public class HudTests
         // Interface: another font and a larger scale.
         client.Send("click Interface", "wait 300", "click 550 286", "wait 300", "drag 353 514 520 514", "wait 300");
         client.WaitForScreen("\"125%\"", without: "\"100%\"");
+        // The HUD takes the new scale at once: its inventory reaches the right edge again.
+        client.WaitForScreen("hit ItemTile 1195,385 70x70");
         client.Send("click Close", "wait 500");
         client.WaitForScreen("\"Got it\"", without: "\"SETTINGS\"");
         client.Send("click Got it", "wait 500");
         client.WaitForScreen("\"Fame\"", without: "\"Got it\"");
+        // With the card gone, Escape opens the settings and closes them again.
+        client.Send("key Escape", "wait 300");
+        client.WaitForScreen("\"SETTINGS\"");
+        client.Send("key Escape", "wait 300");
+        client.WaitForScreen("\"Fame\"", without: "\"SETTINGS\"");
 
         string saved = File.ReadAllText(settings);
         Assert.Contains("MoveUp=E", saved);

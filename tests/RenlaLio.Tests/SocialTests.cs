@@ -87,14 +87,15 @@ public class SocialTests
         alice.Send("click 960 690", "wait 500");
         alice.WaitForScreen("\"bobby\" 8");
 
-        // The invitation popup on the other client: Decline tells the one who asked.
+        // The invitation popup on the other client, clickable while its notification is new:
+        // Decline tells the one who asked.
         NearbyAction(alice, "bobby", "Trade");
-        bobby.WaitForScreen("\"alice wants to trade\"", without: "\"Trade invitation\"");
+        bobby.WaitForScreen("\"alice wants to trade\"");
         bobby.Send("click Decline");
         alice.WaitForScreen("\"bobby declined the trade.\"");
 
         NearbyAction(alice, "bobby", "Trade");
-        bobby.WaitForScreen("\"alice wants to trade\"", without: "\"Trade invitation\"");
+        bobby.WaitForScreen("\"alice wants to trade\"");
         bobby.Send("click Accept");
         alice.WaitForScreen("\"Accept trade\"");
         bobby.WaitForScreen("\"Accept trade\"");
@@ -116,7 +117,7 @@ public class SocialTests
 
         // The item moved: alice now has three items and bobby one in their eight inventory slots.
         NearbyAction(alice, "bobby", "Trade");
-        bobby.WaitForScreen("\"alice wants to trade\"", without: "\"Trade invitation\"");
+        bobby.WaitForScreen("\"alice wants to trade\"");
         bobby.Send("click Accept");
         string trade = alice.WaitForScreen("\"Accept trade\"");
         Assert.Matches("\"Free after trade: 5 slots\" 329,", trade);
@@ -156,16 +157,23 @@ public class SocialTests
         // Invite from the nearby-players menu: bobby declines once, then accepts.
         alice.Send("click 960 690", "wait 500");
         NearbyAction(alice, "bobby", "Invite to guild");
-        bobby.WaitForScreen("\"alice invited you to Red Lions\"", without: "\"Guild invitation\"");
+        bobby.WaitForScreen("\"alice invited you to Red Lions\"");
         bobby.Send("click Decline");
         alice.WaitForScreen("\"bobby declined the invitation to Red Lions.\"");
         NearbyAction(alice, "bobby", "Invite to guild");
-        bobby.WaitForScreen("\"alice invited you to Red Lions\"", without: "\"Guild invitation\"");
+        bobby.WaitForScreen("\"alice invited you to Red Lions\"");
         bobby.Send("click Accept");
         bobby.WaitForScreen("\"You joined Red Lions.\"");
 
-        // The description is a chat command; the window shows members, sorting and rank changes.
-        alice.Send("key Enter", "type /guilddesc Hunters of the north", "key Enter", "wait 500", "key E");
+        // The overview's Description opens the description to save; the overview shows members,
+        // sorting and rank changes.
+        alice.Send("key E");
+        alice.WaitForScreen("\"Members (2)\"");
+        alice.Send("click Description");
+        alice.WaitForScreen("\"No guild description yet.\"");
+        alice.Send("click description", "type Hunters of the north", "click Save");
+        alice.WaitForScreen("text \"Hunters of the north\"");
+        alice.Send("click 1244 36", "wait 300", "key E");
         alice.WaitForScreen("\"Members (2)\"");
         alice.Send("click 608 327");
         Assert.Contains("text \"bobby\" 120,354", alice.WaitForScreen("\"Fame v\""));

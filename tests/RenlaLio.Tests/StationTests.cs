@@ -265,7 +265,7 @@ public class StationTests
     }
 
     [Fact]
-    public void PotionStorageStoresAPotionDraggedOntoItsSlot()
+    public void PotionStorageStoresAPotionDraggedOntoItsSlotAndSellsItAll()
     {
         using var server = StandInServer.Start();
         using var client = new ClientRun(server);
@@ -276,6 +276,11 @@ public class StationTests
         // inventory slot (after the warrior's two health potions), dropped on the third left slot.
         client.Send("drag 694 482 132 288");
         Assert.Contains("\"Potion stored.\"", client.WaitForScreen("\"Potion of Attack  1/60\""));
+        // Sell All sells the track as it is now, not as it was when the window opened.
+        client.Send("click 482 302");
+        client.WaitForScreen("\"Sell all 1 Potion of Attack for 5 Fame? Click Sell All again to confirm.\"");
+        client.Send("click 482 302");
+        client.WaitForScreen("\"Potion of Attack  0/60\"");
     }
 
     [Fact]

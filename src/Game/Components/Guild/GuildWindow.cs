@@ -663,6 +663,7 @@ public sealed class GuildWindow : Sprite
         GuildButton opened = AddIconButton("Open", "Guild/Unlock", right - 226, y, 86, 30, () => GuildState.SetOpen(true), 12);
         opened.SetEnabled(canSetRecruitment && !GuildState.IsOpen);
         SetHint(opened, canSetRecruitment ? "Players may join while places are available." : "Leader rank or higher is required to change recruitment.");
+        _content.AddChild(new GuildButton("Description", 120, 30, () => Map.GameSprite?.GuildWindow.Open(GuildWindowMode.Members), 12) { X = right - 354, Y = y });
     }
 
     private void AddPopupFrame()

@@ -1,7 +1,7 @@
 /*
  * Shows each new notification for five seconds as a toast in the HUD's notification slot beside
  * the effects row, which moves aside while it shows; a click on the toast opens the notification
- * centre.
+ * centre. A trade or guild invitation shown in that slot ends the toast.
  */
 using Alloy.UiLib.BuiltIn;
 using Alloy.UiLib.Core;
@@ -74,7 +74,8 @@ public sealed class NotificationToastLayer : Sprite
 
     private void OnFrame()
     {
-        if (_toast.Visible && Main.GetTime() - _shownAt > ShowMs) Hide();
+        // An invitation shown in the slot takes it over, so its Accept and Decline lie free.
+        if (_toast.Visible && (Main.GetTime() - _shownAt > ShowMs || Map.GameSprite?.Hud is { } hud && (hud.TradeInvitation.Visible || hud.GuildInvitation.Visible))) Hide();
     }
 
     /// <summary>

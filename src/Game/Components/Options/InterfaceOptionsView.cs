@@ -57,6 +57,7 @@ public sealed class InterfaceOptionsView :
         {
             Settings.InterfaceScale.SetValue(value);
             UiRender.SetInterfaceScale(value);
+            Stage?.DispatchEvent(new ResizeEvent(ResizeEvent.Resize, Stage.StageWidth, Stage.StageHeight));
         }, 0.75f, 1.25f) { Y = 304 });
         AddChild(OptionsView.Label("75%", 0, 374, 14, 0xAAA39A));
         AddChild(OptionsView.Label("125%", 306, 374, 14, 0xAAA39A));
@@ -67,6 +68,7 @@ public sealed class InterfaceOptionsView :
             // Refresh.
             Settings.InterfaceScale.SetValue(1);
             UiRender.SetInterfaceScale(1);
+            Stage?.DispatchEvent(new ResizeEvent(ResizeEvent.Resize, Stage.StageWidth, Stage.StageHeight));
             Settings.SaveSettings();
             Refresh();
         }));

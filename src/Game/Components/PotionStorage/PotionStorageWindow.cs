@@ -218,7 +218,7 @@ public sealed class PotionStorageWindow : Sprite
         maxButton.SetEnabled(!PotionStorageState.Pending && entry.Count > 0 && entry.Needed > 0);
         _content.AddChild(maxButton);
         PotionStorageButton sellAllButton = new("Sell All", ActionButtonWidth, ActionButtonHeight,
-            () => ConfirmSellAll(entry), 13, 0xA52F2F, 0xC94343, 0x7D2323)
+            () => ConfirmSellAll(PotionStorageState.Entries.First(current => current.Key == entry.Key)), 13, 0xA52F2F, 0xC94343, 0x7D2323)
         {
             X = x + 330,
             Y = y + 29

@@ -1,6 +1,6 @@
 /*
  * A chat line: sender name (empty for the server), sender object id, stars, bubble time,
- * recipient (set for a /tell) and text. A line whose text carries one of the components'
+ * recipient (set for a /tell) and text. A server line whose text carries one of the components'
  * envelopes goes to that component and is not shown; any other line goes to the chat box, with a
  * speech bubble over the sender when the bubble time is set, and a /tell is kept as a whisper.
  */
@@ -66,7 +66,7 @@ namespace RenlaLio.Networking.Packets.Incoming
 
         public override void Handle()
         {
-            if (HandleEnvelope())
+            if (string.IsNullOrEmpty(Name) && HandleEnvelope())
                 return;
 
             if (string.IsNullOrEmpty(Name) && NotificationCenterStore.TryClassifySystemMessage(Message, out NotificationKind kind, out string title))
