@@ -27,7 +27,7 @@ static class GameCommands
         Console.WriteLine($"[game] {player.Character.Name}: command {command}");
         switch (command)
         {
-            case "/tell" or "/t" or "/whisper":
+            case "/tell":
             {
                 if (parts.Length < 3) { c.Text("Usage: /tell <player> <message>"); return; }
                 GamePlayer target = GameServer.FindPlayer(parts[1]);
@@ -58,13 +58,6 @@ static class GameCommands
             case "/who":
                 c.Text($"Players in {player.World?.Name}: {string.Join(", ", player.World?.Players.Select(p => p.Character.Name) ?? [])}");
                 return;
-            case "/teleport" or "/tp":
-            {
-                GamePlayer target = parts.Length > 1 ? player.World?.FindPlayer(parts[1]) : null;
-                if (target == null) c.Text($"{(parts.Length > 1 ? parts[1] : "Nobody")} is not in this world.");
-                else GameServer.TeleportTo(player, target);
-                return;
-            }
             case "/switchchar":
             {
                 if (parts.Length < 2 || !int.TryParse(parts[1], out int charId) || !GameAccounts.OwnsLivingCharacter(c.AccountId, charId))

@@ -29,7 +29,6 @@ sealed class GameObjectDesc
 
 sealed class GameMapData
 {
-    public string Name = "";
     public int Width, Height;
     public ushort[] Tiles = [];
     public List<(int X, int Y, ushort Type)> Objects = [];
@@ -181,7 +180,6 @@ static class GameData
         JsonElement root = doc.RootElement;
         var map = new GameMapData
         {
-            Name = world,
             Width = root.GetProperty("width").GetInt32(),
             Height = root.GetProperty("height").GetInt32(),
         };

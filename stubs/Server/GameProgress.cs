@@ -181,9 +181,6 @@ static class GameProgress
         return true;
     }
 
-    static string GiveResult(GamePlayer player, string item) =>
-        Give(player, item, out _) ? $"Claimed {item}." : $"No room for {item}: free an inventory slot first.";
-
     // ---- battle pass: "__battlepass__|xp|level|levelXp|perLevel|premium|premiumCost|gold|claimedFree|claimedPremium|result|lastReward|claimedMissions|completedMissions"
 
     static void NewDay(CharacterProgress cp)

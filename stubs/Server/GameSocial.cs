@@ -79,9 +79,6 @@ static class GameSocial
             }
             case PacketId.CancelTrade: CancelTrade(c.Player); return true;
             case PacketId.GuildInvite: Guild(c.Player, "invite", r.ReadUTF()); return true;
-            case PacketId.CreateGuild: Guild(c.Player, "create", r.ReadUTF()); return true;
-            case PacketId.JoinGuild: Guild(c.Player, "join", r.ReadUTF()); return true;
-            case PacketId.GuildRemove: Guild(c.Player, "discharge", r.ReadUTF()); return true;
             case PacketId.BuyVaultRow: BuyVaultRow(c.Player, r.ReadInt32()); return true;
         }
         return false;

@@ -76,7 +76,7 @@ sealed class GameWorld
         if (map == null)
         {
             // No bundled map: an open square of the first ground type, walled by nothing.
-            map = new GameMapData { Name = name, Width = 32, Height = 32 };
+            map = new GameMapData { Width = 32, Height = 32 };
             ushort ground = GameData.GroundIds.Values.DefaultIfEmpty((ushort)0).Min();
             map.Tiles = Enumerable.Repeat(ground, map.Width * map.Height).ToArray();
         }
