@@ -28,14 +28,12 @@ public abstract class GameWindow
     private double _lastFrameMs;
     private volatile bool _exit;
 
-    public string Title { get; }
     public Stage Stage { get; private set; }
 
     protected GameWindow(int width, int height, string title)
     {
         _width = width > 0 ? width : 1280;
         _height = height > 0 ? height : 720;
-        Title = title;
     }
 
     protected virtual void OnLoad() { }

@@ -25,8 +25,6 @@ public struct Color : IEquatable<Color>
     public static Color FromHexRGB(uint rgb) => new(rgb);
     public static Color FromHexRGB(int rgb) => new((uint)rgb);
 
-    public static bool operator ==(Color a, Color b) => a.Equals(b);
-    public static bool operator !=(Color a, Color b) => !a.Equals(b);
     public readonly bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
     public override readonly bool Equals(object obj) => obj is Color other && Equals(other);
     public override readonly int GetHashCode() => HashCode.Combine(R, G, B, A);

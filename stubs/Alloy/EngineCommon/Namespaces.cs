@@ -1,9 +1,4 @@
 // Stand-in for the engine library: namespaces src/ imports but takes no type from. Each needs one type to exist.
-namespace Alloy.Engine
-{
-    internal static class EngineNamespaceMarker { }
-}
-
 namespace Alloy.Core
 {
     internal static class CoreNamespaceMarker { }

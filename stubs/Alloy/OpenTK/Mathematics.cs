@@ -38,16 +38,12 @@ public struct Vector2 : IEquatable<Vector2>
         Y *= scale;
     }
 
-    public static float Dot(Vector2 a, Vector2 b) => a.X * b.X + a.Y * b.Y;
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).Length;
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => new(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t);
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
-    public static Vector2 operator -(Vector2 v) => new(-v.X, -v.Y);
     public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
     public static Vector2 operator *(Vector2 v, float s) => new(v.X * s, v.Y * s);
-    public static Vector2 operator *(float s, Vector2 v) => new(v.X * s, v.Y * s);
     public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.X / b.X, a.Y / b.Y);
     public static Vector2 operator /(Vector2 v, float s) => new(v.X / s, v.Y / s);
     public static bool operator ==(Vector2 a, Vector2 b) => a.Equals(b);
@@ -72,14 +68,10 @@ public struct Vector2i : IEquatable<Vector2i>
 
     public static Vector2i operator +(Vector2i a, Vector2i b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2i operator -(Vector2i a, Vector2i b) => new(a.X - b.X, a.Y - b.Y);
-    public static Vector2i operator -(Vector2i v) => new(-v.X, -v.Y);
-    public static Vector2i operator *(Vector2i v, int s) => new(v.X * s, v.Y * s);
-    public static Vector2i operator *(int s, Vector2i v) => new(v.X * s, v.Y * s);
     public static Vector2i operator /(Vector2i v, int s) => new(v.X / s, v.Y / s);
     public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
     public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public static implicit operator Vector2(Vector2i v) => new(v.X, v.Y);
-    public static explicit operator Vector2i(Vector2 v) => new((int)v.X, (int)v.Y);
 
     public readonly bool Equals(Vector2i other) => X == other.X && Y == other.Y;
     public override readonly bool Equals(object obj) => obj is Vector2i v && Equals(v);
@@ -94,11 +86,9 @@ public struct Vector3 : IEquatable<Vector3>
     public float Y;
     public float Z;
 
-    public Vector3(float value) { X = value; Y = value; Z = value; }
     public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
     public Vector3(Vector2 v, float z) { X = v.X; Y = v.Y; Z = z; }
 
-    public static readonly Vector3 Zero = new(0f, 0f, 0f);
     public static readonly Vector3 One = new(1f, 1f, 1f);
 
     public Vector2 Xy
@@ -108,25 +98,10 @@ public struct Vector3 : IEquatable<Vector3>
     }
 
     public readonly float Length => MathF.Sqrt(X * X + Y * Y + Z * Z);
-    public readonly float LengthSquared => X * X + Y * Y + Z * Z;
-
-    public readonly Vector3 Normalized()
-    {
-        float scale = 1f / Length;
-        return new(X * scale, Y * scale, Z * scale);
-    }
-
-    public static float Dot(Vector3 a, Vector3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).Length;
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) =>
-        new(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, a.Z + (b.Z - a.Z) * t);
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static Vector3 operator -(Vector3 v) => new(-v.X, -v.Y, -v.Z);
-    public static Vector3 operator *(Vector3 a, Vector3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
     public static Vector3 operator *(Vector3 v, float s) => new(v.X * s, v.Y * s, v.Z * s);
-    public static Vector3 operator *(float s, Vector3 v) => new(v.X * s, v.Y * s, v.Z * s);
     public static Vector3 operator /(Vector3 v, float s) => new(v.X / s, v.Y / s, v.Z / s);
     public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
     public static bool operator !=(Vector3 a, Vector3 b) => !a.Equals(b);
@@ -145,19 +120,12 @@ public struct Vector4 : IEquatable<Vector4>
     public float Z;
     public float W;
 
-    public Vector4(float value) { X = value; Y = value; Z = value; W = value; }
     public Vector4(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
 
     public static readonly Vector4 Zero = new(0f, 0f, 0f, 0f);
     public static readonly Vector4 One = new(1f, 1f, 1f, 1f);
 
     public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
-    public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
-    public static Vector4 operator *(Vector4 v, float s) => new(v.X * s, v.Y * s, v.Z * s, v.W * s);
-    public static Vector4 operator *(float s, Vector4 v) => new(v.X * s, v.Y * s, v.Z * s, v.W * s);
-    public static Vector4 operator /(Vector4 v, float s) => new(v.X / s, v.Y / s, v.Z / s, v.W / s);
-    public static bool operator ==(Vector4 a, Vector4 b) => a.Equals(b);
-    public static bool operator !=(Vector4 a, Vector4 b) => !a.Equals(b);
 
     public readonly bool Equals(Vector4 other) => X == other.X && Y == other.Y && Z == other.Z && W == other.W;
     public override readonly bool Equals(object obj) => obj is Vector4 v && Equals(v);

@@ -16,9 +16,9 @@ public enum UiAnchor
     MiddleLeft = VerticalCenter | Left, CenterLeft = MiddleLeft, LeftCenter = MiddleLeft, CENTER_LEFT = MiddleLeft, W = MiddleLeft,
     Center = VerticalCenter | HorizontalCenter, Middle = Center, MiddleCenter = Center, CenterCenter = Center, CENTER = Center,
     MiddleRight = VerticalCenter | Right, CenterRight = MiddleRight, RightCenter = MiddleRight, E = MiddleRight,
-    BottomLeft = Bottom | Left, SW = BottomLeft,
-    BottomCenter = Bottom | HorizontalCenter, S = BottomCenter,
-    BottomRight = Bottom | Right, SE = BottomRight,
+    BottomLeft = Bottom | Left,
+    BottomCenter = Bottom | HorizontalCenter,
+    BottomRight = Bottom | Right,
 }
 
 public enum FontType

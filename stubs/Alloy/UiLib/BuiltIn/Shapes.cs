@@ -64,12 +64,9 @@ public class CutEdgeConfig
 
 public class CutEdgeRect : SizedSprite
 {
-    public CutEdges Cuts { get; }
-
     public CutEdgeRect(CutEdgeConfig config)
     {
         Place(config.X, config.Y, config.Width, config.Height, UiAnchor.TopLeft);
-        Cuts = config.Cuts;
         SetColor((uint)config.Color);
         Alpha = config.Alpha;
         MouseEnabled = config.MouseEnabled;

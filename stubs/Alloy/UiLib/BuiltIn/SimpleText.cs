@@ -33,7 +33,6 @@ public class SimpleText : Sprite
     private string[] _lines = [];
 
     public string Text { get; private set; } = "";
-    public FontType FontType { get; }
     public int OverridePrimCount { get; set; } = -1;
 
     public EngineColor Color
@@ -47,7 +46,6 @@ public class SimpleText : Sprite
         config ??= new TextConfig();
         _fontSize = config.FontSize;
         _maxWidth = config.MaxWidth;
-        FontType = config.FontType;
         X = (int)config.X;
         Y = (int)config.Y;
         SetAnchor(config.Anchor);

@@ -14,9 +14,7 @@ public class Event
 
     public string Type { get; }
     public Sprite Target { get; internal set; }
-    public Sprite CurrentTarget { get; internal set; }
     internal bool StopNow { get; private set; }
-    internal bool StopAfterCurrent { get; private set; }
 
     public Event(string type)
     {
@@ -25,9 +23,6 @@ public class Event
 
     // No further listener runs, on this sprite or any other.
     public void StopImmediatePropagation() => StopNow = true;
-
-    // Listeners on the current sprite still run; the event goes no further.
-    public void StopPropagation() => StopAfterCurrent = true;
 }
 
 public class MouseEvent : Event

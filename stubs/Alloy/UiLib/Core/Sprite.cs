@@ -357,7 +357,6 @@ public class Sprite : DisplayContainer
     internal bool Invoke(Event e, bool capturePhase)
     {
         if (!_listeners.TryGetValue(e.Type, out var list) || list.Count == 0) return !e.StopNow;
-        e.CurrentTarget = this;
         foreach (var l in list.ToArray())
         {
             if (l.Capture != capturePhase || !list.Contains(l)) continue;

@@ -131,11 +131,11 @@ public class Stage : Sprite
         var path = new List<Sprite>();
         for (var s = target.Parent; s != null; s = s.Parent) path.Add(s);
         for (int i = path.Count - 1; i >= 0; i--)
-            if (!path[i].Invoke(e, true) || e.StopAfterCurrent) return;
-        if (target == this && (!Invoke(e, true) || e.StopAfterCurrent)) return;
-        if (!target.Invoke(e, false) || e.StopAfterCurrent) return;
+            if (!path[i].Invoke(e, true)) return;
+        if (target == this && !Invoke(e, true)) return;
+        if (!target.Invoke(e, false)) return;
         foreach (var s in path)
-            if (!s.Invoke(e, false) || e.StopAfterCurrent) return;
+            if (!s.Invoke(e, false)) return;
     }
 
     private void UpdateHover(Sprite target)
@@ -199,7 +199,7 @@ public class Stage : Sprite
         Enum.TryParse(key.ToString(), out Scancode code);
         var e = new KeyboardEvent(down ? KeyboardEvent.KeyDown : KeyboardEvent.KeyUp, key, code, ctrl, shift);
         e.Target = this;
-        if (Invoke(e, true) && !e.StopAfterCurrent) Invoke(e, false);
+        if (Invoke(e, true)) Invoke(e, false);
         if (down) FocusedInput?.KeyDown(key, ctrl);
     }
 

@@ -18,8 +18,6 @@ public class TextButtonConfig
 
 public class TextButton : Sprite
 {
-    public SimpleText Label { get; }
-
     public TextButton(TextButtonConfig config)
     {
         config ??= new TextButtonConfig();
@@ -27,7 +25,7 @@ public class TextButton : Sprite
         Y = (int)config.Y;
         MouseEnabled = true;
         SetAnchor(config.Anchor);
-        Label = AddChild(new SimpleText(new TextConfig
+        AddChild(new SimpleText(new TextConfig
         {
             Text = config.Text, FontSize = config.FontSize, Color = config.Color, OutlineThickness = config.OutlineThickness
         }));
