@@ -17,7 +17,6 @@ public sealed class OverlayManager : Sprite
     private static ColorRect _backdrop;
 
     public static bool IsOpen => _current != null;
-    public static Overlay Current => _current;
 
     public OverlayManager()
     {

@@ -23,7 +23,6 @@ public sealed class ScreenManager : Sprite
     private static double _fadeElapsed;
     private static bool _fadingOut;
 
-    public static Screen Current => _current;
     public static WorldLoadingScreen WorldCover { get; private set; }
 
     public ScreenManager()

@@ -18,7 +18,6 @@ public ref struct SpanReader
         _position = 0;
     }
 
-    public int Position => _position;
     public int Remaining => _buffer.Length - _position;
 
     private ReadOnlySpan<byte> Take(int count)

@@ -12,12 +12,10 @@ public abstract class TitleScreenBase : Screen
 {
     private const int CornerMargin = 12;
 
-    public readonly ScreenType Type;
     protected readonly AccountOverlay Overlay;
 
     protected TitleScreenBase(ScreenType type)
     {
-        Type = type;
         AddChild(new ScreenGraphic(type != ScreenType.Other));
         Overlay = AddChild(new AccountOverlay());
         Overlay.Visible = type != ScreenType.Loading;

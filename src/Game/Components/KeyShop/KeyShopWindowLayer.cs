@@ -1,5 +1,4 @@
 using Alloy.UiLib.Core;
-using OpenTK.Mathematics;
 
 namespace RenlaLio.Game.Components.KeyShop;
 
@@ -16,9 +15,6 @@ public sealed class KeyShopWindowLayer : Sprite
 
     public KeyShopWindowLayer()
         => AddEventListener<Event>(Event.RemovedFromStage, Close);
-
-    public bool ContainsScreenPoint(Vector2i point)
-        => _window?.IsInBounds(point) == true;
 
     public void Open()
     {

@@ -11,10 +11,6 @@ public class AmplitudePath : ProjectilePathSegment
     public float Amplitude;
     public float Frequency = 1f;
 
-    public AmplitudePath() : base(PathType.AmplitudePath)
-    {
-    }
-
     public AmplitudePath(float speed, float amplitude, float frequency, float? angle = null, int? lifetimeMs = null, int? timeOffset = null, params PathSegmentModifier[] mods) : base(PathType.AmplitudePath, speed, angle, lifetimeMs, timeOffset, mods)
     {
         Amplitude = amplitude;

@@ -7,10 +7,6 @@ namespace RenlaLio.Game.Objects.ProjectilePaths;
 
 public class BoomerangPath : ProjectilePathSegment
 {
-    public BoomerangPath() : base(PathType.BoomerangPath, 0, null, null, null, PathSegmentModifier.Boomerang)
-    {
-    }
-
     public BoomerangPath(float speed, float? angle = null, int? lifetimeMs = null, int? timeOffset = null) : base(PathType.BoomerangPath, speed, angle, lifetimeMs, timeOffset, PathSegmentModifier.Boomerang) { }
 
     public override Vector2 PositionAt(float elapsedLifetimeMs)

@@ -7,10 +7,6 @@ namespace RenlaLio.Game.Objects.ProjectilePaths;
 
 public class LinePath : ProjectilePathSegment
 {
-    public LinePath() : base(PathType.LinePath)
-    {
-    }
-
     public LinePath(float speed, float? angle = null, int? lifetimeMs = null, int? timeOffset = null, params PathSegmentModifier[] mods) : base(PathType.LinePath, speed, angle, lifetimeMs, timeOffset, mods) { }
 
     public override Vector2 PositionAt(float elapsedLifetimeMs)

@@ -15,7 +15,6 @@ public sealed class InteractionPrompt : Sprite
     private const int Padding = 12;
 
     private readonly ColorRect _background;
-    private readonly ColorRect _accent;
     private readonly SimpleText _text;
 
     public event Action Clicked;
@@ -27,7 +26,7 @@ public sealed class InteractionPrompt : Sprite
     {
         MouseEnabled = true;
         _background = AddChild(new ColorRect(new ColorRectConfig { Width = 100, Height = Height, Color = 0x17171B, Alpha = 0.9f, MouseEnabled = true }));
-        _accent = AddChild(new ColorRect(new ColorRectConfig { Width = 3, Height = Height, Color = 0xE7C85A }));
+        AddChild(new ColorRect(new ColorRectConfig { Width = 3, Height = Height, Color = 0xE7C85A }));
         _text = AddChild(new SimpleText(new TextConfig
         {
             Text = "",
