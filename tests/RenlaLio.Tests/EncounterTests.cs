@@ -198,7 +198,7 @@ public class EncounterTests
     }
 
     [Fact]
-    public void RaidSnapshotPicksTheRaidTrackAndResetRestoresTheMusic()
+    public void RaidSnapshotPicksTheRaidTrackMarksItsHazardAndResetRestoresTheMusic()
     {
         if (Audio.RaidChannel is null)
             Audio.Init(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance, Path.GetTempPath());
@@ -211,6 +211,13 @@ public class EncounterTests
         RaidSoundtrack.Update();
         Assert.Equal("Music/raid_bridge.wav", Audio.RaidChannel.Current?.Path);
         Assert.Equal(0f, Audio.MusicChannel.Volume);
+
+        // The fight's layer marks the hazard on the ground for the frame: a ring 1.5 round it, red
+        // half faded in half way through its warning.
+        Map.Particles.Clear();
+        new RenlaLio.Game.Components.RaidEncounterLayer().DispatchEvent(new Alloy.UiLib.Core.Event(Alloy.UiLib.Core.Event.EnterFrame));
+        var edge = Map.Particles.Single(particle => MathF.Abs(particle.Position.X - 7.5f) < 0.01f && MathF.Abs(particle.Position.Y - 5) < 0.01f);
+        Assert.InRange(edge.Color.X, 0.45f, 0.65f);
 
         // A snapshot out of range (room 0) is consumed and the last one is kept.
         Assert.True(RaidEncounterState.TryHandleText("#RAID|{\"Room\":0,\"Rooms\":3}"));

@@ -4,11 +4,14 @@
  * the screen size, because the on-screen test and all layout use the stored size, which starts at
  * 1280 by 720. Update hides everything while a legion encounter or a full-screen UI is up. During
  * cinematics it shows only the bars and returns before laying out the text.
+ * While a fight runs it also marks each hazard on the ground.
  */
 using Alloy.UiLib.BuiltIn;
 using Alloy.UiLib.Core;
 using Alloy.UiLib.Enums;
+using OpenTK.Mathematics;
 using RenlaLio.Game.Objects;
+using RenlaLio.ParticleEffects;
 using RenlaLio.Ui.Chat;
 using System;
 
@@ -68,6 +71,9 @@ public sealed class RaidEncounterLayer : Sprite
         // commands with the departure countdown clamped at zero, to the Mechanic text.
         Set(_hint, finalBoss && s.Oxygen >= 0 ? $"Oxygen {s.Oxygen}%" : s.Stage is "Lobby" && !s.Standalone ? $"NORMAL / HARD: /raid normal or /raid hard   |   /raid start   |   {Math.Max(0, (s.DepartureInMs - RaidEncounterState.Age) / 1000)}s" : s.Mechanic);
         Center(_hint, _height - 100, 300);
+        if (finalBoss)
+            foreach (var hazard in s.Hazards)
+                DrawHazard(hazard, RaidEncounterState.Age);
         if (_cinema.Visible) return;
         Set(_objective, s.Objective);
         Set(_progress, $"{s.Name}   {s.Room}/{s.Rooms}{(s.HardMode ? "   HARD" : "   NORMAL")}");
@@ -78,6 +84,22 @@ public sealed class RaidEncounterLayer : Sprite
         Fit(_progress, Math.Max(140, _width - 300));
         Fit(_objective, Math.Max(140, _width - 300));
         Center(_phase, _height - 72, 280);
+    }
+    /// <summary>
+    /// Marks a hazard on the ground for this frame, from its warning until it ends, where its
+    /// geometry stands at the snapshot's age: each edge a ring that grows out while the hazard is
+    /// being drawn, red faded in from black over the warning.
+    /// </summary>
+    private static void DrawHazard(RaidEncounterState.Hazard hazard, int age)
+    {
+        float warning = age >= hazard.StartsInMs ? 1 : hazard.WarningProgress(age);
+        if (warning <= 0 || age > hazard.EndsInMs) return;
+        var (x, y, _, radius, innerRadius, _) = hazard.GeometryAt(age);
+        float drawn = hazard.DrawingMs > 0 ? hazard.DrawingProgress(age) : 1;
+        uint color = (uint)(255 * warning) << 16 | (uint)(48 * warning) << 8 | (uint)(48 * warning);
+        var center = new Vector2(x, y);
+        new AbilityVisualEffect(AbilityVisualKind.Trap, center, center, color, radius * drawn).Update(0, 0);
+        if (innerRadius > 0) new AbilityVisualEffect(AbilityVisualKind.Trap, center, center, color, innerRadius * drawn).Update(0, 0);
     }
     /// <summary>
     /// Skips SetText when the text is unchanged, so the same string is not set again every frame.
