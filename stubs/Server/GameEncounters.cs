@@ -58,7 +58,7 @@ static class GameEncounters
         Encounters[world.Id] = encounter;
         Console.WriteLine($"[game] {world.Name}: {(encounter.Legion ? "legion" : "raid")} started by {player.Character.Name}, boss {desc.Id} #{boss.Id}");
         // Opening the room is a confirmed action: its sound receipt goes to the opener.
-        player.Connection.Text($"__action_sfx__|{Guid.NewGuid():N}|portal-open");
+        player.Connection.Receipt("portal-open");
         Tick(world);
         return true;
     }
@@ -90,7 +90,7 @@ static class GameEncounters
             Effect(world, RingEffectType, e.Boss.Id, e.Boss.X, e.Boss.Y, 3, 0, 0xFFD060);
         if (e.Stage == "Boss")
             for (int i = 0; i < 3; i++)
-                if (Hazard(world, e, i, (int)(now - e.StageAt)) is { StartsInMs: < GameWorld.TickMs } strike)
+                if (Hazard(world, e, i, (int)(now - e.StageAt)) is { StartsInMs: >= 0 and < GameWorld.TickMs } strike)
                     Effect(world, LightningEffectType, e.Boss.Id, e.Boss.X, e.Boss.Y, strike.X, strike.Y, 0xB9E7FF);
         if (e.Stage == "Victory" && now - e.StageAt >= VictoryMs)
         {
@@ -120,13 +120,15 @@ static class GameEncounters
 
     /// <summary>
     /// In the fight three circles take turns round the boss, each warned 1 s before it strikes
-    /// for 1.5 s.
+    /// for 1.5 s; a circle keeps the place of its turn until its strike ends.
     /// </summary>
     static (float X, float Y, float Angle, int StartsInMs) Hazard(GameWorld world, Encounter e, int i, int inStage)
     {
-        const int cycle = 4500;
-        int starts = (i * 1500 - inStage % cycle + cycle) % cycle;
-        float angle = i * MathF.Tau / 3 + inStage / 4000f;
+        const int cycle = 4500, strike = 1500;
+        // Time to the circle's next strike, or since the start of the strike under way (negative).
+        int starts = (i * strike - inStage % cycle + cycle) % cycle;
+        if (starts > cycle - strike) starts -= cycle;
+        float angle = i * MathF.Tau / 3 + (inStage + starts) / 4000f;
         return (Math.Clamp(e.Boss.X + MathF.Cos(angle) * 3, 0, world.Width), Math.Clamp(e.Boss.Y + MathF.Sin(angle) * 3, 0, world.Height), angle, starts);
     }
 

@@ -326,6 +326,7 @@ static class GameHud
             bag.Instances[i] = NewInstance(drops[i].Type, shooter.Character.Name, source, world.Name);
         }
         world.Entities[bag.Id] = bag;
+        GameProgress.Dropped(shooter, enemy.Type, drops.Select(d => d.Type));
         Console.WriteLine(FormattableString.Invariant($"[game] {source} dropped {bag.Desc?.Id} #{bag.Id} at {bag.X:0.00},{bag.Y:0.00} for {shooter.Character.Name}: {string.Join(", ", drops.Select(d => d.Id))}"));
         ItemInfo rare = drops.Where(d => ItemRarityCatalog.TryGet(d.Rarity, out _))
             .OrderByDescending(d => ItemRarityCatalog.TryGet(d.Rarity, out ItemRarityDefinition r) ? r.Rank : 0).FirstOrDefault();

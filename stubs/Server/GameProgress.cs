@@ -28,7 +28,7 @@ sealed class CharacterProgress
     public int Tex1, Tex2;
 }
 
-/// <summary>What the progress windows keep for one account (calendar, wheel, account skills, items seen).</summary>
+/// <summary>What the progress windows keep for one account (calendar, wheel, account skills, items seen, creatures' drops).</summary>
 sealed class AccountProgress
 {
     public string Month = "";
@@ -36,6 +36,7 @@ sealed class AccountProgress
     public readonly Dictionary<string, FortuneWheelResult> Spins = [];
     public readonly Dictionary<string, int> Skills = new(StringComparer.OrdinalIgnoreCase);
     public readonly HashSet<ushort> ItemsSeen = [];
+    public readonly Dictionary<ushort, HashSet<ushort>> Drops = [];
 }
 
 static class GameProgress
@@ -117,7 +118,7 @@ static class GameProgress
                 case "/fortunespin": reply = Spin(player, ap, args); break;
                 case "/wardrobestatus": reply = Wardrobe(player, cp, "status", args.FirstOrDefault() ?? "", ""); break;
                 case "/wardrobeapply": reply = WardrobeApply(player, cp, args); break;
-                case "/bestiary": Bestiary(player, cp, args); return true;
+                case "/bestiary": Bestiary(player, cp, ap, args); return true;
                 case "/itemalbum": reply = ItemAlbum(player, ap, args); break;
                 case "/skillstatus": reply = SkillTree(player, cp, ap, ""); break;
                 case "/buyskill": reply = SkillTree(player, cp, ap, BuySkill(player, cp, ap, args)); break;
@@ -148,6 +149,17 @@ static class GameProgress
                 shooter.Character.Fame += done.RewardFame;
                 Console.WriteLine($"[game] {shooter.Character.Name}: achievement {done.Name}, +{done.RewardFame} fame");
             }
+        }
+    }
+
+    /// <summary>Keeps the items a creature dropped for the shooter's account, for the journal.</summary>
+    public static void Dropped(GamePlayer shooter, ushort creature, IEnumerable<ushort> items)
+    {
+        lock (Gate)
+        {
+            AccountProgress ap = ForAccount(shooter);
+            if (!ap.Drops.TryGetValue(creature, out HashSet<ushort> found)) ap.Drops[creature] = found = [];
+            found.UnionWith(items);
         }
     }
 
@@ -468,7 +480,7 @@ static class GameProgress
 
     // ---- bestiary and achievements: "__bestiary__|" + JSON, streamed two creatures a page
 
-    static void Bestiary(GamePlayer player, CharacterProgress cp, string[] args)
+    static void Bestiary(GamePlayer player, CharacterProgress cp, AccountProgress ap, string[] args)
     {
         int requestId = int.TryParse(args.ElementAtOrDefault(1), out int id) ? id : 0;
         GameObjectDesc[] enemies = GameData.Objects.Values.Where(o => o.Enemy).OrderBy(o => o.Type).ToArray();
@@ -480,7 +492,7 @@ static class GameProgress
                 ObjectType = e.Type, Discovered = count.Defeated > 0, Defeated = count.Defeated, KillingBlows = count.KillingBlows, Boss = e.Quest,
                 Name = e.DisplayName, Family = e.Quest ? "Bosses" : e.Static ? "Training" : "Wildlife", Location = cp.DefeatedIn.GetValueOrDefault(e.Type, "Unknown"),
                 Level = Math.Max(1, e.Exp), MaxHp = e.MaxHp, Defense = e.Defense, BaseXp = Math.Max(10, e.MaxHp / 10),
-                MaxDamage = e.Projectiles.Values.Select(p => p.MaxDamage).DefaultIfEmpty(0).Max(), Drops = Array.Empty<ushort>(),
+                MaxDamage = e.Projectiles.Values.Select(p => p.MaxDamage).DefaultIfEmpty(0).Max(), Drops = ap.Drops.GetValueOrDefault(e.Type)?.Order().ToArray() ?? Array.Empty<ushort>(),
             };
         }).ToArray();
         long total = cp.Defeats.Values.Sum(c => c.Defeated), blows = cp.Defeats.Values.Sum(c => c.KillingBlows);
@@ -557,11 +569,11 @@ static class GameProgress
             Uri.EscapeDataString(s.ShortStat), Uri.EscapeDataString(s.Description), Uri.EscapeDataString(s.Category), Uri.EscapeDataString(s.Icon), Uri.EscapeDataString(s.Parent));
     }));
 
-    /// <summary>The stand-in's forge keeps no scrap for the skill tree: scrap skills cannot be afforded.</summary>
-    const int Scrap = 0;
+    /// <summary>The account's one scrap wallet, which the forge, trade and market use too.</summary>
+    static long Scrap(GamePlayer player) => GameSocial.Scrap(player.Connection.AccountId);
 
     static string SkillTree(GamePlayer player, CharacterProgress cp, AccountProgress ap, string result) =>
-        $"__skill_tree__|{player.Character.Fame}|{Scrap}|{Uri.EscapeDataString(result)}|{SkillList(AccountSkills, ap.Skills)}|{SkillList(CharacterSkills, cp.Skills)}";
+        $"__skill_tree__|{player.Character.Fame}|{Scrap(player)}|{Uri.EscapeDataString(result)}|{SkillList(AccountSkills, ap.Skills)}|{SkillList(CharacterSkills, cp.Skills)}";
 
     static string BuySkill(GamePlayer player, CharacterProgress cp, AccountProgress ap, string[] args)
     {
@@ -573,13 +585,15 @@ static class GameProgress
         int level = levels.GetValueOrDefault(skill.Id), cost = Cost(skill, level);
         if (level >= skill.MaxLevel) return $"{skill.Name} is fully allocated.";
         if (skill.Parent != "" && levels.GetValueOrDefault(skill.Parent) == 0) return $"{skill.Name} needs {skills.First(s => s.Id == skill.Parent).Name} first.";
-        if (skill.Currency == "scrap" ? Scrap < cost : player.Character.Fame < cost) return $"{skill.Name} costs {cost} {skill.Currency}.";
-        if (skill.Currency != "scrap")
+        if (skill.Currency == "scrap" ? Scrap(player) < cost : player.Character.Fame < cost) return $"{skill.Name} costs {cost} {skill.Currency}.";
+        if (skill.Currency == "scrap") GameSocial.AddScrap(player.Connection.AccountId, -cost);
+        else
         {
             player.Character.Fame -= cost;
             GameAccounts.SaveCharacter(player.Connection.AccountId, player.Character);
         }
         levels[skill.Id] = level + 1;
+        player.Connection.Receipt("purchase");
         return $"{skill.Name} is now level {level + 1}.";
     }
 

@@ -50,6 +50,13 @@ sealed class GameConnection
     {
         w.WriteUTF(""); w.Write(-1); w.Write(-1); w.Write((byte)0); w.WriteUTF(""); w.WriteUTF(text);
     });
+
+    /// <summary>The sound receipt of a confirmed action, of a kind the client's ActionSoundFeedback plays.</summary>
+    public void Receipt(string kind)
+    {
+        Text($"__action_sfx__|{Guid.NewGuid():N}|{kind}");
+        Console.WriteLine($"[game] {AccountName}: receipt {kind}");
+    }
 }
 
 sealed class GamePlayer : GameEntity

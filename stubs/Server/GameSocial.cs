@@ -3,7 +3,8 @@
  * the player's state, in the format the client's window parses.
  * Account fame here is the fame of the account's dead characters plus what this file added or took
  * (trades, deposits, vault rows, market), starting from --start-fame N (RENLALIO_START_FAME, default 0);
- * scrap is an account wallet starting at --start-scrap N (RENLALIO_START_SCRAP, default 0).
+ * scrap is the account's one wallet, which the forge and skill tree use too, starting at --start-scrap N
+ * (RENLALIO_START_SCRAP, default 0).
  */
 using System.Text.Json;
 using System.Xml.Linq;
@@ -26,7 +27,7 @@ static class GameSocial
 
     static long Fame(GamePlayer p) => p.Character.AccountFame;
 
-    static long Scrap(int accountId) => ScrapWallets.TryGetValue(accountId, out long v) ? v : StartScrap;
+    public static long Scrap(int accountId) => ScrapWallets.TryGetValue(accountId, out long v) ? v : StartScrap;
 
     static void AddFame(int accountId, long amount)
     {
@@ -34,7 +35,15 @@ static class GameSocial
         foreach (GamePlayer p in OnlinePlayers().Where(p => p.Connection.AccountId == accountId)) p.Character.AccountFame += (int)amount;
     }
 
-    static void AddScrap(int accountId, long amount) => ScrapWallets[accountId] = Scrap(accountId) + amount;
+    /// <summary>
+    /// Changes the account's scrap; its players in the game are sent the forge's status, which the
+    /// HUD shows it from, except where the forge answers with its own.
+    /// </summary>
+    public static void AddScrap(int accountId, long amount, bool tell = true)
+    {
+        ScrapWallets[accountId] = Scrap(accountId) + amount;
+        if (tell && amount != 0) GameStations.ScrapChanged(accountId);
+    }
 
     static IEnumerable<GamePlayer> OnlinePlayers() => GameServer.AllPlayers();
 
@@ -455,6 +464,7 @@ static class GameSocial
                 if (arg == "lootboost") g.LootLevel++; else if (arg == "famedrop") g.FameLevel++; else g.MemberLevel++;
                 AddHistory(g, "upgrade", name, $"upgraded {arg} to level {level + 1}");
                 c.Text($"Upgraded {arg} to level {level + 1} for {cost} Guild Fame.");
+                c.Receipt("guild-upgrade");
                 return null;
             }
             case "deposit":
@@ -467,6 +477,7 @@ static class GameSocial
                 me.Deposited += amount;
                 AddHistory(g, "deposit", name, $"deposited {amount} Fame");
                 c.Text($"You deposited {amount} Fame into {g.Name}.");
+                c.Receipt("guild-deposit");
                 return null;
             }
             case "desc":
@@ -644,6 +655,7 @@ static class GameSocial
         }
         AddFame(account, -VaultRules.UnlockFameCost);
         Vaults[account] = [.. vault, .. Enumerable.Repeat(-1, VaultRules.UnlockSlots)];
+        player.Connection.Receipt("purchase");
         player.Connection.Send(PacketId.BuyResult, (ref SpanWriter w) => { w.Write(0); w.WriteUTF($"Unlocked {VaultRules.UnlockSlots} vault slots for {VaultRules.UnlockFameCost} Fame."); });
         SendStorage(player, objectId);
     }
@@ -801,8 +813,12 @@ static class GameSocial
             CompletedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
         });
         player.Connection.Text($"{ItemName(o.ItemType)} was sent to your Gift Chest.");
+        player.Connection.Receipt("purchase");
         foreach (GamePlayer seller in OnlinePlayers().Where(p => p.Connection.AccountId == o.SellerAccountId))
+        {
             seller.Connection.Text($"Market sale: {ItemName(o.ItemType)} sold to {player.Character.Name} for {price} {currency} ({net} after tax).");
+            seller.Connection.Receipt("sale");
+        }
         SendStorage(player);
         return "bought";
     }
@@ -842,6 +858,7 @@ static class GameSocial
             Id = ++_nextOfferId, SellerAccountId = player.Connection.AccountId, Seller = c.Name, ItemType = expected,
             FamePrice = fame, ScrapPrice = scrap, CreatedAt = now, ExpiresAt = now + MarketProtocol.OfferHours * 3600
         });
+        player.Connection.Receipt("listing");
         return "listed";
     }
 }

@@ -1,7 +1,8 @@
 /*
  * Stand-in game server: the world stations: forge, key shop, potion storage, ascendency, wiki and auto-dismantle. Each command answers from
- * the player's state, in the format the client's window parses. Scrap, Material, item quality, enchants, protection, stored potions,
- * key enchants, the ascendency path and the auto-dismantle list are kept here per character; the rules come from Common.Game.
+ * the player's state, in the format the client's window parses. Material, item quality, enchants, protection, stored potions,
+ * key enchants, the ascendency path and the auto-dismantle list are kept here per character; scrap is the account's one wallet
+ * (GameSocial's); the rules come from Common.Game.
  * "/give" (a stand-in command) hands the player items, stored potions, fame, scrap, material, levels or maxed stats, so the
  * stations have input: "/give 3 Potion of Attack", "/give 3 stored Potion of Attack", "/give fame 500", "/give level 20", "/give maxed".
  */
@@ -15,7 +16,7 @@ static class GameStations
 {
     sealed class StationState
     {
-        public int Scrap, Material;
+        public int Material;
         public string Result = "", LastItem = "", LastRarity = "";
         public int LastType, LastGained, LastMin, LastMax, LastMaterialGained, LastDismantled;
         public readonly Dictionary<int, (int Percent, int Fails)> Qualities = new();
@@ -158,6 +159,14 @@ static class GameStations
         }
     }
 
+    static long Scrap(GamePlayer player) => GameSocial.Scrap(player.Connection.AccountId);
+
+    /// <summary>The forge's status, with no action's result, to the account's players in the game.</summary>
+    public static void ScrapChanged(int accountId)
+    {
+        foreach (GamePlayer player in GameServer.AllPlayers().Where(p => p.Connection.AccountId == accountId).ToArray()) Forge(player, "");
+    }
+
     static void Log(GamePlayer player, string what) => Console.WriteLine($"[game] {player.Character.Name}: station {what}");
 
     // ---- /give: the stand-in's way to hand a player input for the stations.
@@ -175,7 +184,7 @@ static class GameStations
         switch (lower)
         {
             case "fame": c.Fame += count; break;
-            case "scrap": state.Scrap += count; break;
+            case "scrap": GameSocial.AddScrap(player.Connection.AccountId, count); break;
             case "material": state.Material += count; break;
             case "level":
                 while (c.Level < Math.Min(20, count)) player.GainExperience(GameCharacter.NextLevel(c.Level) - c.Experience);
@@ -223,8 +232,8 @@ static class GameStations
         }));
         string enchants = string.Join(';', s.Enchants.Where(e => ItemAt(c, e.Key) != null).Select(e => $"p{e.Key},{e.Value}"));
         string protectedSlots = string.Join(',', s.Protected.Where(slot => ItemAt(c, slot) != null).Order());
-        player.Connection.Text($"__forge__|{s.Scrap}|{result}|{s.LastItem}|{s.LastRarity}|{s.LastType}|{s.LastGained}|{s.LastMin}|{s.LastMax}|{qualities}|{enchants}|{s.Material}|{s.LastMaterialGained}|{protectedSlots}|{s.LastDismantled}|");
-        Log(player, $"forge {result}: scrap {s.Scrap}, material {s.Material}");
+        player.Connection.Text($"__forge__|{Scrap(player)}|{result}|{s.LastItem}|{s.LastRarity}|{s.LastType}|{s.LastGained}|{s.LastMin}|{s.LastMax}|{qualities}|{enchants}|{s.Material}|{s.LastMaterialGained}|{protectedSlots}|{s.LastDismantled}|");
+        Log(player, $"forge {result}: scrap {Scrap(player)}, material {s.Material}");
     }
 
     static void SetLast(StationState s, ItemInfo item)
@@ -245,7 +254,7 @@ static class GameStations
         if (quantity is < 1 or > 16) { Forge(player, "invalid"); return; }
         ushort output = GameData.TypeOf(recipe.OutputName);
         if (output == 0) { Forge(player, "error"); return; }
-        if (s.Scrap < recipe.ScrapCost * quantity || s.Material < recipe.MaterialCost * quantity) { Forge(player, "missingcurrency"); return; }
+        if (Scrap(player) < recipe.ScrapCost * quantity || s.Material < recipe.MaterialCost * quantity) { Forge(player, "missingcurrency"); return; }
         var slotsOf = recipe.Inputs.ToDictionary(input => input,
             input => Enumerable.Range(4, c.Equipment.Length - 4).Where(slot => Name(c.Equipment[slot]) == input.ItemName).ToList());
         if (recipe.Inputs.Any(input => slotsOf[input].Count < input.Count * quantity)) { Forge(player, "missingingredients"); return; }
@@ -259,9 +268,10 @@ static class GameStations
             }
         freed.Sort();
         for (int i = 0; i < quantity; i++) c.Equipment[freed[i]] = output;
-        s.Scrap -= recipe.ScrapCost * quantity;
+        GameSocial.AddScrap(player.Connection.AccountId, -recipe.ScrapCost * quantity, tell: false);
         s.Material -= recipe.MaterialCost * quantity;
         SetLast(s, Items.GetValueOrDefault(output));
+        player.Connection.Receipt("craft");
         Forge(player, "crafted");
     }
 
@@ -276,11 +286,12 @@ static class GameStations
         if (first && has) { Forge(player, "qualityexists"); return; }
         if (!first && !has) { Forge(player, "noquality"); return; }
         if (first && s.Material < QualityCatalog.FirstMaterialCost) { Forge(player, "nomaterial"); return; }
-        if (!first && s.Scrap < QualityCatalog.RollScrapCost) { Forge(player, "noscrap"); return; }
-        if (first) s.Material -= QualityCatalog.FirstMaterialCost; else s.Scrap -= QualityCatalog.RollScrapCost;
+        if (!first && Scrap(player) < QualityCatalog.RollScrapCost) { Forge(player, "noscrap"); return; }
+        if (first) s.Material -= QualityCatalog.FirstMaterialCost; else GameSocial.AddScrap(player.Connection.AccountId, -QualityCatalog.RollScrapCost, tell: false);
         int percent = QualityCatalog.Roll(Random.Shared);
         s.Qualities[slot] = (percent, has && percent <= quality.Percent ? quality.Fails + 1 : 0);
         SetLast(s, item);
+        player.Connection.Receipt("quality");
         Forge(player, first ? "qualitybuy" : "roll");
     }
 
@@ -293,10 +304,11 @@ static class GameStations
         if (!Forgeable(item)) { Forge(player, "invalid"); return; }
         bool reroll = s.Enchants.ContainsKey(slot);
         if (!reroll && s.Material < 1) { Forge(player, "nomaterial"); return; }
-        if (reroll && s.Scrap < 100) { Forge(player, "noscrap"); return; }
-        if (reroll) s.Scrap -= 100; else s.Material -= 1;
+        if (reroll && Scrap(player) < 100) { Forge(player, "noscrap"); return; }
+        if (reroll) GameSocial.AddScrap(player.Connection.AccountId, -100, tell: false); else s.Material -= 1;
         s.Enchants[slot] = EnchantCatalog.All[Random.Shared.Next(EnchantCatalog.All.Count)].Id;
         SetLast(s, item);
+        player.Connection.Receipt("enchant");
         Forge(player, "enchantroll");
     }
 
@@ -329,7 +341,7 @@ static class GameStations
             c.Equipment[slot] = -1;
             ClearSlot(s, slot);
         }
-        s.Scrap += scrap;
+        GameSocial.AddScrap(player.Connection.AccountId, scrap, tell: false);
         s.Material += material;
         SetLast(s, entries[^1].Item);
         s.LastGained = scrap;
@@ -337,6 +349,7 @@ static class GameStations
         s.LastMin = entries.Sum(e => e.Range.ScrapMin);
         s.LastMax = entries.Sum(e => e.Range.ScrapMax);
         s.LastDismantled = entries.Count;
+        player.Connection.Receipt("dismantle");
         Forge(player, "dismantled");
     }
 
@@ -418,6 +431,7 @@ static class GameStations
         c.Fame -= (int)offer.Price;
         c.Equipment[slot] = offer.Type;
         ClearSlot(s, slot);
+        player.Connection.Receipt("purchase");
         KeyShop(player, $"Bought {offer.Name} for {offer.Price:N0} Fame.", null, $"inventory:{slot}");
     }
 
@@ -441,6 +455,7 @@ static class GameStations
         s.Rolls++;
         var roll = new { Id = $"{c.Id}-{s.Rolls}", Location = words[1], Name = item.Id, Level = target, Affix = affix };
         KeyEnchantCatalog.Modifiers m = KeyEnchantCatalog.Effect(target, affix);
+        player.Connection.Receipt("enchant");
         KeyShop(player, $"{item.Id} enchanted: HP {m.Hp:+0;-0;0}%, damage {m.Damage:+0;-0;0}%, loot {m.Loot:+0;-0;0}%.", roll, "");
     }
 
@@ -579,6 +594,7 @@ static class GameStations
         int sold = all ? stored : 1;
         s.Potions[item.Type] = stored - sold;
         player.Character.Fame += sold * SellFame(item);
+        player.Connection.Receipt("sale");
         Potions(player, "sold");
     }
 

@@ -205,8 +205,8 @@ sealed class GameWorld
     }
 
     /// <summary>
-    /// The ability in slot 1: costs its MpCost, starts its cooldown (channel 0) and shows a nova
-    /// at the target to everyone.
+    /// The ability in slot 1: costs its MpCost, starts its cooldown (channel 0) and shows everyone
+    /// the visual of its activate effect towards the target.
     /// </summary>
     public void UseAbility(GamePlayer player, ushort type, float x, float y)
     {
@@ -216,11 +216,22 @@ sealed class GameWorld
         c.Mp -= ability.MpCost;
         GameHud.AbilityUsed(this, player, type);
         player.Connection.Text($"__cooldown__|0|{ability.CooldownMs}|{ability.CooldownMs}");
+        byte kind = VisualKind(ability);
+        Console.WriteLine($"[game] {c.Name}: {ability.Id} shows visual kind {kind}");
         Broadcast(GameWire.Frame(PacketId.ShowEffect, (ref SpanWriter w) =>
         {
-            w.Write((byte)0); w.Write(player.Id); w.Write(x); w.Write(y); w.Write(x); w.Write(y); w.Write(0xFFFFFF);
+            w.Write(kind); w.Write(player.Id); w.Write(x); w.Write(y); w.Write(x); w.Write(y); w.Write(0xFFFFFF);
         }));
     }
+
+    /// <summary>
+    /// The client's AbilityVisualKind for the item's first activate effect that has one: a heal
+    /// nova heals, a shot is a line, a bullet nova bursts and an aura inspires; else a nova.
+    /// </summary>
+    static byte VisualKind(GameObjectDesc item) => item.Xml.Elements("Activate").Select(activate => activate.Value.Trim() switch
+    {
+        "HealNova" => (byte)1, "Shoot" => (byte)2, "BulletNova" => (byte)7, "ConditionEffectAura" => (byte)9, _ => (byte)0
+    }).FirstOrDefault(kind => kind != 0);
 
     public void Tick()
     {

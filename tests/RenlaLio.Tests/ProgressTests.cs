@@ -192,7 +192,9 @@ public class ProgressTests
         client.Send(WikiLauncher);
         client.WaitForScreen("\"Green Slime\"");
         client.Send("click Green Slime");
-        Assert.Contains("\"Defeated  1     /     Final blows  1\"", client.WaitForScreen("\"EQUIPMENT FOUND FROM THIS CREATURE\""));
+        string details = client.WaitForScreen("\"EQUIPMENT FOUND FROM THIS CREATURE\"");
+        Assert.Contains("\"Defeated  1     /     Final blows  1\"", details);
+        Assert.DoesNotContain("No equipment found", details);
         // Its family label opens the journal on that family.
         client.Send("click WILDLIFE");
         client.WaitForScreen("\"Wildlife  v\"", without: "EQUIPMENT FOUND");
@@ -204,7 +206,7 @@ public class ProgressTests
     }
 
     [Fact]
-    public void SkillTreeUnlocksAPassiveWithFameAndRefusesWithoutFameOrParent()
+    public void SkillTreeUnlocksPassivesWithFameAndScrapAndRefusesWithoutThemOrParent()
     {
         using var server = StandInServer.Start();
         using var client = new ClientRun(server);
@@ -230,6 +232,16 @@ public class ProgressTests
         client.WaitForScreen("\"ACCOUNT\"");
         client.Send("click 640 232");
         Assert.Contains("\"Insufficient currency\"", client.WaitForScreen("\"ACCOUNT PASSIVES\""));
+
+        // Scrap given to the account buys the scrap passive at the cost it shows.
+        client.Send("click X", "wait 300", "key Enter", "type /give scrap 100", "key Enter");
+        client.WaitForScreen("\"Given scrap 100.\"");
+        // The tree opens again on the account passives, Haste's node now at 640,259.
+        client.Send(SkillTreeButton, "wait 800", "click 640 259");
+        client.WaitForScreen("\"50 Scrap\"");
+        client.Send("click Unlock passive");
+        client.WaitForScreen("\"1 / 3\"");
+        server.WaitForOutput("|50|Haste%20is%20now%20level%201.|");
     }
 
     [Fact]
