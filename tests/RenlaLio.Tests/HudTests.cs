@@ -98,7 +98,7 @@ public class HudTests
 
         // The helm's ability puts Speedy on the player, and its aura Berserk, for the condition grid;
         // its half-second cooldown counts down over the helm's slot (1092,452).
-        client.Send("key Space", "wait 100", "screen", "wait 100", "screen", "wait 100", "screen");
+        client.Send(["key Space", .. Enumerable.Repeat(new[] { "wait 100", "screen" }, 8).SelectMany(c => c)]);
         server.WaitForOutput("hudname: Speedy for 4s from hudname's Iron Helm");
         // Their slots in the grid count the time down from the server's Effects stat.
         var countdown = Regex.Matches(client.WaitForScreen("s\" 1060,354"), @"text ""(\d\.\d)s"" ").Select(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
