@@ -181,8 +181,9 @@ public class ProgressTests
         EnterNexus(client, "hunter");
 
         client.Send(WikiLauncher);
-        string empty = client.WaitForScreen("\"Nothing discovered here yet.\"");
-        Assert.Contains("\"CREATURES   0 / 4     |     ITEMS   5 / 41\"", empty);
+        // The header counts every page the journal streams in.
+        client.WaitForScreen("\"CREATURES   0 / 4     |     ITEMS   5 / 41\"");
+        client.WaitForScreen("\"Nothing discovered here yet.\"");
         Assert.Contains("-> 2 pages, 0/4 discovered", server.Output);
         client.Send("click Items");
         Assert.Contains("\"Fire Wand\"", client.WaitForScreen("\"5 discovered entries\""));
