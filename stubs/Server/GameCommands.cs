@@ -106,15 +106,16 @@ static class GameItems
             c.Mp = Math.Min(c.MaxMp, c.Mp + 100);
             player.Connection.Text("__cooldown__|2|500|500");
         }
-        else if (slot < c.Equipment.Length && c.Equipment[slot] == type && GameData.Find(type)?.Xml.Element("Consumable") != null)
+        else if (slot < c.Equipment.Length && c.Equipment[slot] == type && GameData.Find(type)?.Xml is { } xml && xml.Element("Consumable") != null)
         {
-            // A consumable in an inventory slot is used up; its Heal or Magic amount restores HP or MP.
+            // A consumable in an inventory slot is used up; its Heal or Magic amount restores HP or MP, a stat potion raises its stat.
             c.Equipment[slot] = -1;
-            foreach (var activate in GameData.Find(type).Xml.Elements("Activate"))
+            foreach (var activate in xml.Elements("Activate"))
             {
                 int amount = (int?)activate.Attribute("amount") ?? 0;
                 if (activate.Value == "Heal") player.Hp = c.Hp = Math.Min(c.MaxHp, c.Hp + amount);
                 else if (activate.Value == "Magic") c.Mp = Math.Min(c.MaxMp, c.Mp + amount);
+                else if (activate.Value == "IncrementStat") GameStations.Drink(player, (string)activate.Attribute("stat"), amount);
             }
         }
         player.Connection.Send(PacketId.InvResult, (ref SpanWriter w) => w.Write(0));

@@ -580,9 +580,13 @@ static class GameStations
         if (stored == 0) { Potions(player, "empty"); return; }
         int used = Math.Min(needed, stored);
         s.Potions[item.Type] = stored - used;
-        SetStat(player, item.Stat, Math.Min(StatMax(c, item.Stat), StatValue(c, item.Stat) + used * item.Amount));
+        Drink(player, item.Stat, used * item.Amount);
         Potions(player, "used");
     }
+
+    /// <summary>Raises a stat by a stat potion's amount, up to the class maximum.</summary>
+    public static void Drink(GamePlayer player, string stat, int amount) =>
+        SetStat(player, stat, Math.Min(StatMax(player.Character, stat), StatValue(player.Character, stat) + amount));
 
     static void PotionSell(GamePlayer player, string key, bool all)
     {
