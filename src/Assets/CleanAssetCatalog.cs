@@ -610,10 +610,11 @@ public static class CleanAssetCatalog
             return false;
 
         // Exclusions must be checked before the rules below, which could otherwise claim the same
-        // file.
+        // file. "PotionStorageStation" also starts with "Potions" when case is ignored, so it is
+        // kept for its station rule.
         foreach (string prefix in ExcludedAtlasPrefixes)
         {
-            if (StartsWith(file, prefix))
+            if (StartsWith(file, prefix) && !StartsWith(file, "PotionStorageStation"))
                 return false;
         }
 
