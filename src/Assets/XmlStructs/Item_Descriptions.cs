@@ -98,7 +98,7 @@ namespace RenlaLio.Assets.XmlStructs
             SlotType = Utils.GetValue<int>(xml, "SlotType");
             Description = Utils.GetValue<string>(xml, "Description");
             Consumable = Utils.HasElement(xml, "Consumable");
-            Soulbound = false;
+            Soulbound = Utils.HasElement(xml, "Soulbound");
             Potion = Utils.HasElement(xml, "Potion");
             Usable = Utils.HasElement(xml, "Usable");
             Resurrects = Utils.HasElement(xml, "Resurrects");
