@@ -21,7 +21,10 @@ public static class Audio
         AudioEngine Engine,
         SingleTrackChannel Music,
         SingleTrackChannel Raid,
-        SfxChannel Sfx);
+        SfxChannel Sfx) : IDisposable
+    {
+        public void Dispose() => Engine.TryStopAndDispose();
+    }
 
     private static readonly object Lifecycle = new();
     private static PlaybackState? _state;

@@ -11,8 +11,19 @@ internal static class AudioPlaybackTransition
     public static void PrepareAndPublish<T>(Func<T> create, Action<T> prepare, Action<T> start, Action<T> publish)
     {
         var candidate = create();
-        prepare(candidate);
-        start(candidate);
+        try
+        {
+            prepare(candidate);
+            start(candidate);
+        }
+        catch
+        {
+            if (candidate is IDisposable disposable)
+            {
+                disposable.Dispose();
+            }
+            throw;
+        }
         publish(candidate);
     }
 }
