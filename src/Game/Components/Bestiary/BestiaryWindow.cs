@@ -160,6 +160,7 @@ public sealed class BestiaryWindow : Sprite
         _search.UnFocus();
         _section = section;
         _search.SetText(Filter.Search);
+        _observedSearch = Filter.Search;
         // Cancels a pending debounce so it cannot apply the old section's search to the newly
         // selected section.
         _searchAt = 0;
