@@ -74,9 +74,10 @@ public static class CrateState
 
     public static void Open(string token)
     {
-        // Kind is compared here case-sensitively, unlike in TryHandleText. Rewards are checked
+        // Kind is compared here case-insensitively, as in TryHandleText. Rewards are checked
         // again because Message may have changed since the preview arrived.
-        if (Message?.Kind != "preview" || Message.Rewards == null || Message.Rewards.Length == 0 ||
+        if (!string.Equals(Message?.Kind, "preview", StringComparison.OrdinalIgnoreCase) ||
+            Message.Rewards == null || Message.Rewards.Length == 0 ||
             !Message.Rewards.All(type => ActiveItemPool.IsVisible(type))) return;
         // Crate requests travel as player chat commands. The server reply comes back as prefixed
         // text through TryHandleText.
