@@ -109,7 +109,7 @@ public sealed class CrateWindow : Sprite
         }
         // Skip stays disabled for the first second of a spin; Skip() checks the same 1000 ms so a
         // click before that does nothing.
-        if (_skipButton != null && !_skipButton.Enabled && now - _animationStart >= 1000)
+        if (_skipButton != null && !_skipping && !_skipButton.Enabled && now - _animationStart >= 1000)
             _skipButton.SetEnabled(true);
         // Once progress reaches 1 the window leaves Rolling, so this block and the reward sound
         // run only once per spin.
