@@ -108,7 +108,11 @@ public class StationTests
         using var server = StandInServer.Start();
         using var client = new ClientRun(server);
         EnterNexus(client, "smith");
+        // The recipe shown selected when the anvil first opens is crafted without a click on its row.
+        Give(client, "3 Lucky Clover");
         UseStation(client, "Crafting Anvil", "Use Crafting Anvil", "\"Anvil\"");
+        client.Send("click Create Item");
+        client.WaitForScreen("\"Crafted Super Lucky Clover.\"");
         client.Send("click Greater Potion of Attack", "wait 500");
         string refused = client.WaitForScreen("\"0 / 3\"");
         Assert.Contains("\"Missing ingredients or currency\"", refused);

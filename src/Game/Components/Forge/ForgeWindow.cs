@@ -919,7 +919,7 @@ public sealed class ForgeWindow : Sprite
         // Keeps a visible selection: if the filter hides the current recipe, the first visible one
         // is selected and the quantity resets to 1.
         if (recipes.Length > 0 && !recipes.Contains(_selectedRecipe)) { _selectedRecipe = recipes[0]; _recipeSelected = true; _craftQuantity = 1; }
-        else if (recipes.Length == 0) _recipeSelected = false;
+        else _recipeSelected = recipes.Length > 0;
         AddHeader(_recipeLayer, "Recipes", LeftX + 12, TopY - 43, 22, UiAnchor.TopLeft);
         var craftableButton = new ForgeButton("Craftable", 120, 28, () => { _craftableOnly = !_craftableOnly; ApplyRecipeFilter(); }, 14, _craftableOnly ? 0x87551fu : 0x454545, 0xb8792d, 0x5c3815) { X = LeftX + LeftWidth - 122, Y = TopY - 43 };
         _recipeLayer.AddChild(craftableButton);
