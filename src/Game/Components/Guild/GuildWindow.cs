@@ -55,6 +55,7 @@ public sealed class GuildWindow : Sprite
     private SimpleText? _browserCount;
     private TextInput? _createInput;
     private TextInput? _descriptionInput;
+    private string _descriptionPrefill = "";
     private TextInput? _inviteInput;
     private TextInput? _depositInput;
     private string _memberActionName = "";
@@ -165,10 +166,11 @@ public sealed class GuildWindow : Sprite
     {
         _seenVersion = GuildState.Version;
         // Refresh recreates every input, so text the user has typed into a popup or the
-        // description field is saved here and put back at the end. Placeholder text is not saved.
+        // description field is saved here and put back at the end. Placeholder text and an
+        // unedited prefilled description are not saved.
         string currentDeposit = _depositInput?.IsDefaultText == false ? _depositInput.Text : "";
         string currentInvite = _inviteInput?.IsDefaultText == false ? _inviteInput.Text : "";
-        string currentDescription = _descriptionInput?.IsDefaultText == false ? _descriptionInput.Text : "";
+        string currentDescription = _descriptionInput?.IsDefaultText == false && _descriptionInput.Text != _descriptionPrefill ? _descriptionInput.Text : "";
         // Inputs are unfocused before they are removed, so each one's OnUnfocus callback gives
         // manual focus back to the game and no removed input keeps the keyboard.
         DisposeInputs();
@@ -1222,6 +1224,7 @@ public sealed class GuildWindow : Sprite
         });
         // The current description is prefilled so edits start from it. The placeholder only shows
         // when there is no description.
+        _descriptionPrefill = GuildState.Description ?? "";
         if (!string.IsNullOrWhiteSpace(GuildState.Description))
         {
             _descriptionInput.SetText(GuildState.Description);
