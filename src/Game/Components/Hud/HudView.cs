@@ -576,7 +576,8 @@ namespace RenlaLio.Game.Components.Hud
             int currencyHeight = 128;
             int currencyX = panelX - 10 - currencyWidth;
             int currencyY = panelY + 10;
-            int barsY = panelY + GetMinimapSize(_visibleHudHeight) + LeftPanelGap;
+            int minimapSize = GetMinimapSize(_visibleHudHeight);
+            int barsY = panelY + minimapSize + LeftPanelGap;
             // Effects move 244 left when a toast is shown, as in PositionConditionEffectsDisplay.
             int effectsX = panelX - (_notificationToastVisible ? 244 : 0);
             int effectsY = barsY + 96;
@@ -593,8 +594,8 @@ namespace RenlaLio.Game.Components.Hud
                 || (_notificationToastVisible
                     && Overlaps(x, y, width, height, panelX, effectsY, panelWidth,
                         Math.Max(0, inventoryY + 20 - effectsY)))
-                || Overlaps(x, y, width, height, panelX, panelY,
-                    panelWidth, panelWidth)
+                || Overlaps(x, y, width, height, _visibleHudWidth - minimapSize - MinimapEdgePadding, panelY,
+                    minimapSize, minimapSize)
                 || (EncounterPresentation.ShowCurrencies(Map.Name, Map.DisplayName)
                     && Overlaps(x, y, width, height,
                         currencyX, currencyY,
