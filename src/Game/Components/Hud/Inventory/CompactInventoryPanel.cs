@@ -687,7 +687,7 @@ public sealed class CompactInventoryPanel : Sprite
         if (!PendingRefreshOwners.Remove(_owner))
             return;
 
-        RefreshAll();
+        RefreshAllFor(_owner);
     }
 
     private void OnBackpackUpdate()
