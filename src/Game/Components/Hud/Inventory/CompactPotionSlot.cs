@@ -104,8 +104,6 @@ internal sealed class CompactPotionSlot : Sprite
         AddChild(new SlotCooldownOverlay(_owner, _width - 6, _height - 6,
             () => _health ? 1 : 2)
         { X = 3, Y = 3 });
-        // Recomputes the count text and tint whenever the owner's stats change.
-        _owner.StatsUpdate.Add(UpdateState);
         AddEventListener(Event.AddedToStage, OnAddedToStage, false);
         AddEventListener(Event.RemovedFromStage, OnRemovedFromStage, false);
         AddEventListener(MouseEvent.LeftDown, OnMouseDown, false);
@@ -134,6 +132,9 @@ internal sealed class CompactPotionSlot : Sprite
     {
         // The Contains check keeps a slot that is added to stage again from being listed twice.
         if (!Slots.Contains(this)) Slots.Add(this);
+        // Recomputes the count text and tint whenever the owner's stats change while on stage.
+        _owner.StatsUpdate.Add(UpdateState);
+        UpdateState();
     }
 
     /// <summary>
@@ -143,6 +144,7 @@ internal sealed class CompactPotionSlot : Sprite
     private void OnRemovedFromStage()
     {
         Slots.Remove(this);
+        _owner.StatsUpdate.Remove(UpdateState);
         StopDragTracking();
         if (_dragPreview is not null)
         {

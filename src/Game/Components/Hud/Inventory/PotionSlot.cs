@@ -203,8 +203,7 @@ public sealed class PotionSlot : Sprite
             Y = 3
         });
 
-        owner.StatsUpdate.Add(UpdateCount);
-
+        AddEventListener(Event.AddedToStage, OnAddedToStage);
         AddEventListener(Event.RemovedFromStage, OnRemovedFromStage);
         AddEventListener<MouseEvent>(MouseEvent.LeftDown, OnMouseDown);
         AddEventListener<MouseEvent>(MouseEvent.LeftUp, OnMouseUp);
@@ -377,10 +376,11 @@ public sealed class PotionSlot : Sprite
 
     private void OnStageMouseUp(MouseEvent args)
     {
-        // Any release ends tracking; only a drag release goes on to a drop attempt.
+        // A drag release goes on to a drop attempt; any other release off the tile ends tracking
+        // (a release on the tile is OnMouseUp's).
         if (_dragging)
             EndDrag(args);
-        else
+        else if (!IsInBounds(args.Coords))
         {
             StopDragTracking();
             _clickStarted = false;
@@ -475,10 +475,17 @@ public sealed class PotionSlot : Sprite
         Audio.SfxChannel?.Play(SoundUtils.NormalizeEffectPath("inventory_move_item"));
     }
 
+    private void OnAddedToStage()
+    {
+        _owner.StatsUpdate.Add(UpdateCount);
+        UpdateCount();
+    }
+
     private void OnRemovedFromStage()
     {
         // Tears down any drag in progress, so no stage listener, frame listener, floating preview
         // or tooltip outlives the tile.
+        _owner.StatsUpdate.Remove(UpdateCount);
         StopDragTracking();
         if (_dragPreview != null)
         {
