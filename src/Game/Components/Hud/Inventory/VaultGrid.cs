@@ -278,7 +278,7 @@ public sealed class VaultGrid : Sprite
             _tilesBySlot.Remove(pair.Key);
         }
 
-        _pendingTileIndex = first;
+        _pendingTileIndex = first < last ? first : -1;
         _pendingTileEndIndex = last;
         BuildPendingTiles(InitialTileBatch);
     }
