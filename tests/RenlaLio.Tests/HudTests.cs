@@ -5,6 +5,7 @@
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
+using RenlaLio.Game.Components.Hud;
 using RenlaLio.Game.Components.Hud.Inventory;
 using RenlaLio.Game.Objects;
 using RenlaLio.Game.Objects.Util;
@@ -281,6 +282,14 @@ public class HudTests
         string preview = client.WaitForScreen("text \"0:5");
         Assert.Matches(@"text ""0:5\d"" ", preview);
         Assert.Contains("White Loot Bag", server.Output);
+
+        // A popup that takes a rarer one's place in the full queue still waits behind the older
+        // ones of its own rarity.
+        var queue = new LootPopupState();
+        foreach ((string id, string rarity) in new[] { ("a", "Rare"), ("b", "Epic"), ("c", "Epic"), ("d", "Epic"), ("e", "Epic") })
+            queue.Enqueue(new LootPopupNotice(id, rarity, 0, ""));
+        queue.Advance(LootPopupState.CollectMs);
+        Assert.Equal("b", queue.Current.EventId);
     }
 
     [Fact]

@@ -62,10 +62,15 @@ public sealed class LootPopupState
                 return false;
             }
             Remember(_pending[worst].EventId);
-            _pending[worst] = notice;
+            for (int i = worst; i < PendingCount - 1; i++)
+            {
+                _pending[i] = _pending[i + 1];
+                _readyAt[i] = _readyAt[i + 1];
+            }
+            _pending[PendingCount - 1] = notice;
             // Each new notice waits CollectMs before it can show, so a higher-ranked notice
             // arriving within that window can be picked first.
-            _readyAt[worst] = _clock + CollectMs;
+            _readyAt[PendingCount - 1] = _clock + CollectMs;
             return true;
         }
 
