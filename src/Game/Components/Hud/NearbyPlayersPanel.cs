@@ -344,7 +344,7 @@ public sealed class NearbyPlayersPanel : Container
 		if (_collapsed || _contentHeight <= _viewportHeight) return;
 		// Each wheel notch moves by one row height. The offset stays between 0 and the hidden
 		// overflow, so an upward wheel delta raises the offset and shows higher rows.
-		_scrollOffset = Math.Clamp(_scrollOffset - (int)args.Delta * RowHeight, 0, _contentHeight - _viewportHeight);
+		_scrollOffset = Math.Clamp(_scrollOffset + (int)args.Delta * RowHeight, 0, _contentHeight - _viewportHeight);
 		PositionRows();
 		args.StopImmediatePropagation();
 	}
