@@ -243,6 +243,7 @@ public sealed class TradeView : Overlay
             // trade is cancelled; _closing suppresses this when Dismiss has already sent it or
             // chose not to.
             if (!_closing && !_preview) RenlaLio.Networking.Client.QueuePacket(BasePacket<CancelTrade>.CreatePacket());
+            if (!_closing) Map.GameSprite?.SetTradeUiLocked(false);
             if (_current == this) _current = null;
         }, false);
         if (_items != null) RefreshMarks();
