@@ -92,7 +92,7 @@ public static class KeyShopState
             !key.Location.StartsWith("inventory:", StringComparison.Ordinal) || key.Level is < 0 or > 5) return;
         // The roll animation starts before the server answers; the reply timestamp later resets
         // its start.
-        _rolling = true; _rollStarted = Environment.TickCount64; RollingKey = key; RollingLevel=1; Revealed = null;
+        _rolling = true; _rollStarted = Environment.TickCount64; RollingKey = key; RollingLevel=Math.Max(1, key.Level); Revealed = null;
         Pending = true; _pendingSince = Environment.TickCount64;
         Version++; Send($"/keyenchant {Current.Token} {key.Location}");
     }
