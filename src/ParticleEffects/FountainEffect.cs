@@ -132,12 +132,14 @@ namespace RenlaLio.ParticleEffects
         private readonly Vector2 _start;
         private readonly Vector2 _end;
         private readonly Vector2[] _points;
+        private readonly uint _color;
         private double _timeLeft;
 
         public LightningEffect(Vector2 start, Vector2 end, uint color = 0xB9E7FF, int durationMs = 110)
         {
             _start = start;
             _end = end;
+            _color = color;
             _timeLeft = durationMs;
             // The path is built once, so the bolt keeps the same shape for its whole life.
             _points = BuildPath();
@@ -189,16 +191,16 @@ namespace RenlaLio.ParticleEffects
             return points;
         }
 
-        private static void DrawSegment(Vector2 a, Vector2 b)
+        private void DrawSegment(Vector2 a, Vector2 b)
         {
             var length = (b - a).Length;
             var steps = Math.Max(2, (int)(length / Step));
             for (var i = 0; i <= steps; i++)
             {
                 var point = Vector2.Lerp(a, b, i / (float)steps);
-                // Each sample gets a larger blue glow at height 0.72 just under a smaller white
-                // core at 0.73.
-                AddParticle(point, 0x355CFF, GlowSize, 0.72f);
+                // Each sample gets a larger glow in the bolt's color at height 0.72 just under a
+                // smaller white core at 0.73.
+                AddParticle(point, _color, GlowSize, 0.72f);
                 AddParticle(point, 0xFFFFFF, CoreSize, 0.73f);
             }
         }
