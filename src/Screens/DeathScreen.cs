@@ -26,6 +26,7 @@ public class DeathScreen : TitleScreenBase
     /// already-scaled values.
     /// </summary>
     private readonly List<(Sprite Element, int BaseX, int BaseY)> _scaledElements = new();
+    private bool _charactersRequested;
 
     public DeathScreen() : base(ScreenType.Other)
     {
@@ -220,6 +221,9 @@ public class DeathScreen : TitleScreenBase
 
     private void OpenCharacters()
     {
+        if (_charactersRequested)
+            return;
+        _charactersRequested = true;
         // DeathData is cleared only once the request completes; a failed character-list fetch
         // sends the player to the title screen instead.
         AddEventListener(AppRequests.GetCharList(), state =>
