@@ -87,11 +87,7 @@ namespace RenlaLio.Screens.MapEditor
 		/// <summary>Writes the document where local and server world loaders both consume it.</summary>
 		public string Save(string mapName = DefaultMapName)
 		{
-			// Invalid file name characters are dropped; a name left blank falls back to
-			// DefaultMapName.
-			string safeName = string.Concat(mapName.Where(c => !Path.GetInvalidFileNameChars().Contains(c)));
-			if (string.IsNullOrWhiteSpace(safeName)) safeName = DefaultMapName;
-			string fileName = safeName + ".jm";
+			string fileName = SafeMapName(mapName) + ".jm";
 			string json = ExportJson();
 			string localDirectory = Path.Combine(Settings.LocalFolderPath, "Maps");
 			Directory.CreateDirectory(localDirectory);
@@ -105,7 +101,16 @@ namespace RenlaLio.Screens.MapEditor
 		}
 
 		public static string GetSavedMapPath(string mapName = DefaultMapName) =>
-			Path.Combine(Settings.LocalFolderPath, "Maps", mapName + ".jm");
+			Path.Combine(Settings.LocalFolderPath, "Maps", SafeMapName(mapName) + ".jm");
+
+		/// <summary>
+		/// Invalid file name characters are dropped; a name left blank falls back to DefaultMapName.
+		/// </summary>
+		private static string SafeMapName(string mapName)
+		{
+			string safeName = string.Concat(mapName.Where(c => !Path.GetInvalidFileNameChars().Contains(c)));
+			return string.IsNullOrWhiteSpace(safeName) ? DefaultMapName : safeName;
+		}
 
 		public static IReadOnlyList<string> FindEditableMaps()
 		{
