@@ -125,7 +125,7 @@ public sealed partial class NineSliceImage : Sprite
         AddTiledHorizontal(_left, 0, _centerWidth, _top, left, 0, centerWidth, top, true);
         AddPiece(_left + _centerWidth, 0, _right, _top, left + centerWidth, 0, right, top, false, true);
 
-        AddTiledVertical(0, _top, _left, _centerHeight, 0, top, left, centerHeight, true, false);
+        AddTiledVertical(0, _top, _left, _centerHeight, 0, top, left, centerHeight, true, true);
         AddTiled(_left, _top, _centerWidth, _centerHeight, left, top, centerWidth, centerHeight, true, true);
         AddTiledVertical(_left + _centerWidth, _top, _right, _centerHeight, left + centerWidth, top, right, centerHeight, false, true);
 
@@ -155,7 +155,7 @@ public sealed partial class NineSliceImage : Sprite
             var width = Math.Min(step, dstW - x);
             // The last tile may be partial; it samples only the matching share of the source so
             // the pattern isn't squashed.
-            AddPiece(srcX, srcY, SourceForDest(width), srcH, dstX + x, dstY, width, dstH, overlapRight: x + width < dstW, overlapBottom: overlapBottom);
+            AddPiece(srcX, srcY, Math.Min(srcW, SourceForDest(width)), srcH, dstX + x, dstY, width, dstH, overlapRight: x + width < dstW, overlapBottom: overlapBottom);
         }
     }
 
@@ -171,7 +171,7 @@ public sealed partial class NineSliceImage : Sprite
         for (var y = 0; y < dstH; y += step)
         {
             var height = Math.Min(step, dstH - y);
-            AddPiece(srcX, srcY, srcW, SourceForDest(height), dstX, dstY + y, dstW, height, overlapRight, y + height < dstH || overlapBottom);
+            AddPiece(srcX, srcY, srcW, Math.Min(srcH, SourceForDest(height)), dstX, dstY + y, dstW, height, overlapRight, y + height < dstH || overlapBottom);
         }
     }
 
@@ -192,7 +192,7 @@ public sealed partial class NineSliceImage : Sprite
             for (var x = 0; x < dstW; x += stepX)
             {
                 var width = Math.Min(stepX, dstW - x);
-                AddPiece(srcX, srcY, SourceForDest(width), SourceForDest(height),
+                AddPiece(srcX, srcY, Math.Min(srcW, SourceForDest(width)), Math.Min(srcH, SourceForDest(height)),
                     dstX + x, dstY + y, width, height, x + width < dstW || overlapRight, y + height < dstH || overlapBottom);
             }
         }
@@ -211,7 +211,7 @@ public sealed partial class NineSliceImage : Sprite
         {
             var start = i * dstW / count;
             var end = (i + 1) * dstW / count;
-            AddPiece(srcX, srcY, srcW, srcH, dstX + start, dstY, end - start, dstH);
+            AddPiece(srcX, srcY, srcW, srcH, dstX + start, dstY, end - start, dstH, i < count - 1);
         }
     }
 
@@ -222,7 +222,7 @@ public sealed partial class NineSliceImage : Sprite
         {
             var start = i * dstH / count;
             var end = (i + 1) * dstH / count;
-            AddPiece(srcX, srcY, srcW, srcH, dstX, dstY + start, dstW, end - start);
+            AddPiece(srcX, srcY, srcW, srcH, dstX, dstY + start, dstW, end - start, false, i < count - 1);
         }
     }
 
@@ -240,7 +240,7 @@ public sealed partial class NineSliceImage : Sprite
                 var xs = col * dstW / columns;
                 var xe = (col + 1) * dstW / columns;
                 AddPiece(srcX, srcY, srcW, srcH, dstX + xs, dstY + ys, xe - xs, ye - ys,
-                    false, false);
+                    col < columns - 1, row < rows - 1);
             }
         }
     }
