@@ -51,6 +51,10 @@ public sealed class ThreeSliceBarImage : Sprite
         var center = Math.Max(0, width - cap - rightCap);
         _left.X = 0;
         _left.Y = 0;
+        _left.Visible = true;
+        _left.ChangeTexture(SubTexture(_texture, 0, 0, SegmentWidth, SourceHeight));
+        _center.ChangeTexture(SubTexture(_texture, SegmentWidth, 0, SegmentWidth, SourceHeight));
+        _right.ChangeTexture(SubTexture(_texture, SegmentWidth * 2, 0, SegmentWidth, SourceHeight));
         // Each segment reaches 1px into its neighbour to hide seams from subpixel sampling.
         _left.Resize(cap + SegmentOverlap, height);
         _center.X = Math.Max(0, cap - SegmentOverlap);
