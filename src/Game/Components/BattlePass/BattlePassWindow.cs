@@ -77,7 +77,7 @@ public sealed class BattlePassWindow : Sprite
         GameWindowStyle.AddWindowChrome(this, "Battle Pass", _close, BattlePassFrameTint);
         AddChild(_content);
 
-        _claimAllButton = new BattlePassButton("Claim All", 150, 38, BattlePassState.ClaimAll, ProgressBarHeight)
+        _claimAllButton = new BattlePassButton("Claim All", 150, 38, BattlePassState.ClaimAll, 16)
         {
             X = PanelWidth / 2 - 75,
             Y = PanelHeight - 70
@@ -188,7 +188,7 @@ public sealed class BattlePassWindow : Sprite
         {
             Text = "Time Left: " + FormatSeasonTimeLeft(),
             X = PanelWidth / 2,
-            Y = TrackGap,
+            Y = 112,
             FontSize = 16,
             FontType = FontType.Bold,
             Color = 0xDADADA,
@@ -245,7 +245,7 @@ public sealed class BattlePassWindow : Sprite
         missionSprite.AddChild(new SimpleText(new TextConfig
         {
             Text = title,
-            X = ProgressBarHeight,
+            X = 16,
             Y = 12,
             FontSize = 16,
             FontType = FontType.Bold,
@@ -255,18 +255,18 @@ public sealed class BattlePassWindow : Sprite
         missionSprite.AddChild(new SimpleText(new TextConfig
         {
             Text = description,
-            X = ProgressBarHeight,
+            X = 16,
             Y = 35,
             FontSize = 12,
             FontType = FontType.Bold,
             Color = 0xDADADA,
-            MaxWidth = TrackViewportX,
+            MaxWidth = 190,
             OutlineThickness = 1
         }));
         missionSprite.AddChild(new SimpleText(new TextConfig
         {
             Text = $"+{xp} XP",
-            X = ProgressBarHeight,
+            X = 16,
             Y = 58,
             FontSize = 15,
             FontType = FontType.Bold,
@@ -349,13 +349,13 @@ public sealed class BattlePassWindow : Sprite
         cell.AddChild(new SimpleText(new TextConfig
         {
             Text = lockedPremium ? "P" : "",
-            X = ProgressBarHeight / 3,
-            Y = ProgressBarHeight / 4,
+            X = 5,
+            Y = 4,
             FontSize = 12,
             FontType = FontType.Bold,
             Color = 0xE7C85A,
             Anchor = UiAnchor.TopLeft,
-            OutlineThickness = ProgressBarHeight / 8,
+            OutlineThickness = 2,
             OutlineColor = 0
         }));
 
@@ -506,7 +506,7 @@ public sealed class BattlePassWindow : Sprite
             Width = iconSize,
             Height = iconSize,
             OutlineEnabled = true,
-            OutlineThickness = ProgressBarHeight / 10,
+            OutlineThickness = 1,
             GlowEnabled = false
         });
         if (item?.HasCustomRarity == true)
@@ -517,7 +517,7 @@ public sealed class BattlePassWindow : Sprite
         // bottom-right tag is ever shown.
         if (item?.LootBoost > 0)
             AddSlotTag(parent, "LB", 0x54FF52, rightEdgeX - RewardItemOffsetX + RewardPrefixOffsetX, bottomEdgeY + RewardItemOffsetX, 14, UiAnchor.BottomRight);
-        else if (item != null && !item.Consumable && item.SlotType != SlotGap)
+        else if (item != null && !item.Consumable && item.SlotType != 10)
         {
             if (item.HasCustomRarity && ItemRarityVisual.TryGet(item.Rarity, out ItemRarityVisual visual))
             {
@@ -554,7 +554,7 @@ public sealed class BattlePassWindow : Sprite
             FontType = FontType.Bold,
             Color = color,
             Anchor = anchor,
-            OutlineThickness = ProgressBarHeight / 8,
+            OutlineThickness = 2,
             OutlineColor = 0
         }));
     }
@@ -659,9 +659,7 @@ public sealed class BattlePassWindow : Sprite
 
     private static (byte R, byte G, byte B) SplitColor(uint color)
     {
-        // The red channel is taken from bits 16 to 23, because ProgressBarHeight is 16. Green and
-        // blue come from bits 8 to 15 and 0 to 7.
-        return ((byte)(color >> ProgressBarHeight & 0xff), (byte)(color >> 8 & 0xff), (byte)(color & 0xff));
+        return ((byte)(color >> 16 & 0xff), (byte)(color >> 8 & 0xff), (byte)(color & 0xff));
     }
 
     private static string FormatSeasonTimeLeft()

@@ -173,9 +173,8 @@ public sealed class CrateWindow : Sprite
                     break;
                 _rewardType = message.RewardType;
                 _rewardRarity = string.IsNullOrWhiteSpace(message.RewardRarity) ? "Common" : message.RewardRarity;
-                var remainingCount = Math.Max(0, message.Remaining);
                 if (_catalogMode && _selectedCrate >= 0 && _selectedCrate < _crates.Length)
-                    _crates[_selectedCrate].Count = remainingCount;
+                    _crates[_selectedCrate].Count = Math.Max(0, message.Remaining);
                 _destination = string.IsNullOrWhiteSpace(message.Destination) ? "Inventory" : message.Destination;
                 // Clamped so the eased scroll always ends on an existing slot; an empty roll gives
                 // 0.
@@ -272,8 +271,7 @@ public sealed class CrateWindow : Sprite
 
     private void RenderShowcase(CrateCatalogEntry crate, Action openAction, bool canOpen, bool allowSelection)
     {
-        // RollerX is used only as this label's y position.
-        AddText(_showcaseContent, $"OWNED  {crate.Count}", 1238, RollerX, 16, _accent, UiAnchor.Right, 180);
+        AddText(_showcaseContent, $"OWNED  {crate.Count}", 1238, 90, 16, _accent, UiAnchor.Right, 180);
         GameWindowStyle.AddPanelFrame(_showcaseContent, 28, 140, 752, 376, PanelTint);
         _showcaseContent.AddChild(new ColorRect(new ColorRectConfig { X = 30, Y = 142, Width = 748, Height = 4, Color = _accent }));
         const int centerX = 404;
@@ -293,7 +291,7 @@ public sealed class CrateWindow : Sprite
                 GlowEnabled = false
             }));
         else
-            AddText(_showcaseContent, "?", centerX, RollerY, 58, 0x8D929C, UiAnchor.Top, 100);
+            AddText(_showcaseContent, "?", centerX, 244, 58, 0x8D929C, UiAnchor.Top, 100);
         AddText(_showcaseContent, crate.Name.ToUpperInvariant(), centerX, 436, 25, 0xFFFFFF, UiAnchor.Top, 572);
         AddText(_showcaseContent, "One opening grants one weighted reward.", centerX, 473, 13, 0xB8BBC4, UiAnchor.Top, 572);
         if (allowSelection && _crates.Length > 1)

@@ -80,12 +80,11 @@ public sealed class DailyCalendarWindow : Sprite
         AddWeeklyMilestonesPanel(days);
         for (int i = 0; i < rewards.Length; i++)
         {
-            var reward = i < rewards.Length ? rewards[i] : "";
-            AddDayCard(i, reward);
+            AddDayCard(i, rewards[i]);
         }
         // Claimable only when rewards exist and today's bit is not yet set.
-        var today = rewards.Length > 0 && !DailyCalendarState.IsClaimed(DailyCalendarState.TodayIndex);
-        _claimButton.SetEnabled(today);
+        var canClaimToday = rewards.Length > 0 && !DailyCalendarState.IsClaimed(DailyCalendarState.TodayIndex);
+        _claimButton.SetEnabled(canClaimToday);
     }
 
     private void AddLoginStreakPanel(int daysInMonth)
@@ -129,7 +128,7 @@ public sealed class DailyCalendarWindow : Sprite
         var statusColor = claimed ? 0x78FF8Bu : available ? 0xFFE36Au : 0xAFAFAFu;
         var row = new Sprite { X = 24, Y = 445, MouseEnabled = true };
         row.AddChild(new NineSliceImage("Inventory/Slot", SidePanelWidth - 48, SlotSize, 64, 20));
-        AddItemIcon(row, reward, SlotGap, 9, 38);
+        AddItemIcon(row, reward, 10, 9, 38);
         row.AddChild(new SimpleText(new TextConfig
         {
             Text = "Monthly Bonus",
@@ -159,8 +158,7 @@ public sealed class DailyCalendarWindow : Sprite
     private void AddWeeklyMilestonesPanel(int daysInMonth)
     {
         var panel = AddPanel(RightPanelX, SidePanelY, SidePanelWidth, SidePanelHeight);
-        const string title = "Weekly Milestones";
-        AddCenteredText(panel, title, SidePanelWidth / 2, 24, 24, 0xE7C85A);
+        AddCenteredText(panel, "Weekly Milestones", SidePanelWidth / 2, 24, 24, 0xE7C85A);
         for (int week = 0; week < 4; week++)
         {
             // Example: week 4 of a 30-day month needs day 28; the value is capped by the month
