@@ -338,7 +338,7 @@ public sealed class GuildWindow : Sprite
             _searchInput.SetText(_searchQuery);
         }
 
-        GuildButton vacant = new(_vacanciesOnly ? "Free places: ON" : "Free places: OFF", PopupHeight, 32,
+        GuildButton vacant = new(_vacanciesOnly ? "Free places: ON" : "Free places: OFF", 182, 32,
             () =>
             {
                 _vacanciesOnly = !_vacanciesOnly;
@@ -346,11 +346,11 @@ public sealed class GuildWindow : Sprite
                 // A full Refresh rebuilds the filter button so its label and selected state match
                 // the new value.
                 Refresh();
-            }, 13) { X = 392, Y = MemberNickX };
+            }, 13) { X = 392, Y = 92 };
         vacant.SetSelected(_vacanciesOnly);
         _content.AddChild(vacant);
         _browserCount = _content.AddChild(new SimpleText(new TextConfig { X = 594, Y = 103, FontSize = 14, Color = 0xBFBFBF }));
-        _content.AddChild(new GuildButton("Create Guild", 144, 32, () => { _showCreatePanel = true; Refresh(); }, 13) { X = 1104, Y = MemberNickX });
+        _content.AddChild(new GuildButton("Create Guild", 144, 32, () => { _showCreatePanel = true; Refresh(); }, 13) { X = 1104, Y = 92 });
         _content.AddChild(new ColorRect(new ColorRectConfig { X = 28, Y = 142, Width = PanelWidth - 56, Height = 30, Color = 0x303030 }));
         AddHeader("Name", 44, 151, 0xD8D8D8);
         AddHeader("Members", 418, 151, 0xD8D8D8);
@@ -690,11 +690,9 @@ public sealed class GuildWindow : Sprite
 
     private static int GetPopupButtonStartX(int popupX)
     {
-        const int popupAction = 122;
-        const int popupGap = 18;
         // This centres two 122-pixel buttons with an 18-pixel gap: (500 - 262) / 2 = 119 pixels
         // from the popup's left edge.
-        return popupX + ((PopupWidth - (popupAction * 2 + popupGap)) / 2);
+        return popupX + ((PopupWidth - (PopupButtonWidth * 2 + PopupButtonGap)) / 2);
     }
 
     private void AddCreateGuildPanel()
@@ -765,7 +763,7 @@ public sealed class GuildWindow : Sprite
         AddSmallIcon(_content, "Currency/Fame", PopupX + 338, PopupY + 74, 22);
         AddHeader("Choose an amount of Fame to contribute", PopupX + 70, PopupY + 51, 0xBFBFBF);
         GuildButton minus = _content.AddChild(new GuildButton("-", 42, 30, () => AdjustDeposit(-1000), 20) { X = PopupX + 78, Y = PopupY + 71 });
-        GuildButton plus = _content.AddChild(new GuildButton("+", 42, 30, () => AdjustDeposit(CreateGuildCost), 20) { X = PopupX + 380, Y = PopupY + 71 });
+        GuildButton plus = _content.AddChild(new GuildButton("+", 42, 30, () => AdjustDeposit(1000), 20) { X = PopupX + 380, Y = PopupY + 71 });
         SetHint(minus, "Decrease contribution by 1,000 Fame.");
         SetHint(plus, "Increase contribution by 1,000 Fame.");
         _content.AddChild(new GuildButton("Cancel", PopupButtonWidth, PopupButtonHeight, () => { _showDepositPanel = false; _confirmFounderTransferName = ""; _confirmKickName = ""; _confirmDeleteGuild = false; Refresh(); }, 13, 0x9E2E2Eu, 0xC43A3Au, 0x782020u)
@@ -876,19 +874,19 @@ public sealed class GuildWindow : Sprite
         // This uses the same maxed rule as UpgradeHint: level 100 or a negative next cost.
         bool maxed = level >= 100 || nextCost < 0;
         AddGuildCardFrame(x, y, width, 144);
-        AddCardIcon(iconAtlasName, x + PopupButtonGap, y + 12);
+        AddCardIcon(iconAtlasName, x + 18, y + 12);
         _content.AddChild(new SimpleText(new TextConfig { Text = title, X = x + 58, Y = y + 14, FontSize = 18, FontType = FontType.Bold, Color = 0xffffff }));
-        _content.AddChild(new SimpleText(new TextConfig { Text = description, X = x + PopupButtonGap, Y = y + 45, FontSize = 13, FontType = FontType.Bold, Color = 0xBFBFBF, MaxWidth = width - 36 }));
+        _content.AddChild(new SimpleText(new TextConfig { Text = description, X = x + 18, Y = y + 45, FontSize = 13, FontType = FontType.Bold, Color = 0xBFBFBF, MaxWidth = width - 36 }));
         // A level from 0 to 100 maps to a bar from 0 to 1. For example, level 25 fills a quarter
         // of the bar.
-        AddProgressBar(x + PopupButtonGap, y + 74, width - 36, PopupButtonGap, level / 100f, barColor);
+        AddProgressBar(x + 18, y + 74, width - 36, 18, level / 100f, barColor);
 
         int buttonX = x + width - 148;
         int buttonY = y + 101;
         _content.AddChild(new SimpleText(new TextConfig
         {
             Text = $"Level {level}/100   +{level}%",
-            X = x + PopupButtonGap,
+            X = x + 18,
             Y = y + 106,
             FontSize = 14,
             FontType = FontType.Bold,
@@ -912,7 +910,7 @@ public sealed class GuildWindow : Sprite
     {
         bool maxed = GuildState.MemberCapacityLevel >= 100 || GuildState.MemberCapacityNextCost < 0;
         AddGuildCardFrame(x, y, width, 144);
-        AddCardIcon("Guild/People", x + PopupButtonGap, y + 12);
+        AddCardIcon("Guild/People", x + 18, y + 12);
         _content.AddChild(new SimpleText(new TextConfig
         {
             Text = "Guild Members",
@@ -925,21 +923,21 @@ public sealed class GuildWindow : Sprite
         _content.AddChild(new SimpleText(new TextConfig
         {
             Text = "Increases guild member slots by +2 per upgrade.",
-            X = x + PopupButtonGap,
+            X = x + 18,
             Y = y + 45,
             FontSize = 13,
             FontType = FontType.Bold,
             Color = 0xBFBFBF,
             MaxWidth = width - 36
         }));
-        AddProgressBar(x + PopupButtonGap, y + 74, width - 36, PopupButtonGap, GuildState.MemberCapacityLevel / 100f, 0x4AA3FF);
+        AddProgressBar(x + 18, y + 74, width - 36, 18, GuildState.MemberCapacityLevel / 100f, 0x4AA3FF);
 
         int buttonX = x + width - 148;
         int buttonY = y + 101;
         _content.AddChild(new SimpleText(new TextConfig
         {
             Text = $"Level {GuildState.MemberCapacityLevel}/100   {GuildState.Members.Length}/{GuildState.MemberCapacity} slots",
-            X = x + PopupButtonGap,
+            X = x + 18,
             Y = y + 106,
             FontSize = 14,
             FontType = FontType.Bold,

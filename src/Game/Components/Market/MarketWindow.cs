@@ -131,8 +131,8 @@ public sealed class MarketWindow : Sprite
         MouseEnabled = true;
         GameWindowStyle.AddWindowChrome(this, "Market", _close, FrameTint);
 
-        AddHeaderCurrency("Currency/Fame", 42, CatalogViewportX, out _fameAmountText);
-        AddHeaderCurrency("Currency/Scrap", 254, CatalogViewportX, out _scrapAmountText);
+        AddHeaderCurrency("Currency/Fame", 42, 32, out _fameAmountText);
+        AddHeaderCurrency("Currency/Scrap", 254, 32, out _scrapAmountText);
         AddChild(new SimpleText(new TextConfig
         {
             Text = "Tax on sale: 5%",
@@ -294,7 +294,7 @@ public sealed class MarketWindow : Sprite
         // Switching between purchases and sales re-queries the server, because the two scopes are
         // separate lists.
         _historyMode = new MarketButton(() => _historyScope == "purchases" ? "Purchases" : "Sales",
-            SellPriceInputWidth, 30, () => { _historyScope = _historyScope == "purchases" ? "sales" : "purchases"; _historyMode.RefreshText(); QueryChanged(); }, 14) { X = x + 12, Y = 88 };
+            150, 30, () => { _historyScope = _historyScope == "purchases" ? "sales" : "purchases"; _historyMode.RefreshText(); QueryChanged(); }, 14) { X = x + 12, Y = 88 };
         AddChild(_historyMode);
         _refreshButton = new MarketButton(() => MarketState.Loading ? "Updating..." : "Refresh", 136, 30,
             () => { if (!MarketState.Loading && !MarketState.Busy) MarketState.RequestPage(false); }, 14) { X = 1108, Y = 88 };
@@ -411,7 +411,7 @@ public sealed class MarketWindow : Sprite
     {
         _offerFooter = new Sprite { X = PreviewX, Y = 512 };
         _content.AddChild(_offerFooter);
-        AddTooltipPanelBackground(_offerFooter, 0, 0, PreviewWidth, FilterButtonY);
+        AddTooltipPanelBackground(_offerFooter, 0, 0, PreviewWidth, 132);
         _offerFooter.AddChild(Label("OFFERED BY", 16, 11, 11, 0x9DA6AC, 180));
         _offerFooter.AddChild(Label(offer.Seller, 16, 29, 16, 0xFFE36A, 220));
         _offerFooter.AddChild(Label(offer.RemainingMinutes > 0
@@ -584,7 +584,7 @@ public sealed class MarketWindow : Sprite
             _previewContent.Y = -_previewScrollY; args.StopImmediatePropagation();
         });
         _offerFooter = new Sprite { X = PreviewX, Y = PreviewY + 324 + 8 };
-        AddTooltipPanelBackground(_offerFooter, 0, 0, PreviewWidth, FilterButtonY);
+        AddTooltipPanelBackground(_offerFooter, 0, 0, PreviewWidth, 132);
         _offerFooter.AddChild(Label(_historyScope == "sales" ? "Sale completed" : "Purchase completed",
             16, 14, 18, 0x9EDB2E, PreviewWidth - 40));
         _offerFooter.AddChild(Label($"Price: {trade.Price:N0} {trade.Currency}",
@@ -730,19 +730,19 @@ public sealed class MarketWindow : Sprite
             return;
         }
 
-        const int slot = (SellSlotSize * 4) + (SellSlotGap * 3);
-        var sideX = OfferViewportX + (OfferViewportWidth - slot) / 2;
+        const int gridWidth = (SellSlotSize * 4) + (SellSlotGap * 3);
+        var sideX = OfferViewportX + (OfferViewportWidth - gridWidth) / 2;
         for (var slotNumber = 0; slotNumber < 16; slotNumber++)
         {
-            // Both branches give slotNumber + 4, so cells 0..15 map straight to equipment indices
-            // 4..19, the same range InventoryHash watches.
-            var inventoryIndex = slotNumber < 8 ? slotNumber + 4 : slotNumber + 4;
+            // Cells 0..15 map straight to equipment indices 4..19, the same range InventoryHash
+            // watches.
+            var inventoryIndex = slotNumber + 4;
             // The token is what TryGetSelectedSellItem parses back: "1".."8" for the first eight
             // cells and "B1".."B8" for the rest.
             var token = slotNumber < 8 ? $"{slotNumber + 1}" : $"B{slotNumber - 7}";
             var col = slotNumber % 4;
             var row = slotNumber / 4;
-            AddSellSlotCell(inventoryIndex, token, sideX + (col * (SellSlotSize + 5)), top + 70 + (row * 61));
+            AddSellSlotCell(inventoryIndex, token, sideX + (col * (SellSlotSize + SellSlotGap)), top + 70 + (row * (SellSlotSize + SellSlotGap)));
         }
 
     }
@@ -795,8 +795,8 @@ public sealed class MarketWindow : Sprite
         var shown = FilterItems().ToArray();
         // Content height is rows × (slot + gap) minus the trailing gap; e.g. 12 items at 5 per row
         // give 3 rows, 3 × 64 − 8 = 184 px, which needs no scrolling in the 464 px viewport.
-        var rows = ((shown.Length + CatalogColumns - 1) / CatalogColumns) * (CatalogSlotSize + CatalogSlotGap) - CatalogSlotGap;
-        _catalogMaxScroll = Math.Max(0, rows - CatalogViewportHeight);
+        var contentHeight = ((shown.Length + CatalogColumns - 1) / CatalogColumns) * (CatalogSlotSize + CatalogSlotGap) - CatalogSlotGap;
+        _catalogMaxScroll = Math.Max(0, contentHeight - CatalogViewportHeight);
         _catalogScrollY = Math.Clamp(_catalogScrollY, 0, _catalogMaxScroll);
         var viewport = new Container(new ContainerConfig
         {
@@ -1092,7 +1092,7 @@ public sealed class MarketWindow : Sprite
             X = 3,
             Y = y,
             Width = PreviewWidth - 6,
-            Height = CatalogViewportHeight - 224,
+            Height = PreviewHeight - 224,
             Color = 0x2D2D2D
         }));
         parent.AddChild(new SimpleText(new TextConfig
@@ -1138,11 +1138,11 @@ public sealed class MarketWindow : Sprite
         }));
         _listItemButton.X = 22;
         // The list button sits 44 px above the bottom of the 240 px footer panel (464 − 224).
-        _listItemButton.Y = y + (CatalogViewportHeight - 224) - 44;
+        _listItemButton.Y = y + (PreviewHeight - 224) - 44;
         _listItemButton.Visible = true;
         _listItemButton.SetEnabled(!MarketState.Busy);
         parent.AddChild(_listItemButton);
-        return CatalogViewportHeight - 224;
+        return PreviewHeight - 224;
     }
 
     private static void AddSellPriceInput(Sprite parent, string atlasName, string label, TextInput input, int centerX, int y)

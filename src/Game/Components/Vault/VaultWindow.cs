@@ -112,13 +112,13 @@ public sealed class VaultWindow : Sprite {
 
         private void RefreshSelectedIcon()
         {
-            // Options without an icon (All) hide the icon and move the label left to ScrollStep
-            // (12 px) in place of 38.
+            // Options without an icon (All) hide the icon and move the label left to 12 px in place
+            // of 38.
             var option = GetSelectedOption();
             if (option.IconAtlasName == null)
             {
                 _selectedIcon.Visible = false;
-                _label.X = ScrollStep;
+                _label.X = 12;
                 return;
             }
 
@@ -199,7 +199,7 @@ public sealed class VaultWindow : Sprite {
 
             row.AddChild(new SimpleText(new TextConfig {
                 Text = option.Label,
-                X = option.IconAtlasName == null ? ScrollStep : 38,
+                X = option.IconAtlasName == null ? 12 : 38,
                 Y = RowHeight / 2f,
                 FontSize = 16,
                 FontType = FontType.MyriadProSemiBold,
@@ -472,7 +472,7 @@ public sealed class VaultWindow : Sprite {
         {
             X = GridX,
             Y = GridY,
-            Width = 986,
+            Width = VaultGrid.GridWidth,
             Height = viewportHeight,
             EnableClip = true
         });
@@ -488,7 +488,7 @@ public sealed class VaultWindow : Sprite {
             _gridViewport.AddChild(new SimpleText(new TextConfig
             {
                 Text = emptyText,
-                X = 986 / 2,
+                X = VaultGrid.GridWidth / 2,
                 Y = 32 + 64,
                 FontSize = 18,
                 FontType = FontType.MyriadProSemiBold,
@@ -578,7 +578,7 @@ public sealed class VaultWindow : Sprite {
     /// 168 + 12 = 180.
     /// </summary>
     private static int GetContentHeight(int contentRows) =>
-        contentRows * 56 + Math.Max(0, contentRows - 1) * 6;
+        contentRows * VaultGrid.TileSize + Math.Max(0, contentRows - 1) * VaultGrid.Gap;
 
     /// <summary>
     /// Without the unlock button this is 720 - 82 - 24 = 614. With it, 28 + 8 more come off, giving
@@ -599,7 +599,7 @@ public sealed class VaultWindow : Sprite {
     /// bottom is still drawn. 614 px gives ceil(614 / 62) + 1 = 11.
     /// </summary>
     private static int GetVisibleRows(int viewportHeight) =>
-        Math.Max(1, (viewportHeight + 62 - 1) / 62 + 1);
+        Math.Max(1, (viewportHeight + VaultGrid.RowStride - 1) / VaultGrid.RowStride + 1);
 
     private void UpdatePageText() {
     }
@@ -633,7 +633,7 @@ public sealed class VaultWindow : Sprite {
             Y = sectionY
         };
 
-        _unlock = new VaultButton($"Unlock {SlotsPerUnlock} slots   |   {RowCost:N0} Fame", 986, UnlockButtonHeight, UnlockRow, 14);
+        _unlock = new VaultButton($"Unlock {SlotsPerUnlock} slots   |   {RowCost:N0} Fame", VaultGrid.GridWidth, UnlockButtonHeight, UnlockRow, 14);
         _lockedSection.AddChild(_unlock);
         AddChild(_lockedSection);
         UpdateUnlockState();
