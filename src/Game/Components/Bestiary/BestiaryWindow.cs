@@ -75,8 +75,8 @@ public sealed class BestiaryWindow : Sprite
     {
         _offline = offline;
         _section = initialSection;
-        foreach (var sectionName in Enum.GetValues<BestiarySection>())
-            _settings[sectionName] = new Filters();
+        foreach (var section in Enum.GetValues<BestiarySection>())
+            _settings[section] = new Filters();
         MouseEnabled = true;
         GameWindowStyle.AddWindowChrome(this,
             initialSection == BestiarySection.Achievements ? "Achievements" : "Discovery Journal",

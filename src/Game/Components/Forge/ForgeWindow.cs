@@ -736,9 +736,9 @@ public sealed class ForgeWindow : Sprite
             _enchantRows[i].Alpha = Math.Clamp(1 - distance / 84, 0, 1);
             _enchantRows[i].SetColor(distance < 21 ? (IsQuality && isWinningRow && _qualityRollResult is not null ? _qualityRollResult.Color : _secondaryAccent) : 0xa99db4);
             // After 4.2 s only the centre row stays visible, and only if a result arrived.
-            _enchantRows[i].Visible = elapsed < 4.2f || result is not null && i == 2;
+            _enchantRows[i].Visible = elapsed < EnchantReelMotion.Duration || result is not null && i == 2;
         }
-        _animationStatus.SetText(elapsed < 4.2f ? "" : IsQuality ? _qualityRollResult is null ? "Waiting for result..." : _qualityComparison : _rollResult?.Description ?? "Waiting for result...");
+        _animationStatus.SetText(elapsed < EnchantReelMotion.Duration ? "" : IsQuality ? _qualityRollResult is null ? "Waiting for result..." : _qualityComparison : _rollResult?.Description ?? "Waiting for result...");
         _animationStatus.SetColor(IsQuality && _qualityRollResult is not null ? _qualityComparisonColor : 0xd8d8de);
     }
 
@@ -823,10 +823,10 @@ public sealed class ForgeWindow : Sprite
         }
         if (_mode == ForgeMode.Dismantle)
         {
-            var protectedPlayer = Map.LocalPlayer;
+            var player = Map.LocalPlayer;
             foreach (var pair in _salvageSelection.ToArray())
             {
-                var item = protectedPlayer != null && pair.Key < protectedPlayer.Equipment.Length ? protectedPlayer.Equipment[pair.Key] : null;
+                var item = player != null && pair.Key < player.Equipment.Length ? player.Equipment[pair.Key] : null;
                 // A selected slot is dropped when its item type changed, it can no longer be
                 // dismantled, it became protected, or its instance id differs. The instance id is
                 // only compared when a non-empty one was recorded. Any drop also cancels the
@@ -1149,17 +1149,17 @@ public sealed class ForgeWindow : Sprite
             if (maxGradeScroll > 0)
             {
                 AddLine(_recipeLayer, LeftX + LeftWidth - 6, listY + 8, 3, QualityGradeListHeight - 16, 0xffffff, 0.08f);
-                _recipeScrollThumb = _recipeLayer.AddChild(new ColorRect(new ColorRectConfig { X = LeftX + LeftWidth - 6, Y = listY + 8, Width = 3, Height = Math.Max(QualityGradeRowHeight, (QualityGradeListHeight - 16) * QualityGradeListHeight / (QualityGradeListHeight + maxGradeScroll)), Color = _accent, Alpha = 0.80f, MouseEnabled = false }));
+                _recipeScrollThumb = _recipeLayer.AddChild(new ColorRect(new ColorRectConfig { X = LeftX + LeftWidth - 6, Y = listY + 8, Width = 3, Height = Math.Max(28, (QualityGradeListHeight - 16) * QualityGradeListHeight / (QualityGradeListHeight + maxGradeScroll)), Color = _accent, Alpha = 0.80f, MouseEnabled = false }));
                 UpdateRecipeScrollPosition(maxGradeScroll);
             }
         }
         var viewButton = new ForgeButton(_showQualityGrades ? "Overview" : "All Grades", 116, 28, () =>
         {
             _showQualityGrades = !_showQualityGrades;
-            var player = ForgeState.GetPlayerQuality(_selectedSlot);
+            var quality = ForgeState.GetPlayerQuality(_selectedSlot);
             // Grade rows are 5 percentage points wide starting at -25, so a percent of 30 maps to
             // row (30 + 25) / 5 = 11.
-            int visibleIndex = player is null ? 0 : (Math.Clamp(player.Percent, -25, 100) - -25) / 5;
+            int visibleIndex = quality is null ? 0 : (Math.Clamp(quality.Percent, -25, 100) - -25) / 5;
             // Opening the grade list scrolls so the current grade sits roughly 212 px down. For
             // row 11 that is 10 + 308 - 212 = 106 px, clamped to the list range.
             _recipeScrollOffset = _showQualityGrades ? Math.Clamp(10 + visibleIndex * QualityGradeRowHeight - 212, 0, GetRecipeMaxScroll(QualityCatalog.All.Length, QualityGradeRowHeight, QualityGradeListHeight)) : 0;
@@ -1236,12 +1236,12 @@ public sealed class ForgeWindow : Sprite
         string token = _selectedToken;
         // The first quality costs 1 Material and a reroll costs 100 Scrap. These amounts must
         // match the texts below.
-        bool enough = quality is null ? ForgeState.Material >= 1 : ForgeState.Scrap >= 100;
+        bool enough = quality is null ? ForgeState.Material >= 1 : ForgeState.Scrap >= EnchantInfo.RollCost;
         // The confirmation applies only to the same slot at the same percent and before it
         // expires, so a changed item needs a new confirmation.
         bool capping = _qualityConfirmationPending && quality is not null && _qualityConfirmSlot == _selectedSlot && _qualityConfirmPercent == quality.Percent && Main.GetTime() < _qualityConfirmUntil;
         AddCenteredInfoText(quality is null ? QualityChanceText(-25, -1) + " of rolls are below base stats" : "Chance to improve: " + QualityImprovementChanceText(quality.Percent), CraftRecipeTopY + 295, 0xc8ada3, 15);
-        AddCenteredInfoText(quality is null ? $"{1} Material" : $"{100} Scrap", CraftRecipeTopY + 327, enough ? 0x91d8acU : 0xeea08cU, 18);
+        AddCenteredInfoText(quality is null ? $"{1} Material" : $"{EnchantInfo.RollCost} Scrap", CraftRecipeTopY + 327, enough ? 0x91d8acU : 0xeea08cU, 18);
         var button = new ForgeButton(capping ? "Confirm Reroll" : quality is null ? "Roll Quality" : "Reroll Quality", 260, 46, () =>
         {
             bool confirm = _qualityConfirmationPending && quality is not null && _qualityConfirmSlot == _selectedSlot && _qualityConfirmPercent == quality.Percent && Main.GetTime() < _qualityConfirmUntil;
@@ -1842,7 +1842,7 @@ public sealed class ForgeWindow : Sprite
             AddCenteredInfoText("Select equipment from the slots on the right.", CraftRecipeTopY + 195, 0xbdb3ca, 18);
             AddCenteredInfoText("One random enchant. Its effect stays on the item.", CraftRecipeTopY + 228, 0xbdb3ca, 17);
             AddRewardCard("Material", "1 for the first enchant", centerX - 205, TopY + 306);
-            AddRewardCard("Scrap", $"{100} per reroll", centerX + 30, TopY + 306);
+            AddRewardCard("Scrap", $"{EnchantInfo.RollCost} per reroll", centerX + 30, TopY + 306);
         }
         else if (HasEnchantComparison)
         {
@@ -1874,8 +1874,8 @@ public sealed class ForgeWindow : Sprite
         }
         // The first enchant costs 1 Material and a reroll costs 100 Scrap, the same prices as
         // quality. An item that is not ready never counts as affordable.
-        bool enough = ready && (enchant is null ? ForgeState.Material >= 1 : ForgeState.Scrap >= 100);
-        if (ready) AddCenteredInfoText(enchant is null ? $"Cost: 1 Material  /  You have {ForgeState.Material:N0}" : $"Cost: {100} Scrap  /  You have {ForgeState.Scrap:N0}", PanelHeight - 202, enough ? 0x91d8acU : 0xeea08cU, 18);
+        bool enough = ready && (enchant is null ? ForgeState.Material >= 1 : ForgeState.Scrap >= EnchantInfo.RollCost);
+        if (ready) AddCenteredInfoText(enchant is null ? $"Cost: 1 Material  /  You have {ForgeState.Material:N0}" : $"Cost: {EnchantInfo.RollCost} Scrap  /  You have {ForgeState.Scrap:N0}", PanelHeight - 202, enough ? 0x91d8acU : 0xeea08cU, 18);
         string token = _selectedToken;
         // The token is captured at build time. BeginStationAction still refuses if an action is
         // already running.

@@ -31,13 +31,13 @@ internal sealed class FortuneWheelMesh : Sprite
             if (i == steps) continue;
             // Each step makes two triangles from its inner and outer vertices and those of the
             // next edge.
-            int vertex = i * 6, edge = i * 2;
-            Indices[vertex] = (ushort)edge;
-            Indices[vertex + 1] = (ushort)(edge + 1);
-            Indices[vertex + 2] = (ushort)(edge + 3);
-            Indices[vertex + 3] = (ushort)edge;
-            Indices[vertex + 4] = (ushort)(edge + 3);
-            Indices[vertex + 5] = (ushort)(edge + 2);
+            int index = i * 6, vertex = i * 2;
+            Indices[index] = (ushort)vertex;
+            Indices[index + 1] = (ushort)(vertex + 1);
+            Indices[index + 2] = (ushort)(vertex + 3);
+            Indices[index + 3] = (ushort)vertex;
+            Indices[index + 4] = (ushort)(vertex + 3);
+            Indices[index + 5] = (ushort)(vertex + 2);
         }
         VertexData[^1] = new VertexUi(new Vector2(radius * 2));
         SetGraphicsBuffer();

@@ -98,11 +98,11 @@ public sealed class FortuneWheelWindow : Sprite
                 _icons[i].Y = CenterY + (int)Math.Round(Math.Sin(angle) * 164) - 21;
             }
         }
-        bool started = FortuneWheelState.Presentation.IsRolling;
+        bool rolling = FortuneWheelState.Presentation.IsRolling;
         // Spin needs an idle wheel, no request in flight, a spin or pending retry, and an active
         // catalog; otherwise a stale catalog could be spun.
-        _spin.SetEnabled(!started && !session.Busy && (session.CanSpin || session.HasPending) && FortuneWheelState.IsActiveCatalog(session.Message?.Rewards));
-        _secondary.SetEnabled(started || !session.Busy);
+        _spin.SetEnabled(!rolling && !session.Busy && (session.CanSpin || session.HasPending) && FortuneWheelState.IsActiveCatalog(session.Message?.Rewards));
+        _secondary.SetEnabled(rolling || !session.Busy);
         _spin.RefreshText();
         _secondary.RefreshText();
         // The reset countdown and auto refresh run at most once per whole second of the clock.
@@ -124,14 +124,14 @@ public sealed class FortuneWheelWindow : Sprite
         }
         // Also reacts to the rolling flag flipping, so the "slowing down" text is replaced by the
         // receipt when the roll ends even with no new receipt.
-        if (_resultVersion != session.ReceiptVersion || _wasRolling != started)
+        if (_resultVersion != session.ReceiptVersion || _wasRolling != rolling)
         {
             _resultVersion = session.ReceiptVersion;
-            _wasRolling = started;
+            _wasRolling = rolling;
             FortuneWheelResult? receipt = session.Receipt;
             // While rolling the reward stays hidden; the receipt's RewardIndex is read from the
             // current catalog only to get a fallback name.
-            _result.SetText(started ? "Your reward is confirmed. The wheel is slowing down..." :
+            _result.SetText(rolling ? "Your reward is confirmed. The wheel is slowing down..." :
                 receipt == null
                     ? "Rewards are delivered to your Gift Chest."
                     : "REWARD STORED · " + receipt.UtcDay + "\n" +

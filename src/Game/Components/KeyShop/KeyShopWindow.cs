@@ -373,7 +373,7 @@ public sealed class KeyShopWindow : Sprite
             // the three reels settle one after another.
             float travel = KeyShopState.Pending
                 ? elapsed / 70f
-                : EnchantReelMotion.Travel(elapsed / (float)StopTimes[s] * 4.2f);
+                : EnchantReelMotion.Travel(elapsed / (float)StopTimes[s] * EnchantReelMotion.Duration);
             int step = (int)MathF.Floor(travel);
             float phase = travel - step;
             for (int row = 0; row < 5; row++)
@@ -444,7 +444,7 @@ public sealed class KeyShopWindow : Sprite
     {
         // Only a real state change can trigger auto-selecting a new purchase; refreshes from local
         // clicks keep the player's selection.
-        bool upgraded = _version != KeyShopState.Version;
+        bool stateChanged = _version != KeyShopState.Version;
         _version = KeyShopState.Version;
         // Cleared before the rebuild so AnimateRoll does nothing unless DrawRoll recreates the
         // reel labels.
@@ -453,7 +453,7 @@ public sealed class KeyShopWindow : Sprite
         KeyShopState.Status state = KeyShopState.Current;
         // After a finished purchase, the new key is selected automatically if it landed in a slot
         // listed among owned keys.
-        if (upgraded && !KeyShopState.Pending && !string.IsNullOrEmpty(state.PurchasedLocation)
+        if (stateChanged && !KeyShopState.Pending && !string.IsNullOrEmpty(state.PurchasedLocation)
             && state.Keys.Any(key => key.Location == state.PurchasedLocation))
         {
             _selected = state.PurchasedLocation;

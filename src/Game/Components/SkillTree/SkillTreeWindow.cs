@@ -250,9 +250,9 @@ public sealed class SkillTreeWindow : Sprite
         var root = SkillTreeLayout.Origin;
         foreach (float ring in _layout!.Rings)
         {
-            int diameter = (int)ring;
-            _treeLayer.AddChild(SkillTreeSpritePlacement.At(SkillTreeShape.Circle(diameter * 2, 1.1f, 0x353A3D, 0.38f),
-                root.X - diameter, root.Y - diameter));
+            int radius = (int)ring;
+            _treeLayer.AddChild(SkillTreeSpritePlacement.At(SkillTreeShape.Circle(radius * 2, 1.1f, 0x353A3D, 0.38f),
+                root.X - radius, root.Y - radius));
         }
         for (int i = 0; i < 60; i++)
         {
