@@ -71,9 +71,9 @@ public sealed class BossBar : Sprite
 
         // During a raid with no legion encounter, the panel is hidden for the intro, death and
         // victory stages.
-        bool run = RaidEncounterState.Active && !LegionEncounterState.Active;
-        run = run && RaidEncounterState.Snapshot.Stage is "Intro" or "Death" or "Victory";
-        if (run) { Visible = false; return; }
+        bool hideForStage = RaidEncounterState.Active && !LegionEncounterState.Active;
+        hideForStage = hideForStage && RaidEncounterState.Snapshot.Stage is "Intro" or "Death" or "Victory";
+        if (hideForStage) { Visible = false; return; }
 
         // Resetting the id to 0 makes a boss that reappears go through the refresh block again.
         var boss = GetBoss(); Visible = boss != null; if (boss == null) { _bossObjectId = 0; return; }
@@ -99,8 +99,8 @@ public sealed class BossBar : Sprite
         _raidDividers[1].Visible=raid&&(archmageSplits||desktopSplits);
         // With BarX at 76, the first divider lands at x 292 for the bridge boss (half of 432), at
         // 162 for the archmage (86 after truncation) and at 205 for the other two.
-        _raidDividers[0].X=BarX+(int)(432*(bridgeSplits?0.5f:archmageSplits?0.2f:0.3f));
-        _raidDividers[1].X=BarX+(int)(432*(archmageSplits?0.5f:0.65f));
+        _raidDividers[0].X=BarX+(int)(BarWidth*(bridgeSplits?0.5f:archmageSplits?0.2f:0.3f));
+        _raidDividers[1].X=BarX+(int)(BarWidth*(archmageSplits?0.5f:0.65f));
         var (hp, max) = DisplayHealth(boss);
         float ratio = hp / (float)max;
         // Display-only damage memory: the trail follows decreases,

@@ -162,9 +162,9 @@ public sealed class CharacterDetails : Sprite
             Alpha = 0.01f,
             MouseEnabled = true
         });
-        hitbox.AddEventListener<MouseEvent>(MouseEvent.LeftClick, _ =>
+        hitbox.AddEventListener<MouseEvent>(MouseEvent.LeftClick, args =>
         {
-            _.StopImmediatePropagation();
+            args.StopImmediatePropagation();
             ToggleCharacterDropdown();
         });
         AddChild(hitbox);
@@ -366,9 +366,9 @@ public sealed class CharacterDetails : Sprite
 
         row.AddEventListener<MouseEvent>(MouseEvent.MouseOver, () => background.SetColor(active ? 0x494029U : 0x36383EU));
         row.AddEventListener<MouseEvent>(MouseEvent.MouseOut, () => background.SetColor(active ? 0x383121U : 0x292A2FU));
-        row.AddEventListener<MouseEvent>(MouseEvent.LeftClick, _ =>
+        row.AddEventListener<MouseEvent>(MouseEvent.LeftClick, args =>
         {
-            _.StopImmediatePropagation();
+            args.StopImmediatePropagation();
             SelectCharacter(character.Id);
         });
         parent.AddChild(row);

@@ -239,7 +239,7 @@ public sealed class ConditionEffectsDisplay : Sprite
             var slot = new EffectSlot(lookups[0], (ConditionEffectIndex)bit)
             {
                 X = column * (SlotWidth + SlotGap),
-                Y = row * (SlotHeight + 4)
+                Y = row * (SlotHeight + SlotGap)
             };
             AddChild(slot);
             _slots.Add(slot);

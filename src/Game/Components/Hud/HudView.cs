@@ -127,7 +127,7 @@ namespace RenlaLio.Game.Components.Hud
             _bars = new CharacterBars
             {
                 X = 0,
-                Y = Padding / 6,
+                Y = 2,
             };
             _barsPanel.AddChild(_bars);
 

@@ -89,7 +89,7 @@ public sealed class LootPreviewLayer : Sprite
 
         float dx = entity.Position.X - Map.LocalPlayer.Position.X;
         float dy = entity.Position.Y - Map.LocalPlayer.Position.Y;
-        return dx * dx + dy * dy <= (float)MaxDistanceSquared;
+        return dx * dx + dy * dy <= MaxDistanceSquared;
     }
 
     private static void GetItems(Entity entity, List<(int Slot, ItemDesc Item)> items)
@@ -250,15 +250,12 @@ public sealed class LootPreviewLayer : Sprite
         if (item.Consumable || item.SlotType == (int)SlotType.GlyphSlot || item.Tier < 0)
             return;
 
-        string prefix = $"T{item.Tier}";
-        uint color = 0xFFFFFF;
-
         var text = new SimpleText(new TextConfig
         {
-            Text = prefix,
+            Text = $"T{item.Tier}",
             FontSize = 10,
             FontType = FontType.BoldType,
-            Color = color,
+            Color = 0xFFFFFF,
             OutlineColor = 0x000000,
             OutlineThickness = 4f,
             Anchor = UiAnchor.BottomRight,

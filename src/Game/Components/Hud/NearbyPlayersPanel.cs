@@ -218,9 +218,9 @@ public sealed class NearbyPlayersPanel : Container
 		});
 		AddAction(1, "Whisper", "Players/Whisper", () => ChatBox.OnChatOpen.Dispatch("/tell " + player.Name + " "));
 		AddAction(2, "Trade", "Players/Trade", _previewPlayers is null ? () => { var trade = BasePacket<RequestTrade>.CreatePacket(); trade.Name = player.Name; Client.QueuePacket(trade); } : null, "Preview player");
-		var ready = PlayerTeleportStatus.Remaining(Map.LocalPlayer, Main.GetTime());
-		_teleportMenuReadyAt = ready > 0 ? Main.GetTime() + ready : 0;
-		var teleportReason = _previewPlayers is not null ? "Preview player" : !Map.AllowPlayerTeleport ? "Disabled here" : TradeView.IsActive ? "Finish trade" : ready > 0 ? "5s cooldown" : null;
+		var cooldownLeft = PlayerTeleportStatus.Remaining(Map.LocalPlayer, Main.GetTime());
+		_teleportMenuReadyAt = cooldownLeft > 0 ? Main.GetTime() + cooldownLeft : 0;
+		var teleportReason = _previewPlayers is not null ? "Preview player" : !Map.AllowPlayerTeleport ? "Disabled here" : TradeView.IsActive ? "Finish trade" : cooldownLeft > 0 ? "5s cooldown" : null;
 		AddAction(3, "Teleport", "Guild/People", teleportReason is not null ? null : () =>
 		{
 			// The conditions are checked again at click time, because the menu may have been built

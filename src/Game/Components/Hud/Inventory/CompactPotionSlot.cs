@@ -70,7 +70,7 @@ internal sealed class CompactPotionSlot : Sprite
 
         // The health flag picks one of two game-atlas types, the same pair that ItemType and
         // OnMouseOver use.
-        TextureInfo icon = TextureHelper.FromGameAtlas(health ? (ushort)0xA22u : (ushort)0xA23u);
+        TextureInfo icon = TextureHelper.FromGameAtlas(health ? PotionSlot.HealthPotionType : PotionSlot.MagicPotionType);
         // The panel helper adds an outlined copy first and the plain icon is drawn over it; _icon
         // is kept so its visibility and colour can be reset later.
         CompactInventoryPanel.AddOutlinedIcon(this, icon, 6, 3, 27, 27);
@@ -173,7 +173,7 @@ internal sealed class CompactPotionSlot : Sprite
         PotionSlot.TryStack(_owner, _health, source);
 
     private int Count => _health ? _owner.HealthStackCount : _owner.MagicStackCount;
-    private ushort ItemType => _health ? (ushort)0xA22 : (ushort)0xA23;
+    private ushort ItemType => _health ? PotionSlot.HealthPotionType : PotionSlot.MagicPotionType;
 
     private void OnMouseDown(MouseEvent args)
     {
@@ -284,8 +284,7 @@ internal sealed class CompactPotionSlot : Sprite
 
     private void OnMouseOver(MouseEvent args)
     {
-        ushort type = _health ? (ushort)0xA22 : (ushort)0xA23;
-        if (!ObjectLibrary.TypeToItem.TryGetValue(type, out var item)) return;
+        if (!ObjectLibrary.TypeToItem.TryGetValue(ItemType, out var item)) return;
         _tooltip = new EquipmentToolTip(item, null, null);
         int x = args.Coords.X + 16;
         int y = args.Coords.Y + 16;
@@ -313,8 +312,8 @@ internal sealed class CompactPotionSlot : Sprite
     {
         // The count is clamped to 0..10 for display, so a stack of 12 shows 10/10.
         int count = Math.Clamp(_health ? _owner.HealthStackCount : _owner.MagicStackCount,
-            0, 10);
-        _countText.SetText($"{count}/10");
+            0, PotionSlot.StackLimit);
+        _countText.SetText($"{count}/{PotionSlot.StackLimit}");
         // An empty slot gets grey text and the dim frame tint.
         _countText.SetColor(count > 0 ? 0xFFFFFFu : 0x777777u, 1f);
         // Resets the icon to the default colour transform on every update.

@@ -14,8 +14,8 @@ public readonly record struct TradeCurrencyOffer(long Fame, long Scrap) {
 
     public static bool TryRead(string fame, string scrap, out TradeCurrencyOffer offer) {
         offer = default;
-        if (!Amount(fame, MaxFame, out long gold) || !Amount(scrap, MaxScrap, out long materials)) return false;
-        offer = new(gold, materials);
+        if (!Amount(fame, MaxFame, out long fameAmount) || !Amount(scrap, MaxScrap, out long scrapAmount)) return false;
+        offer = new(fameAmount, scrapAmount);
         return true;
     }
     /// <summary>

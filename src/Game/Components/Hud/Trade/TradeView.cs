@@ -188,8 +188,8 @@ public sealed class TradeView : Overlay
                 MenuUi.Text(this, "Scrap", x, 508, 14, 0xB8D9A8, maxWidth: 120);
             }
             // A fixed logical row width keeps every glyph inside the glued editor at 175%.
-            _fameInput = AddCurrencyInput(168, 452, 4294967295L);
-            _scrapInput = AddCurrencyInput(168, 500, 2147483647L);
+            _fameInput = AddCurrencyInput(168, 452, TradeCurrencyOffer.MaxFame);
+            _scrapInput = AddCurrencyInput(168, 500, TradeCurrencyOffer.MaxScrap);
             _availableCurrency[0] = MenuUi.Text(this, "", 168, 482, 11, 0xAEB1B8, maxWidth: 174);
             _availableCurrency[1] = MenuUi.Text(this, "", 168, 530, 11, 0xAEB1B8, maxWidth: 174);
             _theirCurrency[0] = MenuUi.Text(this, "0", RightColumnX + 128, 456, 18, 0xE7C85A, maxWidth: 174);
@@ -253,7 +253,7 @@ public sealed class TradeView : Overlay
     {
         // Slots 0-3 are skipped, so _marks entries below 4 stay null; RefreshMarks null-checks
         // them for that reason.
-        for (int i = 4; i < Math.Min(items.Length, 20); i++)
+        for (int i = FirstTradeSlot; i < Math.Min(items.Length, InventoryLength); i++)
         {
             // Slot 4 goes to the top-left of the upper 4x2 block and slot 12 to the top-left of
             // the lower block, 176 px down. Example: i = 14 gives column 10, row 1, gridColumn 2,
@@ -265,7 +265,7 @@ public sealed class TradeView : Overlay
             mark.Alpha = 0;
             _marks[side][i] = mark;
             var slot = AddChild(new ItemTile(null, (byte)i, false, CutEdges.None, false, 0, TradeSlotSize, 0x545454,
-                LeftColumnX, 42, 2, 4, 1, 2, 4, LeftColumnX, 1) { X = x, Y = y });
+                40, 42, 2, 4, 1, 2, 4, 40, 1) { X = x, Y = y });
             bool backpackExists = side == 0 ? _myHasBackpack : _theirHasBackpack;
             // Trade slots 12-15 live on the Libraries' compact frame whose own grey
             // asset replaces DrawUnselectedState. Keeping it at the neutral tint also
@@ -308,7 +308,7 @@ public sealed class TradeView : Overlay
 
     bool CanSelect(int slot)
     {
-        if (_items == null || _theirItems == null || slot < 4 || slot >= 20) return false;
+        if (_items == null || _theirItems == null || slot < FirstTradeSlot || slot >= InventoryLength) return false;
         // A copy is tested so a rejected selection never touches _mine.
         var mine = _mine.ToArray();
         mine[slot] = true;
@@ -349,7 +349,7 @@ public sealed class TradeView : Overlay
             _capacity[grid]?.SetText(free[grid] >= 0 ? $"Free after trade: {free[grid]} slots" : $"Missing space: {-free[grid]} slots");
             _capacity[grid]?.SetColor(free[grid] >= 0 ? (uint)0xAAAAAA : (uint)0xEB7777);
         }
-        for (int i = 4; i < 20; i++)
+        for (int i = FirstTradeSlot; i < InventoryLength; i++)
         {
             if (_marks[0][i] != null) _marks[0][i].Alpha = _mine[i] ? 1 : 0;
             if (_marks[1][i] != null) _marks[1][i].Alpha = _theirs[i] ? 1 : 0;
