@@ -69,7 +69,7 @@ namespace RenlaLio.ParticleEffects
                     break;
 
                 _data[_count] = new FountainParticle(time, MathF.PI * 2 * Random.Shared.NextSingle());
-                _particles[_count] = new ParticleData(SetStartPosition(_data[_count], time), _color);
+                _particles[_count] = new ParticleData(GetStartPosition(_data[_count], time), _color);
                 _count++;
             }
 
@@ -108,7 +108,7 @@ namespace RenlaLio.ParticleEffects
             return true;
         }
 
-        private Vector3 SetStartPosition(FountainParticle data, double time)
+        private Vector3 GetStartPosition(FountainParticle data, double time)
         {
             // Gives the position for the particle's age; when StartTime equals time, the offset is
             // zero and the particle starts at the entity position at height 0.75.

@@ -37,10 +37,9 @@ public static class AbilityManaPreview
         bool authored = ActiveItemPool.IsEquipment(item);
         if (authored)
         {
-            int st = item.SlotType;
-            bool gloves = slot == 2 && st is 6 or 7 or 14;
-            bool boots = slot == 3 && st == 9;
-            authored = gloves || boots;
+            bool armor = slot == 2 && item.SlotType is ItemSlotType.Leather or ItemSlotType.Heavy or ItemSlotType.Robe;
+            bool ring = slot == 3 && item.SlotType == ItemSlotType.Ring;
+            authored = armor || ring;
         }
         return authored ? item.AbilityUseCostMultiplier : 1m;
     }

@@ -13,6 +13,7 @@ using Alloy.Common.Structs;
 using Alloy.Common.ContentReaders;
 using Alloy.Engine.Common;
 
+using RenlaLio.Rendering;
 using RenlaLio.Rendering.VertexData;
 
 using OpenTK.Mathematics;
@@ -27,7 +28,7 @@ public static partial class AscendencyAuraVisuals
     public const float LayerDepthOffset = 0.0002f;
     private static Atlas _atlas;
     private static bool _validAtlas;
-    private static readonly AtlasData[] Glyphs = new AtlasData[3840];
+    private static readonly AtlasData[] Glyphs = new AtlasData[AscendencyAuraCatalog.GlyphCount];
 
     /// <summary>
     /// Turning off eye candy or setting detail to 0 or below gives Minimal. Reduced particles or
@@ -66,7 +67,7 @@ public static partial class AscendencyAuraVisuals
         // array.
         _atlas = current;
         _validAtlas = false;
-        AtlasData[] sheet = current.GetAtlasData("ascendencyAuraRings");
+        AtlasData[] sheet = current.GetAtlasData(AscendencyAuraCatalog.SpriteAtlas);
         if (sheet.Length != Glyphs.Length)
             return false;
         for (int i = 0; i < Glyphs.Length; i++)
@@ -75,7 +76,7 @@ public static partial class AscendencyAuraVisuals
             frame.RemovePadding(1u);
             // After one pixel of padding is removed, each frame must measure exactly 32×32 raw and
             // have UVs inside the unit square. A single bad frame invalidates the whole sheet.
-            if (!ValidFrame(frame) || frame.RawW() != 32 || frame.RawH() != 32)
+            if (!ValidFrame(frame) || frame.RawW() != AscendencyAuraCatalog.SpriteCanvasSize || frame.RawH() != AscendencyAuraCatalog.SpriteCanvasSize)
                 return false;
             Glyphs[i] = frame;
         }
@@ -98,16 +99,16 @@ public static partial class AscendencyAuraVisuals
         Vector3 offset = new(
             (stamp.X * cos - stamp.Y * sin) * footprint,
             (stamp.X * sin + stamp.Y * cos) * footprint,
-            stamp.Height * footprint);
+            stamp.Elevation * footprint);
         // Back-layer stamps sit LayerDepthOffset deeper and all others sit LayerDepthOffset
         // shallower. The final alpha is the stamp opacity clamped to 0..1, times the sanitized
         // opacity.
         Vector4 arguments = new(
-            7f,
+            RenderConfig.TypeAuraSprite,
             depth + (stamp.Layer == AscendencyAuraLayer.Back ? LayerDepthOffset : -LayerDepthOffset),
             0f, Math.Clamp(stamp.Opacity, 0f, 1f) * opacity);
         var vertex = new VertexObject(basePosition + offset, frame.ToVector4(false),
-            new Vector4(stamp.Width * footprint, stamp.HeightSize * footprint, 0f, 0f),
+            new Vector4(stamp.Width * footprint, stamp.Height * footprint, 0f, 0f),
             new Vector4(0f, 1f, 1f, stamp.FlipX ? 1f : -1f), arguments, Color.White);
         vertex.SetSpriteTint(Vector4.One);
         return vertex;

@@ -155,7 +155,7 @@ namespace RenlaLio.Assets.XmlStructs
             // Stays 1 unless the item is in the native encounter catalog and sits in one of the
             // listed slot types.
             AbilityUseCostMultiplier = 1m;
-            if (Common.Game.NativeEncounterItemCatalog.Contains(type) && SlotType is 6 or 7 or 9 or 14)
+            if (Common.Game.NativeEncounterItemCatalog.Contains(type) && SlotType is ItemSlotType.Leather or ItemSlotType.Heavy or ItemSlotType.Ring or ItemSlotType.Robe)
             {
                 foreach (var element in xml.Elements("ActivateOnEquip"))
                 {

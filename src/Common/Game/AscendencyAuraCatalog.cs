@@ -21,7 +21,7 @@ public static class AscendencyAuraCatalog
     {
         // Stage is checked against 1..5 before the lookup, so a valid path with stage 0 or 6 still
         // yields 0 rather than a code that TryDecode would reject.
-        if (path == null || stage < 1 || stage > 5) return 0;
+        if (path == null || stage < 1 || stage > RankCount) return 0;
         // The code depends on the position in AscendencyCatalog.Paths, so reordering or inserting
         // paths changes every stored code after that point. Example: the third path at stage 4
         // packs to (3 << 3) | 4 = 28.
@@ -38,7 +38,7 @@ public static class AscendencyAuraCatalog
         // of a negative code would give a negative index.
         int index = (code >> 3) - 1;
         stage = code & 0x07;
-        if (code <= 0 || index < 0 || index >= AscendencyCatalog.Paths.Length || stage < 1 || stage > 5)
+        if (code <= 0 || index < 0 || index >= AscendencyCatalog.Paths.Length || stage < 1 || stage > RankCount)
         {
             // On failure both outs are cleared, so callers may ignore the return value and still
             // see a null path and stage 0.
@@ -58,14 +58,14 @@ public static class AscendencyAuraCatalog
         color == 0 || !IsValidColor(color) ? path.Color : (uint)(color & 0x00FFFFFF);
 
     /// <summary>Ring width: 1.5 at Stage 1, +0.15 per stage.</summary>
-    public static float RingWidthForStage(int stage) => stage < 1 || stage > 5 ? 0f : 1.5f + (stage - 1) * 0.15f;
+    public static float RingWidthForStage(int stage) => stage < 1 || stage > RankCount ? 0f : 1.5f + (stage - 1) * 0.15f;
 
     /// <summary>
     /// The detail level does not change the budget yet; every valid stage asks for MaxSprites while
     /// visuals are on.
     /// </summary>
     public static int SpriteBudget(int stage, AscendencyAuraDetail detail) =>
-        VisualsEnabled && stage is >= 1 and <= 5 ? MaxSprites : 0;
+        VisualsEnabled && stage is >= 1 and <= RankCount ? MaxSprites : 0;
 
     /// <summary>
     /// Any detail value other than Reduced or Full falls back to the slowest rate of 500 ms per

@@ -8,9 +8,9 @@ public readonly record struct AscendencyAuraSprite(
     AscendencyAuraLayer Layer,
     float X,
     float Y,
-    float Height,
+    float Elevation,
     float Width,
-    float HeightSize,
+    float Height,
     float Opacity,
     uint Color,
     bool FlipX);

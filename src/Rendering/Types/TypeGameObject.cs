@@ -38,7 +38,7 @@ public sealed class TypeGameObject : RenderBase
     {
         Entity = entity;
         SetTexture(entity.GetTexture());
-        Extra = new ExtraData(0, 1);
+        Extra = new ExtraData(RenderConfig.TypeGameObject, 1);
         _name = new TypeName(this, entity);
         _hpBar = new TypeHpBar(this, entity);
         _effects = new TypeEffects(this, entity);

@@ -22,7 +22,7 @@ public sealed class TypeGroundObject : RenderBase
     {
         Entity = entity;
         // Alpha starts at zero, so the tile draws nothing until SetAlpha raises it above 0.01.
-        Extra = new ExtraData(tex: 1f, alpha: 0f);
+        Extra = new ExtraData(tex: RenderConfig.TypeModel, alpha: 0f);
 
         SetTexture(entity.GetTexture());
         Extra.SortId = 1f;

@@ -22,22 +22,22 @@ public sealed class TypeNullObject : RenderBase
         
     }
 
-    public override void SetTexture(AtlasData tex, bool a)
+    public override void SetTexture(AtlasData texture, bool attackFrame)
     {
 
     }
 
-    public override void SetVisibility(bool a)
+    public override void SetVisibility(bool visible)
     {
         
     }
 
-    public override void SetDepth(float a)
+    public override void SetDepth(float depth)
     {
         
     }
     
-    public override void SetAlpha(float a)
+    public override void SetAlpha(float alpha)
     {
         
     }

@@ -24,7 +24,7 @@ public sealed class TypePlayer : RenderBase
     private readonly Game.Objects.Player _player;
     private readonly TypeHpBar _hpBar;
     private readonly TypeEffects _effects;
-    private readonly TypeName _masteryTitle;
+    private readonly TypeName _name;
 
     public override ModelType ModelType => ModelType.PbObject;
 
@@ -36,12 +36,12 @@ public sealed class TypePlayer : RenderBase
         _player = player;
 
         SetTexture(player.GetTexture());
-        Extra = new ExtraData(tex: 0f, alpha: 1f);
+        Extra = new ExtraData(tex: RenderConfig.TypeGameObject, alpha: 1f);
 
         // The sub-renderers keep this object as Parent and read its Position each time they draw.
         _hpBar = new TypeHpBar(this, player);
         _effects = new TypeEffects(this, player);
-        _masteryTitle = new TypeName(this, player);
+        _name = new TypeName(this, player);
     }
 
     public override void SetPosition(float x, float y, float z = 0f)
@@ -62,7 +62,7 @@ public sealed class TypePlayer : RenderBase
 
         _hpBar.SetDepth(depth);
         _effects.SetDepth(depth);
-        _masteryTitle.SetDepth(depth);
+        _name.SetDepth(depth);
     }
 
     public override void SetAlpha(float alpha)
@@ -71,7 +71,7 @@ public sealed class TypePlayer : RenderBase
 
         _hpBar.SetAlpha(alpha);
         _effects.SetAlpha(alpha);
-        _masteryTitle.SetAlpha(alpha);
+        _name.SetAlpha(alpha);
     }
 
     /// <summary>
@@ -104,7 +104,7 @@ public sealed class TypePlayer : RenderBase
             _hpBar.Draw(0.1f, targets);
         }
         _effects.Draw(Entity.HeightOffset, targets);
-        _masteryTitle.Draw(Entity.HeightOffset - _effects.Height, targets);
+        _name.Draw(Entity.HeightOffset - _effects.Height, targets);
     }
 
     private void DrawSilkBinding(List<VertexObject> targets)

@@ -27,7 +27,7 @@ public sealed class TypeProjectile : RenderBase
 
         // A hostile projectile starts with tex 6 and alpha 0. A friendly one starts with tex 0 and
         // alpha 1.
-        Extra = new ExtraData(hostile ? 6f : 0f, hostile ? 0f : 1f);
+        Extra = new ExtraData(hostile ? RenderConfig.TypeHostileProjectile : RenderConfig.TypeGameObject, hostile ? 0f : 1f);
         Color = Color.Black;
     }
 
@@ -63,10 +63,9 @@ public sealed class TypeProjectile : RenderBase
         // 100, so a Size of 150 gives 1.5.
         float sin = MathF.Sin(-RotationAngle);
         float cos = MathF.Cos(-RotationAngle);
-        float v = (Size / 100f);
 
         Rotation = new Vector4(sin,
-            cos, v, -1f);
+            cos, Size / 100f, -1f);
 
         // Rotation is stored on the object, so after each draw it holds the values that were last
         // sent.

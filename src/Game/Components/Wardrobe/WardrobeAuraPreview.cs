@@ -60,9 +60,9 @@ public sealed class WardrobeAuraPreview : Sprite
     }
 
     public static Vector2 Project(in AscendencyAuraSprite sample, float pixelsPerTile)
-        => new((sample.X) * pixelsPerTile, (sample.Y - sample.Height) * pixelsPerTile);
+        => new((sample.X) * pixelsPerTile, (sample.Y - sample.Elevation) * pixelsPerTile);
     public static Vector2 CanvasSize(in AscendencyAuraSprite sample, float pixelsPerTile)
-        => new(sample.Width * pixelsPerTile, sample.HeightSize * pixelsPerTile);
+        => new(sample.Width * pixelsPerTile, sample.Height * pixelsPerTile);
     public static ColorTransform Tint(uint rgb)
     { var c = AscendencyAuraVisuals.TintColor(rgb); return new ColorTransform(c.X, c.Y, c.Z, 1); }
 
@@ -81,7 +81,7 @@ public sealed class WardrobeAuraPreview : Sprite
             bool renderable = i < count
                 && AscendencyAuraVisuals.TryGetGlyph(sample.Glyph, out frame)
                 && layer == (sample.Layer == AscendencyAuraLayer.Front ? 1 : 0)
-                && sample.Width > 0 && sample.HeightSize > 0;
+                && sample.Width > 0 && sample.Height > 0;
             // Properties are written only when they change, to avoid needless updates each frame.
             if (visual.Visible != renderable) visual.Visible = renderable;
             if (!renderable) continue;

@@ -58,10 +58,9 @@ namespace RenlaLio.Networking.Packets.Incoming
                 owner.Properties?.Projectiles == null ||
                 !owner.Properties.Projectiles.TryGetValue(BulletType, out var projectile))
                 return;
-            var desc = projectile;
             var start = new Vector2(StartingPos.X, StartingPos.Y);
             for (int i = 0; i < NumShots; i++)
-                Map.AddProjectile(new Projectile(OwnerId, BulletId + i, desc, start, Angle + AngleInc * i, Map.LastGameTime.TotalMs, true));
+                Map.AddProjectile(new Projectile(OwnerId, BulletId + i, projectile, start, Angle + AngleInc * i, Map.LastGameTime.TotalMs, true));
         }
 
         public override string ToString()

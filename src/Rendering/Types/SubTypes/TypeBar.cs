@@ -27,7 +27,7 @@ public class TypeBar : SubRenderBase
         UV = new Vector4();
         Scale = new Vector4(0.68f, 0.08f, 0f, 0f);
         Rotation = new Vector4(0f, 1f, 1f, -1f);
-        Extra = new ExtraData(tex: 4f, alpha: 0f);
+        Extra = new ExtraData(tex: RenderConfig.TypeBar, alpha: 0f);
     }
 
     public void SetFill(float percent)

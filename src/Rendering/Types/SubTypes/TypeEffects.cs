@@ -30,7 +30,7 @@ public class TypeEffects : SubRenderBase
         UV = new Vector4();
         Scale = new Vector4(Size, Size, 0f, -0.5f);
         Rotation = new Vector4(0f, 1f, 1f, -1f);
-        Extra = new ExtraData(tex: 5f, alpha: 1f);
+        Extra = new ExtraData(tex: RenderConfig.TypeEffect, alpha: 1f);
     }
 
     public override void Draw(float yOffset, List<VertexObject> targets)

@@ -47,7 +47,7 @@ public class TypeName : SubRenderBase
             Name = "Default";
 
         SetTextures();
-        Extra = new ExtraData(tex: 3f, alpha: 0f);
+        Extra = new ExtraData(tex: RenderConfig.TypeText, alpha: 0f);
     }
 
     public void SetTextures()
