@@ -40,7 +40,7 @@ public class DeathScreen : TitleScreenBase
             characterName = "Unknown";
         var className = GetClassName(death.ObjectType);
 
-        const int W = 640;
+        const int CenterX = 640;
         // DiedAt is read as Unix seconds; zero, a negative value or a missing summary falls back
         // to the current local time.
         var diedAt = death.Summary?.DiedAt > 0 ? DateTimeOffset.FromUnixTimeSeconds(death.Summary.DiedAt).LocalDateTime : DateTime.Now;
@@ -48,18 +48,18 @@ public class DeathScreen : TitleScreenBase
         var date = diedAt.ToString("MMMM d, yyyy", CultureInfo.InvariantCulture);
 
         AddOverlay();
-        AddText("You died!", W, 16, 42, 0xE53935, UiAnchor.N, FontType.Bold, 2f);
-        AddText($"{date} | Killed by {FormatKiller(death.KilledBy)}", W, 68, 22, 0xFFFFFF, UiAnchor.N, FontType.Bold, 3f);
-        AddText($"{characterName}, Level {death.Level} {className}", W, 102, 23, 0xFFFFFF, UiAnchor.N, FontType.Bold, 3f);
+        AddText("You died!", CenterX, 16, 42, 0xE53935, UiAnchor.N, FontType.Bold, 2f);
+        AddText($"{date} | Killed by {FormatKiller(death.KilledBy)}", CenterX, 68, 22, 0xFFFFFF, UiAnchor.N, FontType.Bold, 3f);
+        AddText($"{characterName}, Level {death.Level} {className}", CenterX, 102, 23, 0xFFFFFF, UiAnchor.N, FontType.Bold, 3f);
         // Summary fame wins when present; otherwise the base fame stands in, so a missing summary
         // still shows a number.
-        AddFameBar(W, 142, death.Summary?.TotalFame ?? death.BaseFame);
-        // Elements are laid out around W = 640, the horizontal centre of the 1280-wide design
-        // space; W - 480 gives x = 160.
-        AddCharacterPortrait(death, W - 480, 176);
-        AddScaled(new LifetimeSummaryView(death.Summary, 960, 380) { X = W - 480, Y = 224 }, W - 480, 224);
-        AddScaled(new TitleMenuButton("Characters", 260, 48, 24, OpenCharacters, true, UiAnchor.Center) { X = W - 290, Y = 632 }, W - 290, 632);
-        AddScaled(new TitleMenuButton("Legends", 260, 48, 24, OpenLegends, true, UiAnchor.Center) { X = W + 30, Y = 632 }, W + 30, 632);
+        AddFameBar(CenterX, 142, death.Summary?.TotalFame ?? death.BaseFame);
+        // Elements are laid out around CenterX = 640, the horizontal centre of the 1280-wide design
+        // space; CenterX - 480 gives x = 160.
+        AddCharacterPortrait(death, CenterX - 480, 176);
+        AddScaled(new LifetimeSummaryView(death.Summary, 960, 380) { X = CenterX - 480, Y = 224 }, CenterX - 480, 224);
+        AddScaled(new TitleMenuButton("Characters", 260, 48, 24, OpenCharacters, true, UiAnchor.Center) { X = CenterX - 290, Y = 632 }, CenterX - 290, 632);
+        AddScaled(new TitleMenuButton("Legends", 260, 48, 24, OpenLegends, true, UiAnchor.Center) { X = CenterX + 30, Y = 632 }, CenterX + 30, 632);
     }
 
     /// <summary>

@@ -38,7 +38,7 @@ namespace RenlaLio.Screens.MapEditor
 		}
 
 		public static MapEditorDocument CreateDefault(int size = 300) =>
-			new(size, size, 255);
+			new(size, size, Const.DefaultTile);
 
 		public static MapEditorDocument Load(string path)
 		{
@@ -54,7 +54,7 @@ namespace RenlaLio.Screens.MapEditor
 			if (tileIndexes.Length < json.width * json.height * 2)
 				throw new InvalidDataException("Map tile data is incomplete.");
 
-			var document = new MapEditorDocument(json.width, json.height, 255);
+			var document = new MapEditorDocument(json.width, json.height, Const.DefaultTile);
 			for (int y = 0; y < document.Height; y++)
 			{
 				for (int x = 0; x < document.Width; x++)
@@ -70,7 +70,7 @@ namespace RenlaLio.Screens.MapEditor
 					// Unknown or missing ground ids fall back to type 255, the same value used to
 					// fill new documents.
 					tile.GroundType = location.ground != null &&
-						GroundLibrary.IdToTileType.TryGetValue(location.ground, out ushort groundType) ? groundType : (ushort)255;
+						GroundLibrary.IdToTileType.TryGetValue(location.ground, out ushort groundType) ? groundType : Const.DefaultTile;
 					// Only the first object and first region of a location are kept; unknown
 					// object ids leave the tile without an object.
 					if (location.objs is { Length: > 0 } &&
@@ -229,7 +229,7 @@ namespace RenlaLio.Screens.MapEditor
 				if (GroundLibrary.IdToTileType.TryGetValue(preferredGround, out ushort type))
 					return type;
 			// Falls back to the first ground type other than 255; throws if none exists.
-			return GroundLibrary.TypeToGroundProps.Keys.First(type => type != 255);
+			return GroundLibrary.TypeToGroundProps.Keys.First(type => type != Const.DefaultTile);
 		}
 
 		private static IEnumerable<string> FindMapDirectories()

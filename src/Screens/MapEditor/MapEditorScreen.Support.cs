@@ -124,7 +124,7 @@ public partial class MapEditorScreen
                 for (int x = _startX; x < endX; x++)
                 {
                     ushort type = _document.Tiles[x, y].GroundType;
-                    if (type != 0xFF && GroundLibrary.TypeToTextureData.ContainsKey(type))
+                    if (type != Const.DefaultTile && GroundLibrary.TypeToTextureData.ContainsKey(type))
                         tileCount++;
                 }
             }
@@ -149,7 +149,7 @@ public partial class MapEditorScreen
                 for (int x = _startX; x < endX; x++)
                 {
                     ushort type = _document.Tiles[x, y].GroundType;
-                    if (type == 0xFF || !GroundLibrary.TypeToTextureData.TryGetValue(type, out TextureData data))
+                    if (type == Const.DefaultTile || !GroundLibrary.TypeToTextureData.TryGetValue(type, out TextureData data))
                         continue;
 
                     AtlasPosition atlas = MapEditorScreen.GetTexture(data).AtlasPosition;
@@ -529,8 +529,8 @@ public partial class MapEditorScreen
 
             _background = new ColorRect(new ColorRectConfig
             {
-                Width = 32,
-                Height = 32,
+                Width = ChooserItemSize,
+                Height = ChooserItemSize,
                 Color = 0x252A2F
             });
             AddChild(_background);
@@ -539,8 +539,8 @@ public partial class MapEditorScreen
             _icon = new ObjectRect(new ObjectRectConfig
             {
                 Texture = atlasTexture,
-                Width = 32,
-                Height = 32,
+                Width = ChooserItemSize,
+                Height = ChooserItemSize,
                 OutlineEnabled = false,
                 GlowEnabled = false
             });
@@ -548,8 +548,8 @@ public partial class MapEditorScreen
 
             _hover = new ColorRect(new ColorRectConfig
             {
-                Width = 32,
-                Height = 32,
+                Width = ChooserItemSize,
+                Height = ChooserItemSize,
                 Color = 0xFFFFFF,
                 Alpha = 0.18f
             })

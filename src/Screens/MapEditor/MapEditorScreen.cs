@@ -132,7 +132,7 @@ namespace RenlaLio.Screens.MapEditor
         IReadOnlyList<string> _mapDialogFiles = Array.Empty<string>();
         bool _mapDialogSaveMode;
         MapClipboard? _clipboard;
-        string _currentMapName = "CustomSpawner";
+        string _currentMapName = MapEditorDocument.DefaultMapName;
         readonly HashSet<TileCoord> _selectedTiles = new();
         bool _isSelecting;
         bool _isPainting;
@@ -1085,7 +1085,7 @@ namespace RenlaLio.Screens.MapEditor
         static List<PaletteEntry> GetGroundEntries()
         {
             return GroundLibrary.TypeToGroundProps.Values
-                .Where(value => value.ObjectType != 0xFF &&
+                .Where(value => value.ObjectType != Const.DefaultTile &&
                                 GroundLibrary.TypeToTextureData.ContainsKey(value.ObjectType))
                 .Where(value => CleanAssetCatalog.IsCleanEditorAsset(
                     value.ObjectId,
@@ -1411,7 +1411,7 @@ namespace RenlaLio.Screens.MapEditor
             {
                 case EditorLayer.Ground:
                     // 0xFF is the empty ground type that the tilemap and palette skip.
-                    tile.GroundType = 0xFF;
+                    tile.GroundType = Const.DefaultTile;
                     break;
                 case EditorLayer.Object:
                     tile.ObjectType = null;
@@ -1556,7 +1556,7 @@ namespace RenlaLio.Screens.MapEditor
             _selectedGround = MapEditorDocument.FindDefaultGround();
             CancelSelection();
             _document = MapEditorDocument.CreateDefault(300);
-            _currentMapName = "CustomSpawner";
+            _currentMapName = MapEditorDocument.DefaultMapName;
             ResetDocumentHistory();
             RefreshDocumentLayers();
             CenterView();
@@ -1950,11 +1950,11 @@ namespace RenlaLio.Screens.MapEditor
         static string SanitizeMapName(string mapName)
         {
             if (string.IsNullOrWhiteSpace(mapName) || mapName == "MapName")
-                return "CustomSpawner";
+                return MapEditorDocument.DefaultMapName;
 
             string fileName = Path.GetFileNameWithoutExtension(mapName.Trim());
             fileName = new string(fileName.Where(c => !Path.GetInvalidFileNameChars().Contains(c)).ToArray());
-            return string.IsNullOrWhiteSpace(fileName) ? "CustomSpawner" : fileName;
+            return string.IsNullOrWhiteSpace(fileName) ? MapEditorDocument.DefaultMapName : fileName;
         }
 
         void CenterView()

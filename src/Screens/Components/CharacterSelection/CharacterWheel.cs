@@ -254,7 +254,7 @@ public class CharacterWheel : Container
         }
 
         // Alternates between frames 1 and 2, switching every 300 ms.
-        var frame = 1 + (int)(Stage.GameTime.TotalMs / AnimationDurationMs) % 2;
+        var frame = 1 + (int)(Stage.GameTime.TotalMs / 300) % 2;
         if (frame == _lastFrame)
         {
             return;
@@ -306,8 +306,8 @@ public class CharacterWheel : Container
             Portrait = AddChild(new ObjectRect(new ObjectRectConfig
             {
                 Texture = ClassPortraitTexture.Get(type),
-                Width = CardSpacing,
-                Height = CardSpacing,
+                Width = 104,
+                Height = 104,
                 X = CardWidth / 2,
                 Y = 70,
                 Anchor = UiAnchor.Center,

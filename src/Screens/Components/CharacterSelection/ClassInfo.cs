@@ -63,14 +63,14 @@ public class ClassInfo : Container
             return;
         }
 
-        var slotTypes = new ItemDesc[4];
-        var types = new List<int>();
+        var items = new ItemDesc[4];
+        var slotTypes = new List<int>();
         for (var i = 0; i < 4; i++)
         {
             // Always fills four slots. Missing or null equipment entries become item 0, and
             // missing slot types become 0.
-            slotTypes[i] = ObjectLibrary.GetItem(classProps.Equipment.Count > i ? classProps.Equipment[i] ?? 0 : (ushort)0);
-            types.Add(classProps.SlotTypes.Count > i ? classProps.SlotTypes[i] : 0);
+            items[i] = ObjectLibrary.GetItem(classProps.Equipment.Count > i ? classProps.Equipment[i] ?? 0 : (ushort)0);
+            slotTypes.Add(classProps.SlotTypes.Count > i ? classProps.SlotTypes[i] : 0);
         }
 
         MenuUi.Rect(this, 390, 18, 1, 322, 0x3B3D43);
@@ -81,12 +81,12 @@ public class ClassInfo : Container
         AddParagraph(classProps.Description, 416, 88, 464, 57);
 
         MenuUi.Text(this, "STARTING LOADOUT", 195, 247, 14, 0xAEB1B8, UiAnchor.Center);
-        var equipment = AddChild(new EquippedGrid(slotTypes, types, readOnly: false));
+        var equipment = AddChild(new EquippedGrid(items, slotTypes, readOnly: false));
         equipment.X = 195 - equipment.Width / 2;
         equipment.Y = 272;
 
         // The ability is taken from the second equipment slot.
-        var ability = slotTypes[1];
+        var ability = items[1];
 
         MenuUi.Text(this, "ABILITY", 416, 158, 13, 0xAEB1B8);
         MenuUi.Text(this, ability?.DisplayName ?? "Ability", 416, 178, 23, 0xFF645C, UiAnchor.TopLeft, 464);

@@ -81,7 +81,7 @@ public sealed class CurrentAccountContainer : Overlay {
         string detail = linked && !string.IsNullOrWhiteSpace(account!.DiscordId)
             ? "Discord ID: " + account.DiscordId
             : linked ? "Discord account linked" : "Use Discord link panel to verify.";
-        MenuUi.Text(this, detail, 574, 260, 15, 0xBFC3CA, UiAnchor.Right, PanelHeight);
+        MenuUi.Text(this, detail, 574, 260, 15, 0xBFC3CA, UiAnchor.Right, 330);
     }
 
     private void AddSurface() {
