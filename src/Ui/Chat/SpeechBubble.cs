@@ -131,10 +131,10 @@ public sealed class SpeechBubble : Sprite
     {
         var time = Stage.GameTime;
         if (_owner is null) return;
-        bool dyingLegionBoss = (RaidEncounterState.DeathActive && RaidEncounterState.Snapshot.BossId == _owner.ObjectId)
+        bool dyingBoss = (RaidEncounterState.DeathActive && RaidEncounterState.Snapshot.BossId == _owner.ObjectId)
             || (LegionEncounterState.DeathActive && LegionEncounterState.Snapshot.BossId == _owner.ObjectId);
         // A dying boss drops its bubble at once, without waiting for the lifetime to run out.
-        if (dyingLegionBoss) { (Parent as DisplayContainer)?.RemoveChild(this); return; }
+        if (dyingBoss) { (Parent as DisplayContainer)?.RemoveChild(this); return; }
 
         _age += time.ElapsedMs;
         UpdateReveal(_age);
@@ -162,9 +162,9 @@ public sealed class SpeechBubble : Sprite
         float encounterBlend = Math.Max(LegionEncounterState.CinematicBlend, RaidEncounterState.CinematicBlend);
         // The body offset grows by up to 12% as the encounter cinematic blend reaches 1.
         float bodyPx = _owner.HeightOffset * 50f * (float)Settings.CameraZoom * (1f + 0.12f * encounterBlend);
-        if (chatCinematic && _owner.RenderBaseType is { } legionAppearance)
+        if (chatCinematic && _owner.RenderBaseType is { } renderer)
         {
-            var scaleVector = legionAppearance.Scale;
+            var scaleVector = renderer.Scale;
             bodyPx = (scaleVector.W - scaleVector.Y * 0.5f) * _owner.Size / 100f * 50f * (float)Settings.CameraZoom * (1f + 0.12f * encounterBlend);
         }
         // In cinematic mode the bubble stays out of the top and bottom eighth of the screen plus

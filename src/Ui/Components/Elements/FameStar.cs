@@ -20,9 +20,9 @@ namespace RenlaLio.Ui.Components.Elements
         public FameStar(int size, int numStars, bool showBackground = true)
         {
             // Leaves a 3 px ring of background around the star, or 1 px without it; for size 20
-            // with background, starSize is 14 and starHeight is 16 after integer division.
+            // with background, starSize is 14 and starWidth is 16 after integer division.
             int starSize = showBackground ? size - 6 : size - 2;
-            int starHeight = (starSize * 24) / 20; // just to match stupid yr files
+            int starWidth = (starSize * 24) / 20; // just to match stupid yr files
 
             // Add ellipse first to be drawn behind star, as WPF does too
             if (showBackground)
@@ -44,7 +44,7 @@ namespace RenlaLio.Ui.Components.Elements
                 Y = (size / 2) - 1,
 
                 Texture = TextureHelper.FromUiAtlas(FameUtils.StarsToTextureLookup(numStars), 0),
-                Width = starHeight,
+                Width = starWidth,
                 Height = starSize,
                 Anchor = UiAnchor.Center,
             });

@@ -124,7 +124,7 @@ public sealed class WorldLoadingOverlay : UiElement
         _subtitle.Alpha = 0.62f + 0.22f * (float)((Math.Sin(seconds * Math.PI * 2 + 1.1) + 1) * 0.5);
 
         // Never below 0.75, so particles stay visible on small windows.
-        var settingsScale = Math.Max(0.75f, (Stage.FitScale.X + Stage.FitScale.Y) * 0.5f);
+        var fitScale = Math.Max(0.75f, (Stage.FitScale.X + Stage.FitScale.Y) * 0.5f);
         for (var i = 0; i < _particles.Length; i++)
         {
             ref var particle = ref _particles[i];
@@ -144,7 +144,7 @@ public sealed class WorldLoadingOverlay : UiElement
             var glow = (float)((Math.Sin(seconds * 1.8 + particle.Phase) + 1) * 0.5);
             // The glow grows the dot by up to 2 pixels before scaling; resize only when the
             // rounded size changes.
-            var diameter = Math.Max(1, (int)((particle.Size + glow * 2) * settingsScale));
+            var diameter = Math.Max(1, (int)((particle.Size + glow * 2) * fitScale));
             if (particle.DrawSize != diameter)
             {
                 particle.Dot.Resize(diameter, diameter);
@@ -152,7 +152,7 @@ public sealed class WorldLoadingOverlay : UiElement
             }
             // Subtracting half the diameter centres the dot on its position as it grows and
             // shrinks.
-            particle.Dot.X = (int)(particle.X * _screenWidth + Math.Sin(seconds * 0.9 + particle.Phase) * 12 * settingsScale) - diameter / 2;
+            particle.Dot.X = (int)(particle.X * _screenWidth + Math.Sin(seconds * 0.9 + particle.Phase) * 12 * fitScale) - diameter / 2;
             particle.Dot.Y = (int)(particle.Y * _screenHeight) - diameter / 2;
             particle.Dot.Alpha = particle.Alpha * (0.48f + glow * 0.52f);
         }

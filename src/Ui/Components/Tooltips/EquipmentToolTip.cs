@@ -381,7 +381,7 @@ public sealed class EquipmentToolTip : Tooltip
         };
         AddChild(title);
 
-        var category = new SimpleText(SimpleConfig(GetCategoryName(_itemDesc), HeaderVerticalMargin,
+        var category = new SimpleText(SimpleConfig(GetCategoryName(_itemDesc), 18,
             FontType.DEFAULT_BOLD, ValueColor,
             maxWidth: ToolWidth - ContentPadding * 2 - 64 - 12))
         {
@@ -442,7 +442,7 @@ public sealed class EquipmentToolTip : Tooltip
             Color = SeparatorColor
         }));
         _cursorY += 12;
-        var header = new SimpleText(SimpleConfig("Usable by", HeaderVerticalMargin, FontType.DEFAULT_BOLD, MutedTextColor, maxWidth: usableWidth))
+        var header = new SimpleText(SimpleConfig("Usable by", 18, FontType.DEFAULT_BOLD, MutedTextColor, maxWidth: usableWidth))
         {
             X = ContentPadding,
             Y = _cursorY
@@ -463,15 +463,15 @@ public sealed class EquipmentToolTip : Tooltip
             _cursorY += text.Height;
         }
         (int columns, int rows, int height) = ItemClassUsage.Layout(usage.Classes.Length, usableWidth);
-        // Portraits are placed on a grid whose cell size is RarityBannerHeight (42 pixels); column
+        // Portraits are placed on a grid whose step is CellSize + CellGap (42 pixels); column
         // count comes from ItemClassUsage.Layout.
         for (int i = 0; i < usage.Classes.Length; i++)
         {
             ItemClassPortrait portrait = usage.Classes[i];
             // For example with 5 columns, index 7 goes to column 2, row 1: x = padding + 84, y =
             // cursor + 42.
-            int x = ContentPadding + i % columns * RarityBannerHeight;
-            int y = _cursorY + i / columns * RarityBannerHeight;
+            int x = ContentPadding + i % columns * (ItemClassUsage.CellSize + ItemClassUsage.CellGap);
+            int y = _cursorY + i / columns * (ItemClassUsage.CellSize + ItemClassUsage.CellGap);
             // Classes without a portrait texture leave their grid cell empty rather than shifting
             // later portraits.
             if (ItemClassUsage.TryGetPortrait(portrait.Type, out TextureInfo texture))
@@ -481,8 +481,8 @@ public sealed class EquipmentToolTip : Tooltip
                     Texture = texture,
                     X = x + 2,
                     Y = y + 2,
-                    Width = 32,
-                    Height = 32,
+                    Width = ItemClassUsage.PortraitSize,
+                    Height = ItemClassUsage.PortraitSize,
                     OutlineEnabled = false,
                     GlowEnabled = false
                 }));
@@ -529,7 +529,7 @@ public sealed class EquipmentToolTip : Tooltip
     {
         FontType font = line.Bold ? FontType.DEFAULT_BOLD : FontType.DEFAULT;
         int contentWidth = ToolWidth - ContentPadding * 2;
-        var text = new SimpleText(SimpleConfig(line.Text, HeaderVerticalMargin, font, line.Color, maxWidth: contentWidth))
+        var text = new SimpleText(SimpleConfig(line.Text, 18, font, line.Color, maxWidth: contentWidth))
         {
             X = ContentPadding,
             Y = _cursorY
@@ -561,7 +561,7 @@ public sealed class EquipmentToolTip : Tooltip
 
     private void AddDetailRow(DetailRow row)
     {
-        var label = new SimpleText(SimpleConfig(row.Label, HeaderVerticalMargin,
+        var label = new SimpleText(SimpleConfig(row.Label, 18,
             color: LabelColor, maxWidth: ToolWidth - ContentPadding * 2))
         {
             X = ContentPadding,
@@ -573,7 +573,7 @@ public sealed class EquipmentToolTip : Tooltip
         // the label instead of right-aligned beside it.
         if (row.Stacked || row.Value.Length > 25)
         {
-            var value = new SimpleText(SimpleConfig(row.Value, HeaderVerticalMargin,
+            var value = new SimpleText(SimpleConfig(row.Value, 18,
                 color: row.Color, maxWidth: ToolWidth - ContentPadding * 2 - 10))
             {
                 X = ContentPadding + 8,
@@ -584,7 +584,7 @@ public sealed class EquipmentToolTip : Tooltip
         }
         else
         {
-            var value = new SimpleText(SimpleConfig(row.Value, HeaderVerticalMargin, FontType.DEFAULT_BOLD,
+            var value = new SimpleText(SimpleConfig(row.Value, 18, FontType.DEFAULT_BOLD,
                 row.Color, maxWidth: 200));
             value.SetAnchor(UiAnchor.TOP_RIGHT);
             value.X = ToolWidth - ContentPadding;
@@ -1436,7 +1436,7 @@ public sealed class EquipmentToolTip : Tooltip
         var slotTypes = player.Properties.SlotTypes;
         // Slot type 29 is searched in indices 20 up to 27; every other type in the first four
         // slots. The count is clamped to the class's listed slots.
-        int equipmentSlotCount = item.SlotType == 29 ? 28 : 4;
+        int equipmentSlotCount = item.SlotType == 29 ? Player.PlayerSlots : 4;
         int count = Math.Min(equipmentSlotCount, slotTypes.Count);
         int start = item.SlotType == 29 ? 20 : 0;
         for (int i = start; i < count; i++)

@@ -49,7 +49,7 @@ public static class ItemClassUsage
             return new ItemClassUsageInfo(compatible.Length == classes.Length ? ItemClassUsageKind.AllClasses : ItemClassUsageKind.Equipment, compatible);
         // Slot types 0 and 10 are reported as not class equipment; any other unmatched slot means
         // no class can use it.
-        return new ItemClassUsageInfo(item.SlotType is 0 or 10 ? ItemClassUsageKind.NotClassEquipment : ItemClassUsageKind.NoCompatibleClass, Array.Empty<ItemClassPortrait>());
+        return new ItemClassUsageInfo(item.SlotType is 0 or RenlaLio.Utils.ItemSlotType.Potion ? ItemClassUsageKind.NotClassEquipment : ItemClassUsageKind.NoCompatibleClass, Array.Empty<ItemClassPortrait>());
     }
 
     private static bool CanEquip(RenlaLio.Assets.XmlStructs.ItemDesc item, RenlaLio.Assets.XmlStructs.ObjectProperties playerClass)

@@ -123,7 +123,7 @@ public sealed class PlayerDetailsTooltip : Tooltip
         // Slots 0-3 form one row, 4-11 the inventory, and 12-19 the backpack, which stays drawn
         // but greyed out when the player has no backpack.
         DrawItemGrid(0, 4, 266);
-        DrawItemGrid(4, 8, 329);
+        DrawItemGrid(4, InventorySlotCount, 329);
         DrawItemGrid(12, 8, 452, !_player.HasBackPack);
         Screens.Components.MenuUi.Text(this, "Click for player actions", PanelWidth / 2, 585, 13, 0xAFAFB4,
             Alloy.UiLib.Enums.UiAnchor.TopCenter, PanelWidth - 24);
@@ -148,11 +148,11 @@ public sealed class PlayerDetailsTooltip : Tooltip
         int row = Math.Min(4, count);
         // This matches SlotRowWidth for full rows and centres shorter ones: 4 slots give 236 wide,
         // starting at x 14.
-        int rowWidth = row * 56 + (row - 1) * 4;
+        int rowWidth = row * SlotSize + (row - 1) * SlotGap;
         int x = (PanelWidth - rowWidth) / 2;
         // Slots wrap every four across, with 60-pixel steps (56 plus the 4 gap) both across and
         // down.
-        for (int i = 0; i < count; i++) DrawItemSlot(firstSlot + i, x + i % 4 * 60, y + i / 4 * 60, unavailable);
+        for (int i = 0; i < count; i++) DrawItemSlot(firstSlot + i, x + i % 4 * (SlotSize + SlotGap), y + i / 4 * (SlotSize + SlotGap), unavailable);
     }
 
     private void DrawItemSlot(int slot, int x, int y, bool unavailable)

@@ -47,7 +47,7 @@ public sealed class PlayerStatTooltip : Tooltip
     /// Next free y position inside the tooltip; it starts level with Padding, and every Add method
     /// advances it by the height it used.
     /// </summary>
-    private int _cursorY = 20;
+    private int _cursorY = Padding;
 
     /// <summary>
     /// Trace for this constructor: the header moves the cursor from 20 to 70, the band starts at 70
