@@ -256,7 +256,7 @@ static class GameHud
         {
             // Between the player's slots (0-19) and a bag's (0-7), either way round.
             int[] items1 = bag1?.Items, items2 = bag2?.Items;
-            bool Fits(GameLootBag bag, int slot) => bag != null ? slot < 8 : slot < 12 + BackpackSlots && slot != 255;
+            bool Fits(GameLootBag bag, int slot) => bag != null ? slot < 8 : slot < 12 + BackpackSlots && slot != GameItems.HealthPotionSlot;
             if ((bag1 != null || owner1 == player.Id) && (bag2 != null || owner2 == player.Id) && Fits(bag1, slot1) && Fits(bag2, slot2)
                 && Near(player, bag1) && Near(player, bag2))
             {

@@ -277,7 +277,7 @@ static class GameSocial
         for (int s = 0; s < 2; s++)
         {
             foreach (int type in moving[1 - s]) chars[s].Equipment[FreeSlot(chars[s])] = type;
-            int account = trade.Players[s].Connection.AccountId, otherAccount = trade.Players[1 - s].Connection.AccountId;
+            int account = trade.Players[s].Connection.AccountId;
             AddFame(account, trade.Fame[1 - s] - trade.Fame[s]);
             AddScrap(account, trade.Scrap[1 - s] - trade.Scrap[s]);
         }
@@ -437,9 +437,9 @@ static class GameSocial
             return;
         }
         // Everyone concerned sees the new state: the guild's online members and the player.
-        GuildData now = GuildOf(player);
+        GuildData currentGuild = GuildOf(player);
         SendStatus(player);
-        foreach (GamePlayer p in Online(now ?? g).Where(p => p != player)) SendStatus(p);
+        foreach (GamePlayer p in Online(currentGuild ?? g).Where(p => p != player)) SendStatus(p);
     }
 
     /// <summary>A guild action of a member; the refusal text, or null when done.</summary>
@@ -628,7 +628,7 @@ static class GameSocial
         int account = player.Connection.AccountId;
         bool gift = StorageKind(player, objectId) == "Gift Chest";
         int[] items = gift ? [.. GiftChest(account)] : Vault(account);
-        int rows = gift ? Math.Max(2, (items.Length + 7) / 8) : items.Length / VaultRules.SlotsPerRow;
+        int rows = gift ? Math.Max(2, (items.Length + VaultRules.SlotsPerRow - 1) / VaultRules.SlotsPerRow) : items.Length / VaultRules.SlotsPerRow;
         player.Connection.Send(PacketId.VaultUpdate, (ref SpanWriter w) =>
         {
             w.Write(objectId); w.Write(rows); w.Write((short)items.Length);

@@ -359,10 +359,10 @@ static class GameStations
         int slot = SlotOf(token);
         ItemInfo item = ItemAt(player.Character, slot);
         if (item == null) { Forge(player, "empty"); return; }
-        bool now = s.Protected.Add(slot);
-        if (!now) s.Protected.Remove(slot);
+        bool nowProtected = s.Protected.Add(slot);
+        if (!nowProtected) s.Protected.Remove(slot);
         SetLast(s, item);
-        Forge(player, now ? "itemprotected" : "itemunprotected");
+        Forge(player, nowProtected ? "itemprotected" : "itemunprotected");
     }
 
     // ---- Key shop: offers from the key items in the data, bought for fame; enchants roll KeyEnchantCatalog stats.
@@ -419,8 +419,7 @@ static class GameStations
     {
         StationState s = StateOf(player);
         GameCharacter c = player.Character;
-        string args = string.Join(' ', parts.Skip(1));
-        string[] words = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string[] words = string.Join(' ', parts.Skip(1)).Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length < 2 || words[0] != s.Token) { KeyShop(player, "The shop changed. Try again.", null, ""); return; }
         var offer = Offers().FirstOrDefault(o => o.Id == words[1]);
         if (offer.Id == null) { KeyShop(player, "That key is not sold here.", null, ""); return; }

@@ -66,7 +66,7 @@ sealed class GameWorld
     /// <summary>Realm portal object types of this world and the world each leads to.</summary>
     public readonly Dictionary<ushort, int> Portals = new();
 
-    public GameWorld(int id, string name, GameMapData map, bool enemiesShoot, int enemyCount, float enemyDistance, Func<GameObjectDesc, bool> enemies)
+    public GameWorld(int id, string name, GameMapData map, bool enemiesShoot, int enemyCount, float enemyDistance, Func<GameObjectDesc, bool> enemyFilter)
     {
         Id = id;
         Name = name;
@@ -87,7 +87,7 @@ sealed class GameWorld
         foreach ((int x, int y, ushort type) in map.Objects)
             Add(new GameEntity { Type = type, X = x + 0.5f, Y = y + 0.5f }, GameData.Find(type));
 
-        GameObjectDesc[] kinds = GameData.Objects.Values.Where(o => o.Enemy && enemies(o)).OrderBy(o => o.Type).ToArray();
+        GameObjectDesc[] kinds = GameData.Objects.Values.Where(o => o.Enemy && enemyFilter(o)).OrderBy(o => o.Type).ToArray();
         for (int i = 0; i < enemyCount && kinds.Length > 0; i++)
         {
             (int sx, int sy) = _spawns[0];
