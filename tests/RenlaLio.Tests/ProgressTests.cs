@@ -6,6 +6,7 @@
 using System.Text.RegularExpressions;
 using RenlaLio.Game.Components.Exaltations;
 using RenlaLio.Game.Components.FortuneWheel;
+using RenlaLio.Game.Components.Wardrobe;
 
 namespace RenlaLio.Tests;
 
@@ -283,6 +284,31 @@ public class ProgressTestsInProcess
         Assert.Contains("retry this same spin", session.Error);
         Assert.True(session.BeginSpin(3, Guid.NewGuid().ToString("N")));
         Assert.Equal(first, session.PendingRequestId);
+    }
+
+    [Fact]
+    public void ExaltationLegacyMessageKeepsKillsWaveAndBonusApart()
+    {
+        Assert.True(ExaltationState.TryHandleText("__exaltations__|12|0|15|0|ok|5,10,15,20,25|ATK|Magic Woods Arena"));
+
+        Assert.Equal(12, ExaltationState.VoidEntityKills);
+        ArenaExaltationInfo arena = Assert.Single(ExaltationState.Arenas);
+        Assert.Equal(15, arena.HighestWave);
+        Assert.Equal(5 + 10 + 15, arena.Percent);
+    }
+
+    [Fact]
+    public void WardrobeApplySendsTheChosenAuraTint()
+    {
+        var session = new WardrobeSession();
+        session.Bind(7, 1, 782);
+        string token = Guid.NewGuid().ToString("N");
+        Assert.True(session.Begin(token, 0));
+        Assert.True(session.ReceiveJson($"{{\"Kind\":\"status\",\"Token\":\"{token}\",\"AccountId\":7,\"CharacterId\":1,\"ClassType\":782,\"CanApply\":true,"
+            + "\"Skins\":[{\"Type\":0,\"Name\":\"Classic Wizard\",\"ClassType\":782,\"Available\":true,\"Reason\":\"\",\"IsAscendency\":false}]}"));
+
+        Assert.True(session.TryBeginApply(0, 0, 0, 0x01FF8800, Guid.NewGuid().ToString("N"), 1, out string command));
+        Assert.EndsWith(" none none FF8800", command);
     }
 
     [Fact]

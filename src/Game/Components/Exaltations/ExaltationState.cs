@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using RenlaLio.Networking;
 using RenlaLio.Networking.Packets;
 using RenlaLio.Networking.Packets.Outgoing;
@@ -110,7 +111,9 @@ public static class ExaltationState
         ClassName = "Current Class";
         VoidEntityKills = Math.Max(0, voidKills);
         _arenas.Clear();
-        _arenas.Add(new ArenaExaltationInfo(parts[7], parts[7], parts[6], voidKills, highestWave, ParseThresholds(parts[5])));
+        var thresholds = ParseThresholds(parts[5]);
+        // The legacy message carries no percent: each milestone reached adds its wave number, as the window shows it.
+        _arenas.Add(new ArenaExaltationInfo(parts[7], parts[7], parts[6], Math.Max(0, highestWave), thresholds.Where(threshold => highestWave >= threshold).Sum(), thresholds));
         Version++;
     }
 

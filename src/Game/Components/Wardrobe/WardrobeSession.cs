@@ -103,7 +103,7 @@ public sealed class WardrobeSession
             && (ValidColor(primary) || primary == Message!.Tex1)
             && (ValidColor(secondary) || secondary == Message.Tex2)
             && Begin(token, now)
-            && (command = $"/wardrobeapply {Token} {skin} {ColorArgument(primary)} {ColorArgument(secondary)} none") != "";
+            && (command = $"/wardrobeapply {Token} {skin} {ColorArgument(primary)} {ColorArgument(secondary)} {ColorArgument(aura)}") != "";
     }
     /// <summary>
     /// Zero sends "none"; a colour must carry 0x01 in its top byte, e.g. 0x01FF8800, to be sent as
